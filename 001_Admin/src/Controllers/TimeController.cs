@@ -1,0 +1,42 @@
+using Admin.Models;
+using Admin.Services;
+using Admin.Services.SubStateManagers;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Admin.Controllers
+{
+    [Route("api/[controller]")]
+    public class TimeController : GenericController<TimeState>
+    {
+        public TimeController(ILogger<TimeController> logger,
+            IStateManager stateManager)
+        {
+            _logger = logger;
+            _stateManager = stateManager.TimeState();
+            _logger.LogInformation("TimeController initiated");
+        }
+
+        /// <summary>
+        /// timeScale is always written. The time is written only when given, so a missing
+        /// timeString clears the stored time.
+        /// </summary>
+        [HttpPut]
+        public IActionResult SetState([FromBody] TimeStateDTO state)
+        {
+            System.Console.Error.WriteLine(JsonConvert.SerializeObject(state));
+            var jObject = JObject.FromObject(new
+                {state = new { }});
+            jObject["state"]["timeScale"] = state.timeScale;
+            if (state.timeString != null)
+            {
+                jObject["state"]["time"] = state.timeString;
+            }
+            System.Console.Error.WriteLine(jObject.ToString());
+            _stateManager.SetState(jObject);
+            return Json(_stateManager.GetState());
+        }
+    }
+}

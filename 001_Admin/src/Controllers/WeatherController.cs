@@ -1,0 +1,58 @@
+using Admin.Models;
+using Admin.Services;
+using Admin.Services.SubStateManagers;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Admin.Controllers
+{
+    [Route("api/[controller]")]
+    public class WeatherController : GenericController<WeatherState>
+    {
+        public WeatherController(ILogger<WeatherController> logger,
+            IStateManager stateManager)
+        {
+            _logger = logger;
+            _stateManager = stateManager.WeatherState();
+            _logger.LogInformation("WeatherController initiated");
+        }
+        
+        /// <summary>
+        /// Only non-null fields are copied. Because WeatherState.SetState writes every field, each
+        /// omitted field still ends up null.
+        /// </summary>
+        [HttpPut]
+        public IActionResult SetState([FromBody] WeatherStateDTO state)
+        {
+            System.Console.Error.WriteLine(JsonConvert.SerializeObject(state));
+            var jobject = JObject.FromObject(new
+                {state = new { }});
+
+            if (state.temperature != null)
+            {
+                jobject["state"]["temp"] = state.temperature;
+            }
+
+            if (state.weatherID != null)
+            {
+                jobject["state"]["id"] = state.weatherID;
+            }
+
+            if (state.weatherImg != null)
+            {
+                jobject["state"]["icon"] = state.weatherImg;
+            }
+
+            if (state.clouds != null)
+            {
+                jobject["state"]["clouds"] = state.clouds;
+            }
+            
+            System.Console.Error.WriteLine(jobject.ToString());
+            _stateManager.SetState(jobject);
+            return Json(_stateManager.GetState());
+        }
+    }
+}

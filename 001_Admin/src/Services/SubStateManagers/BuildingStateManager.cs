@@ -1,0 +1,149 @@
+using Quartz;
+using Newtonsoft.Json.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Text;
+using System;
+
+namespace Admin.Services.SubStateManagers
+{
+    /// <summary>
+    /// Keeps room occupancy and long-polls the IoT platform's notification endpoint using the
+    /// Bayeux handshake, subscribe and connect messages.
+    /// </summary>
+    public class BuildingStateManager : SubStateManager<BuildingState>
+    {
+        private IScheduler _scheduler;
+        private HttpClient _httpClient;
+        private string _cumulocityClientId;
+
+        public BuildingStateManager(IVisualizationCommunicator communicator, IScheduler scheduler)
+        {
+            _scheduler = scheduler;
+            _communicator = communicator;
+
+            _automaticState = new BuildingState(true);
+            _manualState = new BuildingState(false);
+            _currentState = _automaticState;
+
+            _httpClient = new HttpClient();
+
+            // Blocks until the handshake and subscribe requests finish. A network or parse failure
+            // here stops the whole StateManager from being constructed.
+            Initialize().GetAwaiter().GetResult();
+        }
+
+        private async System.Threading.Tasks.Task Initialize()
+        {
+            // Handshake with cumulocity and get clientId.
+            var request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
+            request.Content = new StringContent(
+                JObject.FromObject(new
+                {
+                    id = 1,
+                    channel = "/meta/handshake",
+                    supportedConnectionTypes = new JArray("long-polling"),
+                    version = "1.0",
+                }).ToString(),
+                Encoding.UTF8,
+                "application/json" //CONTENT-TYPE header
+            );
+
+            var response = await _httpClient.SendAsync(request);
+            var content = await response.Content.ReadAsStringAsync();
+            Console.Error.WriteLine(content);
+            var array = JArray.Parse(content);
+            Console.Error.WriteLine(array.ToString());
+
+            // The client id from the handshake reply must be sent with every later subscribe and
+            // connect request. If the reply has no clientId, this value is null.
+            _cumulocityClientId = (string)array[0]["clientId"];
+
+
+            // Subscribe to data events.
+
+            request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
+            request.Content = new StringContent(
+                JObject.FromObject(new
+                {
+                    id = 2,
+                    channel = "/meta/subscribe",
+                    clientId = _cumulocityClientId,
+                    subscription = "/Liikumine/*",
+                }).ToString(),
+                Encoding.UTF8,
+                "application/json" //CONTENT-TYPE header
+            );
+
+            response = await _httpClient.SendAsync(request);
+            content = await response.Content.ReadAsStringAsync();
+            Console.Error.WriteLine(content);
+            array = JArray.Parse(content);
+            Console.Error.WriteLine(array.ToString());
+
+            // Not awaited, so polling runs in the background. Its exceptions are unobserved and
+            // end the poll chain silently.
+            PollCumulocity();
+        }
+
+        /// <summary>
+        /// Each call sends one /meta/connect, which the server holds open until events arrive or it
+        /// times out.
+        /// </summary>
+        public async System.Threading.Tasks.Task PollCumulocity()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
+            request.Content = new StringContent(
+                JObject.FromObject(new
+                {
+                    id = 3,
+                    channel = "/meta/connect",
+                    clientId = _cumulocityClientId,
+                    connectionType = "long-polling"
+                }).ToString(),
+                Encoding.UTF8,
+                "application/json" //CONTENT-TYPE header
+            );
+
+            var response = await _httpClient.SendAsync(request);
+            AnalyzeCumulocity(await response.Content.ReadAsStringAsync());
+        }
+
+        private async System.Threading.Tasks.Task AnalyzeCumulocity(string json)
+        {
+            Console.Error.WriteLine(json);
+            var array = JArray.Parse(json);
+            Console.Error.WriteLine(array.ToString());
+
+            // Re-polls after every reply without a delay or error handling. An exception from the
+            // request or the parse stops polling permanently.
+            PollCumulocity(); // Long poll next measurements
+        }
+
+
+        #region room human count related methods
+
+        public JObject GetRoomsState()
+        {
+            return _currentState.GetRoomsState();
+        }
+
+        /// <summary>
+        /// Manual calls first copy the current state into the manual one and switch to it. An
+        /// unknown room changes nothing and sends no message.
+        /// </summary>
+        public void SetRoomState(string room, int count, bool manualCommand = true)
+        {
+            if (manualCommand)
+                SwitchToManual();
+            if(_currentState.SetRoomHumanCount(room, count))
+                _communicator.SendMessageToAll(JObject.FromObject(new { building = new JArray(_currentState.GetRoomHumanCount(room))}).ToString());
+        }
+
+        #endregion
+
+    }
+}

@@ -1,0 +1,5 @@
+using UnityEngine;
+//Those scripts are only for editor edit
+public class Classroom_Helper : MonoBehaviour {
+    
+}

@@ -1,0 +1,86 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+//Useful methods that are not directly attached to engine are stored here
+public class HelpfulMethods : MonoBehaviour
+{
+	//Implement weighted chance of picking an object from list
+	public delegate float weightDelegate<T>(T input);
+
+	//container pairing a value with its weight
+	protected class WeightHelper<T> 
+	{ 
+		public T value;
+		public float weight;
+
+		public WeightHelper(T value, float weight)
+		{
+			this.value = value;
+			this.weight = weight;
+		}
+	}
+
+	//Input your data and return a random value that got chance to appear
+	public static T GetWeightedRandom<T>(List<T> list, weightDelegate<T> getWeight)
+	{
+		//Only one to pick from
+		if (list.Count == 1) return list[0];
+
+		List<WeightHelper<T>> nodes = new List<WeightHelper<T>>(); //weight sorter, also hold chance of appearing
+		// Negative weights are left out. If every weight is negative, default(T) is returned.
+		list.ForEach(y => { float w = getWeight(y); if (w >= 0) nodes.Add(new WeightHelper<T>(y, w)); });
+		if (nodes.Count == 0) return default(T);
+
+		float total = nodes.Select(y => y.weight).Sum();
+
+		//roll random that is in limits of total
+		float random = (float)(total * Dude_Main.instance.threader.GetRandom()), path = 0;
+
+		//Return the value that lands into the chance range
+		WeightHelper<T> value = nodes.Find(y => { path += y.weight; return random <= path; });
+
+		if(value == null)
+		{
+			Debug.Log(path.ToString() + " " + random.ToString() + " " + total.ToString());
+		}
+
+		return value.value;
+	}
+	
+	//Draws a plane with its normal using debug lines
+	public static void DrawPlane(Vector3 position, Vector3 normal, Color color, Color color1) 
+	{
+		Vector3 v3, _1, _2;
+		v3 = new Vector3();
+		// Picks a cross axis that is not parallel to the normal, so the cross product is not zero.
+		if (normal.normalized != Vector3.forward)
+		{
+			v3 = Vector3.Cross(normal, Vector3.forward).normalized * normal.magnitude;
+		}
+		else
+		{
+			v3 = Vector3.Cross(normal, Vector3.up).normalized * normal.magnitude;
+		}
+
+		v3 *= 10f;
+
+		_1 = position + v3;
+		_2 = position - v3;
+
+		// A 90-degree turn about the normal gives the second diagonal, and the lines join into a
+		// diamond.
+		v3 = Quaternion.AngleAxis(90.0f, normal) * v3;
+
+		Vector3 _3, _4;
+		_3 = position + v3;
+		_4 = position - v3;
+
+		Debug.DrawLine(_1, _2, color);
+		Debug.DrawLine(_3, _4, color);
+		Debug.DrawLine(_1, _3, color);
+		Debug.DrawLine(_3, _2, color);
+		Debug.DrawLine(_2, _4, color);
+		Debug.DrawLine(_4, _1, color);
+		Debug.DrawRay(position, normal, color1);
+	}
+}
