@@ -210,12 +210,12 @@ public class AsyncClient : MonoBehaviour
     }
 
     /// <summary>
-    /// Only the "name" field picks the observer category; "state" is passed on as raw JSON text.
+    /// Only the "type" field picks the observer category; "state" is passed on as raw JSON text.
     /// </summary>
     public void ProcessContent(string content)
     {
         JSONNode j = JSON.Parse(content);
-        var category = j["name"].Value;
+        var category = j["type"].Value;
         var message = j["state"].ToString();
         ExecuteOnMainThread.Enqueue(() => Subject.Notify(category, message));
     }

@@ -60,13 +60,14 @@ namespace Admin.Services
         }
 
         /// <summary>
-        /// Produces {"state":[weather, building, camera, time, timetable]}. The display depends on
-        /// this array order, and the building entry uses the room-list form.
+        /// Produces {"type":"state","state":[weather, building, camera, time, timetable]}. The display
+        /// depends on this array order, and the building entry uses the room-list form.
         /// </summary>
         public JObject GetState()
         {
             var @object = new
             {
+                type = "state",
                 state = new JArray(
                     _weatherStateManager.GetState(), 
                     _buildingStateManager.GetRoomsState(),

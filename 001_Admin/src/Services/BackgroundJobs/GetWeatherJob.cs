@@ -15,7 +15,7 @@ namespace Admin.Services.BackgroundJobs
             {
                 var jobData = context.JobDetail.JobDataMap;
                 var stateManager = (SubStateManagers.WeatherStateManager)jobData["weatherState"];
-                var requestString = "http://api.openweathermap.org/data/2.5/weather?q=Tartu&mode=json&units=metric&APPID=YOUR_API_KEY";
+                var requestString = Environment.GetEnvironmentVariable("WEATHER_URL") ?? "http://api.openweathermap.org/data/2.5/weather?q=Tartu&mode=json&units=metric&APPID=YOUR_API_KEY";
                 var response = await Client.GetAsync(requestString);
                 // A non-success status is ignored, so the previous values stay in place.
                 if (response.IsSuccessStatusCode)

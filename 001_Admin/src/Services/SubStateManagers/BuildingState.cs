@@ -155,11 +155,9 @@ namespace Admin.Services.SubStateManagers
 
             return JObject.FromObject(new
             {
-                building = new
-                {
-                    manual = !IsAutomatic,
-                    state = jsonObject
-                }
+                type = "building",
+                manual = !IsAutomatic,
+                state = jsonObject
             });
         }
 
@@ -171,9 +169,8 @@ namespace Admin.Services.SubStateManagers
             return GetRoomsState();
         }
         /// <summary>
-        /// Expects the GetState shape, {"state":{"firstFloor":[...],"secondFloor":[...]}}, without
-        /// the outer "building" wrapper. It replaces every room, so rooms missing from the input
-        /// are dropped.
+        /// Expects the GetState shape, {"state":{"firstFloor":[...],"secondFloor":[...]}}; other
+        /// keys are ignored. It replaces every room, so rooms missing from the input are dropped.
         /// </summary>
         public void SetState(JObject state)
         {
@@ -207,11 +204,9 @@ namespace Admin.Services.SubStateManagers
         {
             return JObject.FromObject(new
             {
-                building = new
-                {
-                    manual = !IsAutomatic,
-                    state = GetRoomList()
-                }
+                type = "building",
+                manual = !IsAutomatic,
+                state = GetRoomList()
             });
         }
 

@@ -16,6 +16,7 @@ namespace Admin.Services.SubStateManagers
         private IScheduler _scheduler;
         private HttpClient _httpClient;
         private string _cumulocityClientId;
+        private string _notificationsUrl = Environment.GetEnvironmentVariable("IOT_PLATFORM_URL") ?? "https://iot-platform.example/cep/notifications";
 
         public BuildingStateManager(IVisualizationCommunicator communicator, IScheduler scheduler)
         {
@@ -36,7 +37,7 @@ namespace Admin.Services.SubStateManagers
         private async System.Threading.Tasks.Task Initialize()
         {
             // Handshake with cumulocity and get clientId.
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            var request = new HttpRequestMessage(HttpMethod.Post, _notificationsUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
             request.Content = new StringContent(
                 JObject.FromObject(new
@@ -63,7 +64,7 @@ namespace Admin.Services.SubStateManagers
 
             // Subscribe to data events.
 
-            request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            request = new HttpRequestMessage(HttpMethod.Post, _notificationsUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
             request.Content = new StringContent(
                 JObject.FromObject(new
@@ -94,7 +95,7 @@ namespace Admin.Services.SubStateManagers
         /// </summary>
         public async System.Threading.Tasks.Task PollCumulocity()
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://iot-platform.example/cep/notifications");
+            var request = new HttpRequestMessage(HttpMethod.Post, _notificationsUrl);
             request.Headers.Authorization = new AuthenticationHeaderValue("Basic", "BASIC_AUTH_CREDENTIALS_PLACEHOLDER");
             request.Content = new StringContent(
                 JObject.FromObject(new
@@ -140,7 +141,7 @@ namespace Admin.Services.SubStateManagers
             if (manualCommand)
                 SwitchToManual();
             if(_currentState.SetRoomHumanCount(room, count))
-                _communicator.SendMessageToAll(JObject.FromObject(new { building = new JArray(_currentState.GetRoomHumanCount(room))}).ToString());
+                _communicator.SendMessageToAll(JObject.FromObject(new { type = "building", manual = !_currentState.IsAutomatic, state = new JArray(_currentState.GetRoomHumanCount(room))}).ToString());
         }
 
         #endregion

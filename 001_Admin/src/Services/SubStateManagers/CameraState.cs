@@ -20,14 +20,12 @@ namespace Admin.Services.SubStateManagers
         {
             return JObject.FromObject(new
             {
-                camera = new
+                type = "camera",
+                manual = !IsAutomatic,
+                state = new
                 {
-                    manual = !IsAutomatic,
-                    state = new
-                    {
-                        id = this._activeCamera,
-                        position = this._position,
-                    }
+                    id = this._activeCamera,
+                    position = this._position,
                 }
             });
         }

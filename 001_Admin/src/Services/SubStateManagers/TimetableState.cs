@@ -96,7 +96,7 @@ namespace Admin.Services.SubStateManagers
         }
 
         /// <summary>
-        /// Same rooms as GetState, but nested under timetable.data, which is the shape clients get.
+        /// Same rooms as GetState, but nested under Monday.Rooms, the only day clients apply.
         /// </summary>
         public JObject GetClientState()
         {
@@ -107,7 +107,7 @@ namespace Admin.Services.SubStateManagers
             }
             JObject testObject = JObject.FromObject(new
             {
-                timetable = new { data = roomArray }
+                Monday = new { Rooms = roomArray }
             });
 
             return JObject.FromObject(new

@@ -26,6 +26,7 @@ namespace Admin.Services.SubStateManagers
         {
             _currentState = _manualState;
             _currentState.RandomizeTimetable();
+            NotifyClients();
 
             return _currentState.GetState();
         }

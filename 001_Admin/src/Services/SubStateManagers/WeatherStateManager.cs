@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Admin.Services.BackgroundJobs;
-using Admin.Services.RequestHandlers;
 using Quartz;
 
 
