@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using Delta_Extensions;
 
 /// <summary>
 /// Opens or animates something (for example a door) while the flowmap reports presence at any

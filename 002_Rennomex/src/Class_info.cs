@@ -4,7 +4,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using System;
 using System.Linq;
-using Delta_Extensions;
 
 /// <summary>
 /// Floating classroom sign listing upcoming lessons in Estonian and English, switching between big

@@ -104,7 +104,7 @@ public class Divide_Agents_For_Demo : MonoBehaviour
         int tryCount = 10;
         pos = Vector3.zero;
 
-        bool isPositionOk() 
+        bool isPositionOk(Vector3 pos) 
         {
             bool anyoneInTheWay = false;
             foreach (var item in trash)
@@ -129,7 +129,7 @@ public class Divide_Agents_For_Demo : MonoBehaviour
 
             // Local offset within -0.5..0.5 of scale, rotated by the rect so rotated rects work.
             pos = cube.position + cube.rotation * new Vector3(cube.localScale.x * Random.Range(-0.5f, 0.5f), 0, cube.localScale.z * Random.Range(-0.5f, 0.5f));
-        } while (!isPositionOk());
+        } while (!isPositionOk(pos));
 
         return true;
     }
