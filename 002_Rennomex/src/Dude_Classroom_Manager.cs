@@ -72,8 +72,9 @@ public class Dude_Classroom_Manager : MonoBehaviour
         SyncClassrooms();
 
         // Every room starts effectively full (100000) until real occupancy data overwrites
-        // peopleAmount.
+        // peopleAmount; data that arrived before the setup is applied again.
         classrooms.ForEach(x => x.peopleAmount = 100000);
+        Incoming_Data.UpdateClassCounts();
     }
 
     /// <summary>

@@ -182,9 +182,8 @@ public class Dude_Dude
 
         void SetAnim(Dude_Dude dude, Dude_Task.AnimationTask.Anim a)
         {
-            // anim is checked, not a, so once anim is null it stays null; the state then falls
-            // back to picking a new task in Run.
-            if (anim == null) return;
+            // Without a next animation the state keeps anim as it is.
+            if (a == null) return;
 
             anim = a;
             animTimeLeft = a.time;
@@ -304,6 +303,8 @@ public class Dude_Dude
         public override void Run(Dude_Dude dude)
         {
             dude.OnEndTaskDelegate.Run(dude);
+            // A class ended before the dude sat must not start when it later sits elsewhere.
+            dude.OnStartTaskDelegate.linkedOperations.Clear();
             // Callbacks run before Reset, so they still see the finished task in currentTask.
             dude.Reset();
         }

@@ -311,7 +311,7 @@ public class Dude_Renderer : MonoBehaviour {
             if (Dude_Main.instance.renderDudes == this) {
                 if (Previous != null) {
                     Dude_Main.instance.renderDudes = Previous;
-                } else if (Next != null) {
+                } else {
                     Dude_Main.instance.renderDudes = Next;
                 }
             }

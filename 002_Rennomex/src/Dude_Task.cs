@@ -173,8 +173,8 @@ public class Dude_Task {
         }
         public override void OnEndTask(Dude_Dude dude) {
             lock (this) {
-                sittingDudes--;
-                actors.Remove(dude);
+                // One sent away on the way to its seat never sat, so it was still counted as on its way.
+                if (actors.Remove(dude)) sittingDudes--; else dudesOnTheirWayCount--;
                 Dude_Main.totalDudesInClasses--;
                 StopTalking(dude);
                 var seat = seats.Find(x => x.dude == dude);

@@ -49,11 +49,11 @@ public class Dude_Workplace_Manager : MonoBehaviour
         {
             // The window is start-inclusive and end-exclusive; a window crossing midnight never
             // matches.
-            if (job.task.name != job.className) SyncJob(job);
+            if (job.task?.name != job.className) SyncJob(job);
             else if (job.jobTimeStart.TimeOfDay <= currentTime.TimeOfDay && currentTime.TimeOfDay < job.jobTimeEnd.TimeOfDay)
                 job.task.UpdateClassroom(100);
             else
-                job.task.capacity = 0;
+                job.task.UpdateClassroom(0);
         }
     }
 }

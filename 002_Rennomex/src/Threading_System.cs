@@ -21,8 +21,8 @@ public class Threading_System
 
 	//Flow controlling wait times
 	public EventWaitHandle mainThreadWait = new EventWaitHandle(true, EventResetMode.AutoReset);
-	public EventWaitHandle threadWaitStage0 = new EventWaitHandle(false, EventResetMode.AutoReset);
-	public EventWaitHandle threadWaitStage1 = new EventWaitHandle(false, EventResetMode.AutoReset);
+	public EventWaitHandle threadWaitStage0 = new EventWaitHandle(false, EventResetMode.ManualReset);
+	public EventWaitHandle threadWaitStage1 = new EventWaitHandle(false, EventResetMode.ManualReset);
 
 	//Statistics about the threads
 	public int threadCount;
@@ -234,9 +234,13 @@ public class Threading_System
 	//return the stage shared by all threads, return -1 if they differ or something went wrong
 	protected int GetThreadsStage()
 	{
+		// Read once: KillThreads on the main thread may clear the field while a worker is here.
+		Threading_System.Operation[] threads = this.threads;
+		if (threads == null) return -1;
 		if(threads.Length == 0)
 		{
 			KillThreads();
+			threads = this.threads;
 		}
 		if (threads == null) 
 		{
@@ -303,6 +307,8 @@ public class Threading_System
 		//All of the heavy lifting done here
 		public void Run() 
 		{
+			try
+			{
 			while(true)
 			{
 				//Reset stage status
@@ -378,6 +384,11 @@ public class Threading_System
 				//Wait until main thread allows changing back to stage 0
 				master.threadWaitStage1.WaitOne();
 			}
+			}
+			catch (ThreadInterruptedException)
+			{
+				// StopThread's interrupt: the thread ends.
+			}
 		}
 		
 		public Operation(Threading_System master)//All setup done here
@@ -395,6 +406,9 @@ public class Threading_System
 		public void StartThread() 
 		{
 			thread = new Thread(Run);
+			// Background, so a worker whose interrupt was swallowed by a chore's catch does not
+			// keep the program from ending.
+			thread.IsBackground = true;
 			// The thread starts from the constructor, so creating an Operation already begins
 			// waiting on stage 0.
 			thread.Start();
@@ -407,7 +421,7 @@ public class Threading_System
 			try 
 			{
 				// Interrupt wakes a thread blocked in WaitOne with ThreadInterruptedException. Run
-				// does not catch it, so the thread ends.
+				// catches it, so the thread ends.
 				thread.Interrupt();
 				thread = null;
 			}
