@@ -174,8 +174,6 @@ public class AsyncClient : MonoBehaviour
     {
         try
         {
-            // A fresh StateObject per receive means text buffered before a completed message is
-            // not kept.
             string content = string.Empty;
 
             var state = (StateObject)ar.AsyncState;
@@ -186,22 +184,26 @@ public class AsyncClient : MonoBehaviour
             {
                 state.sb.Append(Encoding.UTF8.GetString(state.buffer, 0, bytesRead));
                 content = state.sb.ToString();
-                // Every marker is removed, so two messages arriving in one read are joined into
-                // one string.
+                // Each message up to a marker is processed on its own; the text after the last
+                // marker stays in the state for the next read.
                 if (content.IndexOf("<EOF>", StringComparison.Ordinal) > -1)
                 {
-                    content = content.Replace("<EOF>", "");
-                    if (_debugOnStartUp) Debug.LogFormat("SERVER: Response received : {0}", content);
-                    ProcessContent(content);
-                    // Listening is only re-armed after a complete message; a zero-byte read (peer
-                    // closed) ends receiving without reconnecting.
-                    Receive(client);
+                    string[] messages = content.Split(new[] { "<EOF>" }, StringSplitOptions.None);
+                    for (int i = 0; i < messages.Length - 1; i++)
+                    {
+                        if (_debugOnStartUp) Debug.LogFormat("SERVER: Response received : {0}", messages[i]);
+                        ProcessContent(messages[i]);
+                    }
+                    state.sb.Clear().Append(messages[messages.Length - 1]);
+                    client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceiveCallback, state);
                 }
                 else
                 {
                     client.BeginReceive(state.buffer, 0, StateObject.BufferSize, 0, ReceiveCallback, state);
                 }
             }
+            // A zero-byte read means the server closed the connection: reconnect as after an error.
+            else HandleException(new SocketException((int)SocketError.ConnectionReset));
         }
         catch (Exception e)
         {
