@@ -77,6 +77,7 @@ public class Generate_Grass : MonoBehaviour
         // GetData blocks until the GPU finishes. The two buffers created above are never released
         // here.
         dotPositionsBuffer.GetData(dotPositions);
+        output.points = new List<Vector3>(dotPositions);
     }
 
     /// <summary>

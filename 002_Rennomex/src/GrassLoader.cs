@@ -153,8 +153,7 @@ public class GrassLoader : MonoBehaviour
 
         for (int i = 0; i < elementCount; i++)
         {
-            // Blades outside the square map to tile 0; GetTileIndex can return indexes at or above
-            // worldTileCount squared (up to 101 + 100*101 in the example), which have no key here.
+            // Blades outside the square map to tile 0.
             grassTilemap[GetTileIndex(grassElements[i].position)].Add(i);
         }
 
@@ -535,14 +534,12 @@ public class GrassLoader : MonoBehaviour
     {
         int worldTileCount = Mathf.CeilToInt(totalLength / cellSideLengh);
         Vector3 correctedPos = pos - bottomLeftCorner;
-        if (correctedPos.x < 0 || correctedPos.x > totalLength || correctedPos.z < 0 || correctedPos.z > totalLength)
+        if (correctedPos.x < 0 || correctedPos.x >= totalLength || correctedPos.z < 0 || correctedPos.z >= totalLength)
         {
             return 0;
         }
 
-        // CeilToInt makes column indexes run 1..worldTileCount, not 0-based, so tiles can collide
-        // across rows.
-        return Mathf.CeilToInt(correctedPos.x / cellSideLengh) + worldTileCount * (Mathf.CeilToInt(correctedPos.z / cellSideLengh));
+        return Mathf.FloorToInt(correctedPos.x / cellSideLengh) + worldTileCount * (Mathf.FloorToInt(correctedPos.z / cellSideLengh));
     }
 
     void UpdateMainBuffers()

@@ -64,7 +64,7 @@ public class Weather_Effect_Snow : WeatherEffect {
 
     /// <summary>
     /// Pixel coordinates of footprints queued since the last frame; filled by AddSnowUpdate and
-    /// emptied at the end of Update.
+    /// emptied by Update.
     /// </summary>
     List<Vector2> colorInts = new List<Vector2>();
 
@@ -155,8 +155,11 @@ public class Weather_Effect_Snow : WeatherEffect {
         texWidth = snowFallTexture.width;
 
         // Footprints are stamped red, uploaded once, drawn, then reset to black, so each frame
-        // only shows that frame's steps.
-        foreach (Vector2 col in colorInts) {
+        // only shows that frame's steps. Workers add steps meanwhile, so they are taken out under
+        // the lock.
+        Vector2[] steps;
+        lock (colorInts) { steps = colorInts.ToArray(); colorInts.Clear(); }
+        foreach (Vector2 col in steps) {
             dudeFrameWalkTexture.SetPixel((int)col.x, (int)col.y, Color.red);
         }
 
@@ -166,13 +169,9 @@ public class Weather_Effect_Snow : WeatherEffect {
 
 
         // The black reset is not uploaded here; it reaches the GPU with next frame's Apply.
-        foreach (Vector2 col in colorInts) {
+        foreach (Vector2 col in steps) {
             dudeFrameWalkTexture.SetPixel((int)col.x, (int)col.y, Color.black);
         }
-
-        // Clearing last drops any steps added after the stamping loop began, along with the drawn
-        // ones.
-        colorInts.Clear();
     }
 
     void DrawSnow() {
@@ -213,7 +212,6 @@ public class Weather_Effect_Snow : WeatherEffect {
             return;
         }
 
-        // The lock only guards adding; Update iterates and clears the list without it.
         lock (colorInts) {
             colorInts.Add(new Vector2(pos.x, pos.z));
         }
