@@ -1,0 +1,178 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The scene as the Player builds it, fed with the Admin's messages: connection (V1), timetable (V5), camera (V6), rooms (V7), languages (V10).</summary>
+[Collection("Engine")]
+public class PlayerTests : IDisposable
+{
+    /// <summary>The Player's scene, its client pointed (config.cfg, read from the current directory) at the port; one frame run.</summary>
+    static void Player(int adminPort = 9)
+    {
+        EngineLoop.Reset();
+        // Statics outlive the scene here, unlike in a new player process: drop what earlier clients queued.
+        AsyncClient.ExecuteOnMainThread.Clear();
+        // The socket callbacks run on the thread pool, which the test itself holds a thread of while it runs frames.
+        ThreadPool.SetMinThreads(8, 8);
+        Dude_Main.isNavNetworkComplete = false;
+        // The weather icon download stays on this machine, on a closed port.
+        Environment.SetEnvironmentVariable("UNITY_URL_MAP", "http://openweathermap.org=http://127.0.0.1:9");
+        File.WriteAllText("config.cfg", $"[Connection]\nIPAddress = 127.0.0.1\nPort = {adminPort}\n");
+        Scene.BuildCore();
+        Scene.BuildCrowd();
+        Scene.BuildEffects();
+        EngineLoop.Step(0.02f);
+    }
+
+    /// <summary>Runs frames until the condition holds (true) or 10 s have passed (false).</summary>
+    static bool Frames(Func<bool> until, float deltaTime = 0.02f)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!until())
+        {
+            if (clock.Elapsed.TotalSeconds > 10) return false;
+            EngineLoop.Step(deltaTime);
+            Thread.Sleep(1);
+        }
+        return true;
+    }
+
+    static string Message(string type, string state) => $"{{\"type\":\"{type}\",\"manual\":true,\"state\":{state}}}";
+
+    /// <summary>A message as AsyncClient receives it, handed on in the next frame.</summary>
+    static void Receive(string type, string state)
+    {
+        Scene.client.ProcessContent(Message(type, state));
+        EngineLoop.Step(0.02f);
+    }
+
+    static Dude_Classroom_Manager.IdealClassroom Room(string name) => Incoming_Data.instance.classController.classrooms.Find(r => r.name == name);
+
+    public void Dispose() => EngineLoop.Quit();
+
+    [Fact]
+    public async Task AdminStateFromATcpPeerReachesEveryObserver()
+    {
+        var admin = new TcpListener(IPAddress.Loopback, 0);
+        admin.Start();
+        Player(((IPEndPoint)admin.LocalEndpoint).Port);
+        var accept = admin.AcceptSocketAsync();
+        Assert.True(Frames(() => accept.IsCompleted));
+        string state = Message("state", "[" + string.Join(",",
+            Message("weather", "{\"temp\":\"21.5\",\"id\":\"501\",\"icon\":\"10d\",\"clouds\":\"40\"}"),
+            Message("building", "[{\"name\":\"1004\",\"size\":35,\"humanCount\":12}]"),
+            Message("camera", "{\"id\":1,\"position\":0.5}"),
+            Message("time", "{\"timeScale\":2,\"time\":\"10*00*00\"}"),
+            Message("timetable", "{\"Monday\":{\"Rooms\":[{\"Id\":\"1005\",\"Subject\":[{\"Start\":\"11:00 UTC+2\",\"Name\":\"Andmebaasid\",\"Name_Eng\":\"Databases\"}]}]}}")) + "]");
+        // Two messages in one write: each is handed on by itself.
+        (await accept).Send(Encoding.UTF8.GetBytes(state + "<EOF>" + Message("building", "[{\"name\":\"1005\",\"size\":35,\"humanCount\":7}]") + "<EOF>"));
+
+        Incoming_Data data = Incoming_Data.instance;
+        Assert.True(Frames(() => data.timeScale == 2));
+        Assert.Equal(Incoming_Data.WeatherEnum.Rain, data.weatherEvent);
+        Assert.Equal(21.5f, data.temperature);
+        Assert.Equal(12, Room("1004").peopleAmount);
+        Assert.Equal(7, Room("1005").peopleAmount);
+        Assert.Equal("FirstFloor", Scene.cameraMain.currentTake);
+        Assert.Equal(2, Time.timeScale);
+        Assert.Equal("Databases", Room("1005").classroom.entries.Single().name_eng);
+        admin.Stop();
+    }
+
+    [Fact]
+    public async Task ReconnectsFiveSecondsAfterTheAdminCloses()
+    {
+        var admin = new TcpListener(IPAddress.Loopback, 0);
+        admin.Start();
+        Player(((IPEndPoint)admin.LocalEndpoint).Port);
+        var accept = admin.AcceptSocketAsync();
+        Assert.True(Frames(() => accept.IsCompleted));
+        (await accept).Close();
+        // The client notices the close on a socket thread and queues the reconnect for the main thread.
+        Assert.True(SpinWait.SpinUntil(() => AsyncClient.ExecuteOnMainThread.Count > 0, 5000));
+
+        // Frames of one (real) second each: the client is back only after the 5 s wait.
+        accept = admin.AcceptSocketAsync();
+        int seconds = 0;
+        Assert.True(Frames(() => { Thread.Sleep(20); seconds++; return accept.IsCompleted; }, 1f));
+        Assert.InRange(seconds, 5, 9);
+        admin.Stop();
+    }
+
+    [Fact]
+    public void TimetableReachesTheClassroomsAndTheUpcomingList()
+    {
+        Player();
+        Receive("time", "{\"timeScale\":1,\"time\":\"10*00*00\"}");
+        string Lesson(int hour, string name) => $"{{\"Start\":\"{DateTime.Today.AddHours(hour):HH':'mm 'UTC'z}\",\"Name\":\"{name}\",\"Name_Eng\":\"{name} (en)\"}}";
+        Receive("timetable", "{\"Monday\":{\"Rooms\":[{\"Id\":\"1004\",\"Subject\":[" + Lesson(11, "Andmebaasid") + "," + Lesson(9, "Tarkvaratehnika") + "]}," +
+            "{\"Id\":\"1005\",\"Subject\":[" + Lesson(8, "Programmeerimine") + "]}]}}");
+
+        Assert.Equal(new[] { 9, 11 }, Room("1004").classroom.entries.Select(e => e.startTime.Hour));
+        Assert.Equal(8, Room("1005").classroom.entries.Single().startTime.Hour);
+        // The list keeps what started less than 75 minutes ago: 9:00 (going on) and 11:00, earliest first, one row each.
+        Assert.Equal(new[] { "Tarkvaratehnika", "Andmebaasid" }, Scene.ui.entryData.Select(e => e.name_est));
+        Assert.Equal(Scene.ui.onGoingColor, Scene.ui.entryData[0].color);
+        Transform rows = Scene.ui.entryMaskReference.transform;
+        Assert.Equal(new[] { "09:00", "11:00" }, Enumerable.Range(0, 2).Select(i => rows.GetChild(i).GetChild(0).GetComponent<Text>().text));
+        Assert.False(Scene.ui.noClassesGameObject.active);
+    }
+
+    [Fact]
+    public void CameraTakeFromTheAdminHoldsUntilReleased()
+    {
+        Player();
+        Receive("camera", "{\"id\":2,\"position\":0.5}");
+        Camera_Main.CameraTake take = Scene.cameraMain.cameraTakes[2];
+        Assert.Same(take, Scene.cameraMain.current);
+        Assert.Equal(take.cameraAnimationClip, Scene.cameraMain.cameraAnimation.clip);
+        Assert.Equal(take.secondFloorActive, Scene.cameraMain.secondFloor.active);
+        EngineLoop.Step(100);
+        Assert.Same(take, Scene.cameraMain.current);
+
+        // Id -1 lets the take run out; then another one is chosen.
+        Receive("camera", "{\"id\":-1,\"position\":0}");
+        EngineLoop.Step(100);
+        Assert.NotSame(take, Scene.cameraMain.current);
+    }
+
+    [Fact]
+    public void RoomCountsFromTheAdminSetTheClassroomsWantedPeople()
+    {
+        Player();
+        Assert.True(Frames(() => Dude_Main.isNavNetworkComplete));
+        Receive("building", "[{\"name\":\"1004\",\"size\":35,\"humanCount\":5},{\"name\":\"1005\",\"size\":35,\"humanCount\":40},{\"name\":\"2003\",\"size\":25,\"humanCount\":9}]");
+        Assert.Equal(5, Room("1004").peopleAmount);
+        Assert.Equal(40, Room("1005").peopleAmount);
+        // 1005 has 6 seats, so no more than 6 are asked for; 2003 is not in the scene.
+        Assert.Equal(6, Room("1005").classroom.capacity);
+        Assert.Null(Room("2003"));
+    }
+
+    [Fact]
+    public void UiTextsSwitchLanguageEveryThirtySecondsWithAFade()
+    {
+        Player();
+        var day = Scene.ui.clockDayReference.GetComponent<Language_Element>();
+        string Shown() => day.options.Find(o => o.language == Language_Switch.instance.current).text;
+        // The first frame switched to English; the text swaps once it has faded out.
+        Assert.Equal(Language_Switch.LanguageEnum.English, Language_Switch.instance.current);
+        Assert.True(Frames(() => Scene.ui.clockDayReference.text == Shown(), 0.1f));
+        EngineLoop.Step(28);
+        Assert.Equal(Language_Switch.LanguageEnum.English, Language_Switch.instance.current);
+        int frames = 0;
+        Assert.True(Frames(() => ++frames > 30 || Language_Switch.instance.current == Language_Switch.LanguageEnum.Eesti, 0.1f));
+        Assert.InRange(frames, 10, 30);
+        Assert.NotEqual(Shown(), Scene.ui.clockDayReference.text);
+        Assert.True(Frames(() => Scene.ui.clockDayReference.text == Shown(), 0.1f));
+    }
+}
