@@ -1,5 +1,6 @@
 // Stands in for the Unity player: loads the scene (Scene*.cs) and runs the player loop until
-// Ctrl+C or SIGTERM. "--launch-server" sets AsyncClient's launchServerIfCantConnect.
+// Ctrl+C or SIGTERM. "--launch-server" sets AsyncClient's launchServerIfCantConnect, "--ois-up" the
+// study information listener's up flag.
 using System;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -12,7 +13,6 @@ public static class Program
         Scene.BuildCore();
         Scene.BuildCrowd();
         Scene.BuildEffects();
-        // Further parts of Scene go here, before the first frame.
         Scene.client.launchServerIfCantConnect = args.Contains("--launch-server");
 
         bool running = true;
