@@ -1,6 +1,7 @@
 // Stands in for the Unity scene: its objects, components, inspector values and the references between
 // them, made in code. Missing art is a blank placeholder. Other parts of this class (CrowdScene.cs,
 // EffectsScene.cs) add theirs after BuildCore; the first frame (Start) runs once all are built.
+using System.Linq;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -62,7 +63,6 @@ public static partial class Scene
         cameraMain.secondFloorRoof = Make("SecondFloorRoof", building);
         cameraMain.cameraAnimation = cameraAnimation;
         cameraMain.tallWallMaterial = new Material((Shader)null) { name = "TallWall" };
-        cameraMain.groundSigns = new[] { Make("GroundSign_1", building), Make("GroundSign_2", building) };
         cameraMain.sideSigns = new[] { Make("SideSign_1", building), Make("SideSign_2", building) };
         cameraMain.freeCameraSwitchKey = KeyCode.C;
         cameraMain.freeCamSpeed = 10;
@@ -104,6 +104,8 @@ public static partial class Scene
         Add<Light>(sun.gameObject);
 
         ui = BuildUI();
+        // After the UI's canvas, which stays the first: the classroom signs (V5), shown by the takes as ground signs (V6).
+        cameraMain.groundSigns = new[] { ClassSign("1004", -9, building), ClassSign("1005", 9, building) };
 
         var data = Add<Incoming_Data>(Make("Incoming_Data", root));
         data.cameraController = cameraMain;
@@ -122,6 +124,23 @@ public static partial class Scene
         Add<CameraManager>(server).debugData = true;
         Add<CumulocityManager>(server).debugData = true;
         root.SetActive(true);
+    }
+
+    /// <summary>A classroom sign over the room's door: its name, big and small, and three lesson lines in both languages.</summary>
+    static GameObject ClassSign(string room, float x, GameObject parent)
+    {
+        GameObject sign = Make("Class_info " + room, parent);
+        sign.transform.position = new Vector3(x, 3, 2);
+        Rect(sign, 4, 2);
+        var c = Add<Class_info>(sign);
+        Text big = UIText("Name (big)", sign), small = UIText("Name", sign);
+        c.smallClassInfoTexts = Enumerable.Range(1, 3).Select(n => Add<Language_Element>(Make("Lesson " + n, sign))).ToArray();
+        c.bigText = new[] { big };
+        c.smlText = c.smallClassInfoTexts.Select(l => l.GetComponent<Text>()).Prepend(small).ToArray();
+        c.classNameTexts = new[] { big, small };
+        c.connectedClassName = room;
+        c.overrideClassNameText = ""; // a string Unity loads is never null
+        return sign;
     }
 
     static UI_System BuildUI()

@@ -5,21 +5,12 @@ using System.Threading;
 using Rennomex;
 using UnityEngine;
 using Xunit;
+using static ScriptTests;
 
 /// <summary>The crowd as the Player builds it: people and classrooms (V8), door and light (V9), loading screen (V11).</summary>
 [Collection("Engine")]
 public class CrowdTests : IDisposable
 {
-    static T Add<T>(Action<T> inspector = null) where T : Component
-    {
-        var gameObject = new GameObject();
-        gameObject.SetActive(false);
-        var script = (T)gameObject.AddComponent(typeof(T));
-        inspector?.Invoke(script);
-        gameObject.SetActive(true);
-        return script;
-    }
-
     /// <summary>The Player's crowd with what it needs of the rest: Incoming_Data, the snow every step is reported to, and the Admin's building messages through AsyncClient (not connected) to the CumulocityObserver.</summary>
     static AsyncClient Crowd()
     {

@@ -125,6 +125,13 @@ public class PlayerTests : IDisposable
         Transform rows = Scene.ui.entryMaskReference.transform;
         Assert.Equal(new[] { "09:00", "11:00" }, Enumerable.Range(0, 2).Select(i => rows.GetChild(i).GetChild(0).GetComponent<Text>().text));
         Assert.False(Scene.ui.noClassesGameObject.active);
+
+        // The 1004 sign (a ground sign, shown by the first-floor take) lists the lessons begun or starting within 90 minutes, earliest first;
+        // its lines show the new lessons from the next language switch (to Estonian) on.
+        Receive("camera", "{\"id\":1,\"position\":0}");
+        Class_info sign = Scene.cameraMain.groundSigns[0].GetComponent<Class_info>();
+        Assert.True(Frames(() => sign.smallClassInfoTexts[0].GetComponent<Text>().text == "09:00 Tarkvaratehnika", 0.5f));
+        Assert.Equal(new[] { "1004", "11:00 Andmebaasid", "..... ................ ....." }, new[] { sign.classNameTexts[1].text }.Concat(sign.smallClassInfoTexts.Skip(1).Select(l => l.GetComponent<Text>().text)));
     }
 
     [Fact]

@@ -14,7 +14,7 @@ public class EngineCollection
 [Collection("Engine")]
 public class ScriptTests
 {
-    static T Add<T>(Action<T> inspector = null) where T : Component
+    internal static T Add<T>(Action<T> inspector = null) where T : Component
     {
         var gameObject = new GameObject();
         gameObject.SetActive(false);
