@@ -42,8 +42,7 @@ public static partial class Scene
     /// <summary>A prefab whose children (or itself, with no children) carry a MeshRenderer.</summary>
     static GameObject CrowdPrefab(string name, params string[] children)
     {
-        GameObject prefab = CrowdObject(name);
-        EngineLoop.MakePrefab(prefab);
+        GameObject prefab = Prefab(name);
         if (children.Length == 0) prefab.AddComponent(typeof(MeshRenderer));
         foreach (string child in children)
         {

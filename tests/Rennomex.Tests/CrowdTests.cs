@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.Linq;
-using System.Threading;
 using Rennomex;
 using UnityEngine;
 using Xunit;
@@ -31,17 +29,7 @@ public class CrowdTests : IDisposable
         client.Subject.Notify("building", $"[{{\"name\":\"1004\",\"humanCount\":{people1004},\"size\":35}},{{\"name\":\"1005\",\"humanCount\":{people1005},\"size\":35}}]");
 
     /// <summary>Runs frames until the condition holds (true) or 8 s have passed (false).</summary>
-    static bool Frames(Func<bool> until)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!until())
-        {
-            if (clock.Elapsed.TotalSeconds > 8) return false;
-            EngineLoop.Step(0.02f);
-            Thread.Sleep(1);
-        }
-        return true;
-    }
+    static bool Frames(Func<bool> until) => PlayerTests.Frames(until, 0.02f, 8);
 
     static Dude_Task.ClassTask Room(string name) => (Dude_Task.ClassTask)Dude_Main.instance.tasks.Find(t => t.name == name);
 

@@ -33,13 +33,13 @@ public class PlayerTests : IDisposable
         EngineLoop.Step(0.02f);
     }
 
-    /// <summary>Runs frames until the condition holds (true) or 10 s have passed (false).</summary>
-    static bool Frames(Func<bool> until, float deltaTime = 0.02f)
+    /// <summary>Runs frames until the condition holds (true) or the seconds have passed (false).</summary>
+    internal static bool Frames(Func<bool> until, float deltaTime = 0.02f, double seconds = 10)
     {
         var clock = Stopwatch.StartNew();
         while (!until())
         {
-            if (clock.Elapsed.TotalSeconds > 10) return false;
+            if (clock.Elapsed.TotalSeconds > seconds) return false;
             EngineLoop.Step(deltaTime);
             Thread.Sleep(1);
         }
