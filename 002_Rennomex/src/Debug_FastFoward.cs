@@ -53,14 +53,12 @@ public class Debug_FastFoward : MonoBehaviour
             Time.timeScale = 1;
         }
 
-        // On the press frame the hold value is multiplied or divided once more on top of the held
-        // scale.
-        if (Input.GetKeyDown(holdForFastTime))
+        // Each press of addTime or reduceTime multiplies or divides the time scale once.
+        if (Input.GetKeyDown(addTime))
         {
             Time.timeScale *= timeScaleMultiply;
         }
-        if (Input.GetKeyDown(holdForSlowTime)) { Time.timeScale /= timeScaleMultiply; }
-        if (Input.GetKeyDown(holdForSlowTime)) { Time.timeScale /= timeScaleMultiply; }
+        if (Input.GetKeyDown(reduceTime)) { Time.timeScale /= timeScaleMultiply; }
 
         if (Input.GetKeyDown(toggleBlueprints)) blueprints.SetActive(!blueprints.active);
     }
