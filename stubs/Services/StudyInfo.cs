@@ -1,6 +1,5 @@
-// Stands in for the study information system: the academic year of today's date, and the timetables
-// of data/timetables.json filtered by the request and paged by start (from 1) and take.
-using System;
+// Stands in for the study information system: the academic year of data/academic_year.json, and the
+// timetables of data/timetables.json filtered by the request and paged by start (from 1) and take.
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -13,18 +12,9 @@ namespace Services
     {
         public static void Map(WebApplication app)
         {
-            // The academic year starts in September and is named by the year it starts in.
+            // The academic year, with its autumn and spring dates, as data/academic_year.json holds it.
             app.MapGet("/api/academic/year", () =>
-            {
-                var today = DateTime.Today;
-                var year = today.Month >= 9 ? today.Year : today.Year - 1;
-                return Results.Json(new
-                {
-                    academic_year = new { code = year.ToString() },
-                    autumn = new { start = $"{year}-09-01", end = $"{year + 1}-01-31", name = new { code = "autumn" } },
-                    spring = new { start = $"{year + 1}-02-01", end = $"{year + 1}-08-31", name = new { code = "spring" } },
-                });
-            });
+                Results.Text(File.ReadAllText(ServicesApp.DataFile("academic_year.json")), "application/json"));
 
             // Past the last timetable the page is "[]", which the caller takes as the end.
             app.MapPost("/api/timetable", async (HttpRequest request) =>
