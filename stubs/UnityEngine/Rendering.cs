@@ -19,7 +19,15 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect screenRect, Texture texture) { }
 
-        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs) { }
+        /// <summary>The instance count of the last indirect draw, read from its arguments; for the host's log.</summary>
+        public static uint indirectInstanceCount { get; private set; }
+
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs)
+        {
+            var args = new uint[5];
+            bufferWithArgs.GetData(args);
+            indirectInstanceCount = args[1];
+        }
     }
 
     public enum ComputeBufferType
