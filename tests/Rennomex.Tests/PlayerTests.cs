@@ -11,7 +11,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>The scene as the Player builds it, fed with the Admin's messages: connection (V1), timetable (V5), camera (V6), rooms (V7), languages (V10).</summary>
+/// <summary>The scene as the Player builds it, fed with the Admin's messages: connection (V1), launching the Admin (V2), timetable (V5), camera (V6), rooms (V7), languages (V10), UI (V12), debug keys (V13).</summary>
 [Collection("Engine")]
 public class PlayerTests : IDisposable
 {
@@ -52,6 +52,14 @@ public class PlayerTests : IDisposable
     static void Receive(string type, string state)
     {
         Scene.client.ProcessContent(Message(type, state));
+        EngineLoop.Step(0.02f);
+    }
+
+    /// <summary>A key typed on the console: down in one frame, up in the next.</summary>
+    static void Press(KeyCode key, bool shift = false)
+    {
+        EngineLoop.PressKey(key, shift);
+        EngineLoop.Step(0.02f);
         EngineLoop.Step(0.02f);
     }
 
@@ -106,6 +114,100 @@ public class PlayerTests : IDisposable
         Assert.True(Frames(() => { Thread.Sleep(20); seconds++; return accept.IsCompleted; }, 1f));
         Assert.InRange(seconds, 5, 9);
         admin.Stop();
+    }
+
+    [Fact]
+    public void LaunchesTheAdminToolOnceWhenItCannotConnect()
+    {
+        string dataPath = Directory.CreateTempSubdirectory().FullName, starts = Path.Combine(dataPath, "starts");
+        string tool = Directory.CreateDirectory(Path.Combine(dataPath, "Server_&_Admin_tool", "App~")).FullName;
+        File.WriteAllText(Path.Combine(tool, "Admin.exe"), $"#!/bin/sh\necho started >> '{starts}'\n");
+        File.SetUnixFileMode(Path.Combine(tool, "Admin.exe"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("UNITY_DATA_PATH", dataPath);
+        Launch_Server.serverLaunched = false;
+        try
+        {
+            Player();
+            Scene.client.launchServerIfCantConnect = true;
+            // Frames of one (real) second: the first retry, 5 s after the failed connect, starts the tool; a later one does not.
+            Assert.True(Frames(() => { Thread.Sleep(20); return File.Exists(starts); }, 1f));
+            int frames = 0;
+            Frames(() => { Thread.Sleep(20); return ++frames > 12; }, 1f);
+            Assert.Equal(new[] { "started" }, File.ReadAllLines(starts));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("UNITY_DATA_PATH", null);
+            Directory.Delete(dataPath, true);
+        }
+    }
+
+    [Fact]
+    public void HelpWindowUiToggleHelpPromptAndGraph()
+    {
+        Player();
+        UI_System ui = Scene.ui;
+        // The prompt appears once the nav network is complete, and goes 15 s later.
+        Assert.True(Frames(() =>
+        {
+            Assert.True(Dude_Main.isNavNetworkComplete || !ui.helpWindowStartupPromt.active);
+            return ui.helpWindowStartupPromt.active;
+        }));
+        EngineLoop.Step(ui.helpWindowPromptStartupTime);
+        EngineLoop.Step(0.02f);
+        Assert.True(ui.helpWindowStartupPromt == null);
+
+        Press(KeyCode.H);
+        Assert.True(ui.helpWindow.active);
+        Press(KeyCode.H);
+        Assert.False(ui.helpWindow.active);
+        Press(KeyCode.P);
+        Assert.False(ui.simuUIParent.active);
+        Press(KeyCode.P);
+        Assert.True(ui.simuUIParent.active);
+
+        // The value labels give the highest sample and half of it; the 300-wide box fits 10 points 30 apart, each with its time below.
+        int max = ui.graphData.Max(p => p.peeps);
+        Assert.Equal((max.ToString(), (max / 2).ToString()), (ui.graphMaxValueReference.text, ui.graphMiddleValueReference.text));
+        var times = ui.graphBoxReference.transform.Cast<Transform>().Select(t => t.GetComponent<Text>()).Where(t => t != null).Select(t => t.text);
+        Assert.Equal(Enumerable.Repeat($"{ui.graphData[0].time:HH:mm}", 10), times);
+    }
+
+    [Fact]
+    public void DebugKeysChangeTimeScaleAndToggleBlueprintsCameraAndEffects()
+    {
+        Player();
+        float multiply = Scene.timeKeys.timeScaleMultiply;
+        Press(KeyCode.X);
+        Assert.Equal(multiply, Time.timeScale, 5);
+        Press(KeyCode.X);
+        Assert.Equal(multiply * multiply, Time.timeScale, 5);
+        Press(KeyCode.Z);
+        Assert.Equal(multiply, Time.timeScale, 5);
+        Press(KeyCode.R);
+        Assert.Equal(1, Time.timeScale);
+
+        Press(KeyCode.B);
+        Assert.True(Scene.timeKeys.blueprints.active);
+
+        // Shift+C flies the camera (W forward) until shift+C again; shift+U/I/O hop to their takes.
+        Transform camera = Camera.main.transform;
+        Press(KeyCode.C, true);
+        Vector3 before = camera.position;
+        Press(KeyCode.W);
+        Assert.Equal(90, Camera.main.fieldOfView);
+        Assert.True(Vector3.Dot(camera.position - before, camera.forward) > 0);
+        Press(KeyCode.C, true);
+        foreach (Camera_Main.CameraTake take in Scene.cameraMain.cameraTakes)
+        {
+            Press(take.debugKeyCodeToHopToThisTake, true);
+            Assert.Equal(take.name, Scene.cameraMain.currentTake);
+        }
+
+        bool[] Effects() => new[] { Scene.grass.isOn, Scene.weather.snowGroundGameObject.active, Scene.weather.snowFallGameObject.active, Scene.weather.cloudsGameObject.active };
+        bool[] shown = Effects();
+        foreach (KeyCode key in new[] { KeyCode.G, KeyCode.N, KeyCode.T, KeyCode.V }) Press(key);
+        Assert.Equal(shown.Select(on => !on), Effects());
     }
 
     [Fact]
