@@ -46,8 +46,18 @@ public static partial class Scene
     /// <summary>For the log: the demo's mode and what it placed (or drew), and the divider's agents.</summary>
     public static string DemoStatus()
     {
-        int placed = Object.FindObjectsOfType(typeof(MeshRenderer)).Count(r => r.name == demo.objectA.name + "(Clone)" || r.name == demo.objectB.name + "(Clone)");
-        return $"DEMO: {demo.mode}, " + (demo.mode == Demo.Mode.Manual_GPU_Instancing ? Graphics.indirectInstanceCount + " instances drawn" : placed + " placed") +
-            $" | agentCount {divider.agentCount} range {divider.range} loadedAgents {divider.loadedAgents}";
+        string shown;
+        if (demo.mode == Demo.Mode.Manual_GPU_Instancing)
+        {
+            // The instance count is the second of the last indirect draw's five arguments.
+            var args = new uint[5];
+            Graphics.indirectArguments?.GetData(args);
+            shown = args[1] + " instances drawn";
+        }
+        else
+        {
+            shown = Object.FindObjectsOfType(typeof(MeshRenderer)).Count(r => r.name == demo.objectA.name + "(Clone)" || r.name == demo.objectB.name + "(Clone)") + " placed";
+        }
+        return $"DEMO: {demo.mode}, {shown} | agentCount {divider.agentCount} range {divider.range} loadedAgents {divider.loadedAgents}";
     }
 }

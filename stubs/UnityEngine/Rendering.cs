@@ -19,15 +19,11 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect screenRect, Texture texture) { }
 
-        /// <summary>The instance count of the last indirect draw, read from its arguments; for the host's log.</summary>
-        public static uint indirectInstanceCount { get; private set; }
+        /// <summary>The arguments buffer of the last indirect draw; for the host's log.</summary>
+        public static ComputeBuffer indirectArguments { get; private set; }
 
-        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs)
-        {
-            var args = new uint[5];
-            bufferWithArgs.GetData(args);
-            indirectInstanceCount = args[1];
-        }
+        public static void DrawMeshInstancedIndirect(Mesh mesh, int submeshIndex, Material material, Bounds bounds, ComputeBuffer bufferWithArgs) =>
+            indirectArguments = bufferWithArgs;
     }
 
     public enum ComputeBufferType
