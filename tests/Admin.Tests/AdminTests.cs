@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
+using Microsoft.AspNetCore.Http;
 using Newtonsoft.Json.Linq;
 using Services;
 using Xunit;
@@ -194,6 +195,37 @@ namespace Admin.Tests
         }
 
         [Fact]
+        public async Task A9_ConnectLoopGoesOnAfterAFailedReply()
+        {
+            var connects = 0;
+            await using var platform = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0" });
+            platform.MapPost("/", async (HttpRequest request) =>
+            {
+                var body = await new StreamReader(request.Body).ReadToEndAsync();
+                if (!body.Contains("/meta/connect"))
+                    return "[{\"clientId\":\"1\",\"successful\":true}]";
+                // The first connect gets a gateway's error page; the next one is held open.
+                if (Interlocked.Increment(ref connects) > 1)
+                    await Task.Delay(Timeout.Infinite, platform.Lifetime.ApplicationStopping).ContinueWith(_ => { });
+                return "<html>502 Bad Gateway</html>";
+            });
+            await platform.StartAsync();
+            var url = Environment.GetEnvironmentVariable("IOT_PLATFORM_URL");
+            Environment.SetEnvironmentVariable("IOT_PLATFORM_URL", platform.Urls.First());
+            try
+            {
+                new Services.SubStateManagers.BuildingStateManager(null, null);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("IOT_PLATFORM_URL", url);
+            }
+            for (var i = 0; i < 40 && connects < 2; i++)
+                await Task.Delay(250);
+            Assert.Equal(2, connects);
+        }
+
+        [Fact]
         public async Task A10_ClientGetsTheFullStateThenEachChangeWithItsType()
         {
             using var client = new TcpClient();
@@ -226,6 +258,27 @@ namespace Admin.Tests
                 Assert.Contains((string)change["type"], Categories);
             }
             Assert.True(JToken.DeepEquals(JArray.Parse("[{\"name\":\"1005\",\"size\":35,\"humanCount\":9}]"), change["state"]));
+        }
+
+        [Fact]
+        public async Task A10_ClosedClientIsDropped()
+        {
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync("127.0.0.1", 2020);
+                await client.GetStream().ReadAsync(new byte[16]);
+            }
+
+            // A send to a closed client fails and releases its socket; the next broadcast drops it.
+            var list = (System.Collections.ICollection)typeof(Services.VisualizationCommunicator)
+                .GetField("_clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(_f.Admin.Services.GetService(typeof(Services.IVisualizationCommunicator)));
+            for (var i = 0; i < 20 && list.Count > 0; i++)
+            {
+                await PutOk("api/camera?id=1&position=0.5");
+                await Task.Delay(100);
+            }
+            Assert.Empty(list);
         }
     }
 }

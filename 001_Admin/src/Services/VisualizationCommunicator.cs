@@ -71,38 +71,40 @@ namespace Admin.Services
         }
 
         /// <summary>
-        /// Removes a client only when BeginSend throws synchronously. Failures that surface later
-        /// in SendCallback are only logged, so that socket stays in the list.
+        /// Removes a client when BeginSend throws synchronously. SendCallback releases the socket of a
+        /// send that fails later, so the next BeginSend to it throws and it is removed here.
         /// </summary>
         public void SendMessageToAll(string message)
         {
             List<Tuple<string, Socket>> failedClients = new List<Tuple<string, Socket>>();
-            // With no clients the method returns before logging, so idle broadcasts leave no
-            // trace.
-            if (_clients.Count == 0)
-                return;
-
-            _logger.LogInformation(string.Format("Sending \"{0}\" to everyone ({1} client(s)).", message, _clients.Count));
-            // The list is not locked, while AcceptCallback adds to it on a thread-pool thread. A
-            // client connecting during this loop can invalidate the enumeration.
-            foreach (Tuple<string, Socket> client in _clients)
+            // The list is locked, as AcceptCallback adds to it on a thread-pool thread.
+            lock (_clients)
             {
-                try
-                {
-                    Send(client.Item2, message);
-                }
-                catch (Exception e)
-                {
-                    failedClients.Add(client);
-                    _logger.LogWarning(e.Message);
-                }
-            }
+                // With no clients the method returns before logging, so idle broadcasts leave no
+                // trace.
+                if (_clients.Count == 0)
+                    return;
 
-            // Drop the clients that could not be reached.
-            foreach (Tuple<string, Socket> client in failedClients)
-            {
-                ReleaseSocket(client.Item2);
-                _clients.Remove(client);
+                _logger.LogInformation(string.Format("Sending \"{0}\" to everyone ({1} client(s)).", message, _clients.Count));
+                foreach (Tuple<string, Socket> client in _clients)
+                {
+                    try
+                    {
+                        Send(client.Item2, message);
+                    }
+                    catch (Exception e)
+                    {
+                        failedClients.Add(client);
+                        _logger.LogWarning(e.Message);
+                    }
+                }
+
+                // Drop the clients that could not be reached.
+                foreach (Tuple<string, Socket> client in failedClients)
+                {
+                    ReleaseSocket(client.Item2);
+                    _clients.Remove(client);
+                }
             }
         }
 
@@ -117,23 +119,34 @@ namespace Admin.Services
         }
 
         /// <summary>
-        /// Each accept re-arms the next one at the end. If anything before that throws, no further
-        /// clients are accepted.
+        /// Each accept re-arms the next one at the end, also when this client's accept or first send
+        /// fails.
         /// </summary>
         private void AcceptCallback(IAsyncResult ar)
         {
             // Get the socket that handles the client request.
             Socket listener = (Socket)ar.AsyncState;
-            Socket handler = listener.EndAccept(ar);
+            try
+            {
+                Socket handler = listener.EndAccept(ar);
 
-            // The first tuple item is the connect time in universal sortable format, for example
-            // "2020-01-01 12:00:00Z". It is used only for logging.
-            _clients.Add(new Tuple<string, Socket>(DateTime.UtcNow.ToString("u"), handler));
-            string clientList = "[" + string.Join(",", _clients.Select(tuple => tuple.Item1 + ";" + tuple.Item2.RemoteEndPoint)) + "]";
-            _logger.LogInformation("New client connected, added to list: " + clientList);
+                // The first tuple item is the connect time in universal sortable format, for example
+                // "2020-01-01 12:00:00Z". It is used only for logging.
+                string clientList;
+                lock (_clients)
+                {
+                    _clients.Add(new Tuple<string, Socket>(DateTime.UtcNow.ToString("u"), handler));
+                    clientList = "[" + string.Join(",", _clients.Select(tuple => tuple.Item1 + ";" + tuple.Item2.RemoteEndPoint)) + "]";
+                }
+                _logger.LogInformation("New client connected, added to list: " + clientList);
 
-            // Send the current state to the new client.
-            Send(handler, _stateManager.GetState().ToString());
+                // Send the current state to the new client.
+                Send(handler, _stateManager.GetState().ToString());
+            }
+            catch (Exception e)
+            {
+                _logger.LogWarning(e.Message);
+            }
 
             // Wait for the next client.
             listener.BeginAccept(new AsyncCallback(AcceptCallback), listener);
@@ -167,7 +180,7 @@ namespace Admin.Services
                     _logger.LogInformation(string.Format("Read {0} bytes from socket. Data: {1}", content.Length, content));
 
                     string body = String.Concat(Enumerable.Repeat("Lorum ipsum dolor sit amet. ", 200));
-                    Send(handler, "I received this from you: " + content + "; " + body + "<EOF>");
+                    Send(handler, "I received this from you: " + content + "; " + body);
                     return;
                 }
 
@@ -193,23 +206,23 @@ namespace Admin.Services
 
         private void SendCallback(IAsyncResult ar)
         {
+            // Retrieve the socket from the state object.
+            Socket handler = (Socket)ar.AsyncState;
             try
             {
-                // Retrieve the socket from the state object.
-                Socket handler = (Socket)ar.AsyncState;
-
                 // Complete sending the data to the client.
                 handler.EndSend(ar);
             }
             catch (Exception e)
             {
                 _logger.LogWarning(e.Message);
+                ReleaseSocket(handler);
             }
         }
 
         /// <summary>
-        /// Shutdown throws on a socket that is already disconnected. The catch then skips Close, so
-        /// only a warning is logged.
+        /// Shutdown throws on a socket that is already disconnected; that is only logged, and the
+        /// socket is closed all the same.
         /// </summary>
         private void ReleaseSocket(Socket socket)
         {
@@ -219,11 +232,14 @@ namespace Admin.Services
                 // placeholder.
                 _logger.LogInformation(string.Format("Releasing socket ${0}", socket));
                 socket.Shutdown(SocketShutdown.Both);
-                socket.Close();
             }
             catch (Exception e)
             {
                 _logger.LogWarning(e.Message);
+            }
+            finally
+            {
+                socket.Close();
             }
         }
     }

@@ -84,14 +84,13 @@ namespace Admin.Services.SubStateManagers
             array = JArray.Parse(content);
             Console.Error.WriteLine(array.ToString());
 
-            // Not awaited, so polling runs in the background. Its exceptions are unobserved and
-            // end the poll chain silently.
+            // Not awaited, so polling runs in the background.
             PollCumulocity();
         }
 
         /// <summary>
         /// Each call sends one /meta/connect, which the server holds open until events arrive or it
-        /// times out.
+        /// times out. A failed request or reply is written out and polled again 5 s later.
         /// </summary>
         public async System.Threading.Tasks.Task PollCumulocity()
         {
@@ -109,8 +108,17 @@ namespace Admin.Services.SubStateManagers
                 "application/json" //CONTENT-TYPE header
             );
 
-            var response = await _httpClient.SendAsync(request);
-            AnalyzeCumulocity(await response.Content.ReadAsStringAsync());
+            try
+            {
+                var response = await _httpClient.SendAsync(request);
+                await AnalyzeCumulocity(await response.Content.ReadAsStringAsync());
+            }
+            catch (Exception e)
+            {
+                Console.Error.WriteLine(e.Message);
+                await System.Threading.Tasks.Task.Delay(5000);
+                PollCumulocity();
+            }
         }
 
         private async System.Threading.Tasks.Task AnalyzeCumulocity(string json)
@@ -119,8 +127,7 @@ namespace Admin.Services.SubStateManagers
             var array = JArray.Parse(json);
             Console.Error.WriteLine(array.ToString());
 
-            // Re-polls after every reply without a delay or error handling. An exception from the
-            // request or the parse stops polling permanently.
+            // Re-polls after every reply without a delay; PollCumulocity handles a failed request or parse.
             PollCumulocity(); // Long poll next measurements
         }
 
