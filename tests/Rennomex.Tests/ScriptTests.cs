@@ -39,6 +39,9 @@ public class ScriptTests
         Assert.True(morning.y > 0.2f && morning.x > 0.5f, "morning " + morning);
         Assert.True(evening.y > 0.2f && evening.x < -0.5f, "evening " + evening);
         Assert.True(midnight.y < -0.05f, "midnight " + midnight);
+        // Between equinox and solstice: noon altitude 90 - 58.38 + declination 16.66 (6 May 2021, 10:10 UTC is solar noon there).
+        SunPosition.CalculateSunPosition(new DateTime(2021, 5, 6, 10, 10, 0, DateTimeKind.Utc), 58.38, 26.72, out _, out double noon);
+        Assert.InRange(noon * 180 / Math.PI, 48.1, 48.45);
     }
 
     [Fact]
