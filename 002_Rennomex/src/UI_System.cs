@@ -159,9 +159,7 @@ public class UI_System : MonoBehaviour
     {
         var date = Incoming_Data.instance.time;
 
-        // The week number comes from DateTime.Now and not from Incoming_Data.instance.time, so if
-        // the two clocks differ the week shown can disagree with the date and day shown.
-        int clockWeek = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(System.DateTime.Now, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+        int clockWeek = CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(date, CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
         clockWeekReference.text = clockWeek.ToString();
 
         clockDateReference.text = $"{date:dd}";
