@@ -60,8 +60,7 @@ public class OIS2Listener : MonoBehaviour
         {
             yield return webRequest.SendWebRequest();
 
-            // Only network errors are checked; an HTTP error body still goes to FromJson.
-            if (webRequest.isNetworkError)
+            if (webRequest.isNetworkError || webRequest.isHttpError)
             {
                 Debug.Log("Couldnt get academic year info: " + webRequest.error);
             }
@@ -88,14 +87,14 @@ public class OIS2Listener : MonoBehaviour
         for (int i = 0; i < 100; i++)
         {
             YearData yearBody = MakeYearDataRequestBody(courseGettingIndex, batchSize);
-            var      request  = MakeYearDataRequest(yearBody);
+            using var request = MakeYearDataRequest(yearBody);
             // The index moves forward before sending, so a failed page is skipped rather than
             // retried.
             courseGettingIndex += batchSize;
 
             yield return request.SendWebRequest();
 
-            if (request.isNetworkError)
+            if (request.isNetworkError || request.isHttpError)
             {
                 Debug.LogError("SERVER.ÕIS: Error near getting courses: " + request.error);
             }

@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
@@ -91,6 +93,21 @@ public class EffectsTests
 
         Assert.Contains("Couldnt get academic year info", log);
         Assert.Null(listener.academicYear?.academic_year);
+    }
+
+    [Fact]
+    public async Task StudyInfoListenerTakesHttpErrorsAsFailures()
+    {
+        await using var server = WebApplication.Create(new[] { "--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default=None" });
+        server.MapGet("/up/api/academic/year", () => Results.Text("{\"academic_year\":{\"code\":\"2026\"}}", "application/json"));
+        server.MapPost("/up/api/timetable", () => Results.Text("{\"error\":\"timetables are down\"}", "application/json", statusCode: 503));
+        await server.StartAsync();
+
+        // The year answers 404 at the root; under /up the year comes but every timetable page answers 503.
+        Assert.Contains("Couldnt get academic year info: HTTP/1.1 404", FetchStudyInfo(server.Urls.First()).Item2);
+        string log = FetchStudyInfo(server.Urls.First() + "/up").Item2;
+        Assert.Contains("Error near getting courses: HTTP/1.1 503", log);
+        Assert.DoesNotContain("timetables are down", log);
     }
 
     [Fact]
