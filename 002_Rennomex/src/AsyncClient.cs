@@ -89,7 +89,7 @@ public class AsyncClient : MonoBehaviour
     /// </summary>
     void Update()
     {
-        while (ExecuteOnMainThread.Count > 0) ExecuteOnMainThread.Dequeue().Invoke();
+        lock (ExecuteOnMainThread) while (ExecuteOnMainThread.Count > 0) ExecuteOnMainThread.Dequeue().Invoke();
     }
 
     void OnApplicationQuit()
@@ -182,7 +182,9 @@ public class AsyncClient : MonoBehaviour
             int bytesRead = client.EndReceive(ar);
             if (bytesRead > 0)
             {
-                state.sb.Append(Encoding.UTF8.GetString(state.buffer, 0, bytesRead));
+                // The decoder keeps the bytes of a character split between two reads.
+                char[] chars = new char[Encoding.UTF8.GetMaxCharCount(bytesRead)];
+                state.sb.Append(chars, 0, state.decoder.GetChars(state.buffer, 0, bytesRead, chars, 0));
                 content = state.sb.ToString();
                 // Each message up to a marker is processed on its own; the text after the last
                 // marker stays in the state for the next read.
@@ -219,7 +221,7 @@ public class AsyncClient : MonoBehaviour
         JSONNode j = JSON.Parse(content);
         var category = j["type"].Value;
         var message = j["state"].ToString();
-        ExecuteOnMainThread.Enqueue(() => Subject.Notify(category, message));
+        lock (ExecuteOnMainThread) ExecuteOnMainThread.Enqueue(() => Subject.Notify(category, message));
     }
 
     private void ReleaseSocket(Socket socket)
@@ -243,7 +245,7 @@ public class AsyncClient : MonoBehaviour
     {
         if (_debugOnStartUp) Debug.LogWarning("SERVER: " + e.Message);
         ReleaseSocket(clientSocket);
-        ExecuteOnMainThread.Enqueue(() => StartCoroutine(Reconnect(5)));
+        lock (ExecuteOnMainThread) ExecuteOnMainThread.Enqueue(() => StartCoroutine(Reconnect(5)));
     }
 
     IEnumerator Reconnect(float seconds)
@@ -273,4 +275,5 @@ public class StateObject
     public const int BufferSize = 1024;
     public byte[] buffer = new byte[BufferSize];
     public StringBuilder sb = new StringBuilder();
+    public Decoder decoder = Encoding.UTF8.GetDecoder();
 }
