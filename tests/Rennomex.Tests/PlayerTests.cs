@@ -82,7 +82,8 @@ public class PlayerTests : IDisposable
             Message("time", "{\"timeScale\":2,\"time\":\"10*00*00\"}"),
             Message("timetable", "{\"Monday\":{\"Rooms\":[{\"Id\":\"1005\",\"Subject\":[{\"Start\":\"11:00 UTC+2\",\"Name\":\"Andmebaasid\",\"Name_Eng\":\"Databases\"}]}]}}")) + "]");
         // Two messages in one write: each is handed on by itself.
-        (await accept).Send(Encoding.UTF8.GetBytes(state + "<EOF>" + Message("building", "[{\"name\":\"1005\",\"size\":35,\"humanCount\":7}]") + "<EOF>"));
+        Socket peer = await accept;
+        peer.Send(Encoding.UTF8.GetBytes(state + "<EOF>" + Message("building", "[{\"name\":\"1005\",\"size\":35,\"humanCount\":7}]") + "<EOF>"));
 
         Incoming_Data data = Incoming_Data.instance;
         Assert.True(Frames(() => data.timeScale == 2));
@@ -93,6 +94,14 @@ public class PlayerTests : IDisposable
         Assert.Equal("FirstFloor", Scene.cameraMain.currentTake);
         Assert.Equal(2, Time.timeScale);
         Assert.Equal("Databases", Room("1005").classroom.entries.Single().name_eng);
+        // A character split between two reads ("õ" is two bytes) arrives whole.
+        byte[] timetable = Encoding.UTF8.GetBytes(Message("timetable", "{\"Monday\":{\"Rooms\":[{\"Id\":\"1005\",\"Subject\":[{\"Start\":\"11:00 UTC+2\",\"Name\":\"Kõrgem matemaatika\",\"Name_Eng\":\"Calculus\"}]}]}}") + "<EOF>");
+        int split = Array.IndexOf(timetable, (byte)0xC3) + 1;
+        peer.Send(timetable[..split]);
+        Thread.Sleep(100);
+        peer.Send(timetable[split..]);
+        Assert.True(Frames(() => Room("1005").classroom.entries.Single().name_eng == "Calculus"));
+        Assert.Equal("Kõrgem matemaatika", Room("1005").classroom.entries.Single().name_est);
         admin.Stop();
     }
 
@@ -171,6 +180,13 @@ public class PlayerTests : IDisposable
         Assert.Equal((max.ToString(), (max / 2).ToString()), (ui.graphMaxValueReference.text, ui.graphMiddleValueReference.text));
         var times = ui.graphBoxReference.transform.Cast<Transform>().Select(t => t.GetComponent<Text>()).Where(t => t != null).Select(t => t.text);
         Assert.Equal(Enumerable.Repeat($"{ui.graphData[0].time:HH:mm}", 10), times);
+
+        // The clock's week is that of the simulated date, a week behind here (two frames: the clock may run before the time).
+        Incoming_Data.instance.timeDifferenceBetweenRealTimeAndSimuTime = TimeSpan.FromDays(7);
+        EngineLoop.Step(0.02f);
+        EngineLoop.Step(0.02f);
+        int week = System.Globalization.CultureInfo.CurrentCulture.Calendar.GetWeekOfYear(Incoming_Data.instance.time, System.Globalization.CalendarWeekRule.FirstFourDayWeek, DayOfWeek.Monday);
+        Assert.Equal(week.ToString(), ui.clockWeekReference.text);
     }
 
     [Fact]
