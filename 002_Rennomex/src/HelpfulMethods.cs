@@ -24,14 +24,15 @@ public class HelpfulMethods : MonoBehaviour
 	public static T GetWeightedRandom<T>(List<T> list, weightDelegate<T> getWeight)
 	{
 		//Only one to pick from
-		if (list.Count == 1) return list[0];
+		if (list.Count == 1 && getWeight(list[0]) >= 0) return list[0];
 
 		List<WeightHelper<T>> nodes = new List<WeightHelper<T>>(); //weight sorter, also hold chance of appearing
 		// Negative weights are left out. If every weight is negative, default(T) is returned.
 		list.ForEach(y => { float w = getWeight(y); if (w >= 0) nodes.Add(new WeightHelper<T>(y, w)); });
 		if (nodes.Count == 0) return default(T);
 
-		float total = nodes.Select(y => y.weight).Sum();
+		// Summed in float in the same order as path below, so the last item's range ends at total.
+		float total = 0; nodes.ForEach(y => total += y.weight);
 
 		//roll random that is in limits of total
 		float random = (float)(total * Dude_Main.instance.threader.GetRandom()), path = 0;
@@ -53,7 +54,7 @@ public class HelpfulMethods : MonoBehaviour
 		Vector3 v3, _1, _2;
 		v3 = new Vector3();
 		// Picks a cross axis that is not parallel to the normal, so the cross product is not zero.
-		if (normal.normalized != Vector3.forward)
+		if (normal.normalized != Vector3.forward && normal.normalized != -Vector3.forward)
 		{
 			v3 = Vector3.Cross(normal, Vector3.forward).normalized * normal.magnitude;
 		}
