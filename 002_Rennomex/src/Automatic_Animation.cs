@@ -142,7 +142,7 @@ public class Automatic_Animation : MonoBehaviour
 
             Gizmos.color = Color.white;
             if (Dude_Flowmap.instance != null)
-                Gizmos.DrawSphere(Dude_Flowmap.instance.GetEntryCenter(Dude_Flowmap.instance.GetIndex(item + transform.position)), 0.3f);
+                Gizmos.DrawSphere(Dude_Flowmap.instance.GetEntryCenter(Dude_Flowmap.instance.GetIndex(item)), 0.3f);
         }
 
         foreach (var item in relativeSamplePositions)
