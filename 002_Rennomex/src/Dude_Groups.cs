@@ -50,12 +50,13 @@ public class Dude_Groups : MonoBehaviour
         }
 
         /// <summary>
-        /// Follower i sits at an angle of delta / count times i, jittered by the angle random, at
-        /// the controller distance plus jitter.
+        /// Follower i sits at an angle of start plus delta / count times i from the controller's
+        /// forward, jittered by the angle random, at the controller distance plus jitter; the
+        /// offset is kept unturned (as for heading 0) and GetWorldPosition turns it.
         /// </summary>
         Vector3 GenerateGroupDirection(int i)
         {
-            return Quaternion.AngleAxis(instance.groupAngleDelta / followers.Length * i + instance.groupAngleRandom * Dude_Main.instance.threader.GetRandom(-1f, 1f), Vector3.up) * controller.forward.normalized * (instance.groupDistanceFromController + instance.groupDistanceFromControllerRandom * Dude_Main.instance.threader.GetRandom(-1f, 1f));
+            return Quaternion.AngleAxis(instance.groupStartAngle + instance.groupAngleDelta / followers.Length * i + instance.groupAngleRandom * Dude_Main.instance.threader.GetRandom(-1f, 1f), Vector3.up) * Vector3.forward * (instance.groupDistanceFromController + instance.groupDistanceFromControllerRandom * Dude_Main.instance.threader.GetRandom(-1f, 1f));
         }
 
         public Group(Dude_Dude controller, List<Dude_Dude> followers)
@@ -102,7 +103,7 @@ public class Dude_Groups : MonoBehaviour
             {
                 // Turns the stored offset by the controller's heading, kept in 0..360, then adds
                 // the controller position.
-                return Quaternion.AngleAxis(Mathf.Repeat(Vector3.SignedAngle(group.controller.forward, Vector3.forward, Vector3.up), 360), Vector3.up) * toController + group.controller.pos;
+                return Quaternion.AngleAxis(Mathf.Repeat(Vector3.SignedAngle(Vector3.forward, group.controller.forward, Vector3.up), 360), Vector3.up) * toController + group.controller.pos;
             }
         }
     }
