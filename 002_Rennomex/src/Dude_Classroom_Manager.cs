@@ -103,6 +103,7 @@ public class Dude_Classroom_Manager : MonoBehaviour
         }
 
         classrooms.RemoveAll(x => x.classroom == null);
-        Poke();
+        // With no class tasks Poke would sync again, and so on without end.
+        if (classrooms.Count > 0) Poke();
     }
 }

@@ -68,7 +68,7 @@ public class Dude_Dude
                 // direction.
                 Plane plane = new Plane(Vector3.Cross(dude.previousNode.pos - dude.currentNode.pos, Vector3.up), dude.pos);
 
-                Vector3 direction = dude.currentNode.right * ((plane.SameSide(dude.pos + dude.right, dude.currentNode.right)) ? 1 : -1);
+                Vector3 direction = dude.currentNode.right * ((plane.SameSide(dude.pos + dude.right, dude.pos + dude.currentNode.right)) ? 1 : -1);
 
                 // One lane step is one flow map cell expressed as a fraction of the node width,
                 // e.g. cellSize 0.5 on a width-2 node gives a shift of 0.25 in pathWay units.

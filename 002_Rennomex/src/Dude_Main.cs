@@ -158,7 +158,7 @@ public class Dude_Main : MonoBehaviour
     [HideInInspector]
     public volatile float deltaTime = 0;
     [HideInInspector]
-    public DateTime lastDudeUpdate = new DateTime();
+    public DateTime lastDudeUpdate = DateTime.Now;
     [HideInInspector]
     public Dude_Renderer.LinkedDude renderDudes;
     [HideInInspector]
@@ -345,9 +345,8 @@ public class Dude_Main : MonoBehaviour
         
         //get threadsafe variables
         threader.QueueMainThreadAction(() => {
-            // Milliseconds is only the millisecond part of the gap, 0 to 999, so 150 ms gives 1.5
-            // and a gap of a second or more wraps around.
-            deltaTime = DateTime.Now.Subtract(lastDudeUpdate).Milliseconds * 1f / 100f;
+            // The whole gap in milliseconds over 100, so 150 ms gives 1.5 and 1.2 s gives 12.
+            deltaTime = (float)DateTime.Now.Subtract(lastDudeUpdate).TotalMilliseconds / 100f;
             // Keeps the step positive when the gap reads 0.
             deltaTime = deltaTime > 0f ? deltaTime : 1f / 100f;
             currentThreadSafeTime = Time.time;
@@ -427,7 +426,7 @@ public class Dude_Main : MonoBehaviour
                 PathfindingNode p = nodes[i];
                 // Each node gets its distance only the first time it is reached, so the result is
                 // nearest-first only as far as the queue stays sorted.
-                if(p.GetPath(taskID) == null && !(p == startNode)){
+                if(p.GetPath(taskID) == null && p.task != taskID){
                     float distToN = dstToCurr + Vector3.Distance(node.pos, p.pos);
                     // A nonzero task range cuts off nodes farther than it, leaving them with no
                     // route to this task.
