@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Rennomex;
 using UnityEngine;
 using Xunit;
@@ -104,6 +105,85 @@ public class ScriptTests
         }
         // The spawn node's route to 1004 goes along the corridor.
         Assert.Equal(2, main.nodes[0].GetNextNode(0).id);
+    }
+
+    [Fact]
+    public void CrowdPathsGroupsLanesAndFrameTime()
+    {
+        EngineLoop.Reset();
+        Dude_Main.isNavNetworkComplete = false;
+        Add<Incoming_Data>(d => d.sunController = Add<Sun_System>());
+        Scene.BuildCrowd();
+        Dude_Main main = Dude_Main.instance;
+        // A second node for 1004 (task 0): 19, a dead end beside the room.
+        main.nodes[19].task = 0;
+        try
+        {
+            for (int frame = 0; frame < 100 && !Dude_Main.isNavNetworkComplete; frame++) EngineLoop.Step(0.02f);
+            Assert.True(Dude_Main.isNavNetworkComplete);
+            // The spawn node still has its route to 1004, along the corridor.
+            Assert.Equal(2, main.nodes[0].GetNextNode(0).id);
+            // A frame after a 1.5 s stall steps 15 (tenths of a second).
+            main.lastDudeUpdate = DateTime.Now.AddSeconds(-1.5);
+            EngineLoop.Step(0.02f);
+            Assert.InRange(main.deltaTime, 15f, 16f);
+
+            // Followers of a leader facing +x stand at 80 and 180 degrees from its forward (start 80, end 280).
+            Dude_Groups.instance.groupAngleRandom = Dude_Groups.instance.groupDistanceFromControllerRandom = 0;
+            var leader = new Dude_Dude(main.nodes[5]) { rot = 90 };
+            var followers = new List<Dude_Dude> { new Dude_Dude(main.nodes[5]), new Dude_Dude(main.nodes[5]) };
+            new Dude_Groups.Group(leader, followers);
+            Assert.Equal(new[] { 80f, 180f }, followers.Select(f =>
+                MathF.Round(Mathf.Repeat(Vector3.SignedAngle(leader.forward, f.group.GetWorldPosition() - leader.pos, Vector3.up), 360))));
+
+            // Walking +z with the node's right (+x) on its own right, a dude on lane 0.5 heads to the +x side.
+            var from = new Dude_Main.PathfindingNode(new Vector3(5, 0, 0), null, 98);
+            var walker = new Dude_Dude(new Dude_Main.PathfindingNode(new Vector3(5, 0, 10), null, 99))
+                { previousNode = from, pos = new Vector3(5, 0, 2), rot = 0, pathWay = 0.5f, currentTask = 0, updateDeltaTime = 1 };
+            new Dude_Dude.MoveToTargetState().Run(walker);
+            Assert.True(walker.pos.x > 5, walker.pos.ToString());
+
+            // With no class tasks left, a resync ends with an empty list.
+            main.tasks.RemoveAll(t => t.GetType() == "Class");
+            Scene.classroomManager.SyncClassrooms();
+            Assert.Empty(Scene.classroomManager.classrooms);
+        }
+        finally
+        {
+            EngineLoop.Quit();
+        }
+    }
+
+    sealed class TopRoll : System.Random
+    {
+        public override double NextDouble() => 1 - 1e-12;
+    }
+
+    [Fact]
+    public void WeightedRandomSkipsNegativeWeightsAndCoversTheTopRoll()
+    {
+        EngineLoop.Reset();
+        var gameObject = new GameObject();
+        gameObject.SetActive(false);
+        Dude_Main.instance = (Dude_Main)gameObject.AddComponent(typeof(Dude_Main));
+        Dude_Main.instance.threader = new Threading_System(0);
+        typeof(Threading_System).GetField("threadRandom", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Dude_Main.instance.threader, new TopRoll());
+        Assert.Equal(0, HelpfulMethods.GetWeightedRandom(new List<int> { 5 }, x => -1));
+        // 2^24 + 1 + 1 is 2^24 summed in float but 2^24 + 2 summed in double.
+        var list = new List<int> { 1, 2, 3 };
+        Assert.Contains(HelpfulMethods.GetWeightedRandom(list, x => x == 1 ? 16777216f : 1f), list);
+    }
+
+    [Fact]
+    public void FlowmapKeepsTheFloorsApart()
+    {
+        EngineLoop.Reset();
+        // Size 100, resolution 100 (1-unit cells), centred on the origin; the second floor from height 10.
+        var flowmap = Add<Dude_Flowmap>(f => f.nodeHeatTime = 2);
+        flowmap.Set(new Vector3(3.5f, 10, 2.5f), 5);
+        Assert.Equal(0, flowmap.Lookup(new Vector3(3.5f, 0, 2.5f), 5));
+        Assert.Equal(1, flowmap.Lookup(new Vector3(3.5f, 10, 2.5f), 5));
+        Assert.Equal(new Vector2(53, 52), flowmap.GetXY(new Vector3(3.5f, 10, 2.5f)));
     }
 
     [Fact]
