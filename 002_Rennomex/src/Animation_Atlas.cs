@@ -78,10 +78,10 @@ public class Animation_Atlas : MonoBehaviour
         int dataIndex = 0;
         foreach (var item in info)
         {
-            // The whole entry, including any "/value" suffix, is matched against names; names
-            // containing "|" are blends and are excluded.
-            Animation_Data.StoredData a = data.animations.Find(k => k.name.ToLower().Contains(info[dataIndex].ToLower()) && !k.name.Contains("|"));
             string[] parts = info[dataIndex].Split("/"[0]);
+            // The name before any "/value" suffix is matched against names; names containing "|"
+            // are blends and are excluded.
+            Animation_Data.StoredData a = data.animations.Find(k => k.name.ToLower().Contains(parts[0].ToLower()) && !k.name.Contains("|"));
 
             if (a == null)
             {
@@ -90,8 +90,9 @@ public class Animation_Atlas : MonoBehaviour
                 continue;
             }
 
-            // float.Parse uses the current culture and throws on malformed text.
-            result.Add(new Animation_Data.RuntimeData(a, parts.Length > 1 ? float.Parse(parts[1]) : 1));
+            // The value takes a dot as decimal separator whatever the culture; malformed text
+            // throws.
+            result.Add(new Animation_Data.RuntimeData(a, parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 1));
 
             dataIndex++;
         }

@@ -166,12 +166,14 @@ public class Dude_Renderer : MonoBehaviour {
             }
             set {
                 _plane = value;
+                planeHasBeenCreated = true;
             }
         }
 
         public float minimalCameraDistanceFromPlane = 50;
         public PlaneHelper(Plane p) {
             _plane = p;
+            planeHasBeenCreated = true;
             minimalCameraDistanceFromPlane = 0f;
         }
         public PlaneHelper() {
@@ -211,10 +213,10 @@ public class Dude_Renderer : MonoBehaviour {
                 Vector3 point2 = renderCamera.transform.position + renderCamera.transform.TransformVector(corners[secondPoint]);
                 Vector3 closestPoint = renderCamera.transform.position - renderCamera.transform.forward * renderCameraNegative;
 
-                // Moves each corner toward the centre by cameraFrustrumMultiplier; with 1.1 it
-                // passes the centre by 10%, which changes the plane's tilt.
-                Vector3 newPoint1 = (centerPos - point1) * cameraFrustrumMultiplier + point1;
-                Vector3 newPoint2 = (centerPos - point2) * cameraFrustrumMultiplier + point2;
+                // Scales each corner's distance from the centre by cameraFrustrumMultiplier; with 1.1
+                // it is pushed 10% outward, widening the frustum.
+                Vector3 newPoint1 = (point1 - centerPos) * cameraFrustrumMultiplier + centerPos;
+                Vector3 newPoint2 = (point2 - centerPos) * cameraFrustrumMultiplier + centerPos;
                 Vector3 newClosestPoint = closestPoint;
 
                 Plane p = new Plane(newPoint1, newPoint2, newClosestPoint);

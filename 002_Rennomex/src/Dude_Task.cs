@@ -328,7 +328,7 @@ public class Dude_Task {
 
         private Dude_Dude GetDudeInDir(Dude_Dude dude, Vector3 dir) {
             var seat = seats.Find(x => x.dude == dude);
-            var forwardPlane = new Plane(dude.forward, dude.pos);
+            var forwardPlane = new Plane(dir, dude.pos);
             if (seat != null && seat.nearbySeats != null)
                 foreach (var item in seat.nearbySeats) {
                     var tempDude = item.dude;
@@ -336,7 +336,7 @@ public class Dude_Task {
                         Vector3 delta = tempDude.pos - dude.pos;
                         // A neighbour counts when it is less than 1 unit along dir, less than 0.5
                         // units sideways, and on the dir side of the plane through the dude facing
-                        // forward.
+                        // dir.
                         var distInDir = Vector3.Project(delta, dir).magnitude;
                         var distFromDir = Vector3.Project(delta, Quaternion.AngleAxis(90, Vector3.up) * dir).magnitude;
 
@@ -409,9 +409,9 @@ public class Dude_Task {
         }
         public override void Poke() {
             var node = Dude_Main.instance.nodes[taskNode];
-            // Despite the name, this is true when the node is visible, or when spawning is allowed
-            // regardless of visibility.
-            var isNotInViewBox = Dude_Renderer.instance.IsVisible(node.pos) || !Dude_Main.instance.onlySpawnDudesWhereNotVisible;
+            // True when the node is not visible, or when spawning is allowed regardless of
+            // visibility.
+            var isNotInViewBox = !Dude_Renderer.instance.IsVisible(node.pos) || !Dude_Main.instance.onlySpawnDudesWhereNotVisible;
             var shouldSpawnDudes =
                 Dude_Main.isNeedForIdleActors ||
                 node.GetPaths().Any(x => {
@@ -465,6 +465,8 @@ public class Dude_Task {
                         break;
                     }
                 }
+                // A refused first dude stays spawned on its own, like those of SpawnDude.
+                if (dudeGroup.Count == 0) return 1;
                 // The first spawned dude leads, the others follow. The return value counts the
                 // leader too.
                 var leader = dudeGroup[0];

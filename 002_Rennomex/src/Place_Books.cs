@@ -79,8 +79,9 @@ public class Place_Books : MonoBehaviour
         foreach (Vector3 pos in bookPositions)
         {
             int booksOnSlot = Random.Range(a, b);
-            // Books are centred on the slot, from -n/2 to n/2; 4 books give offsets -2 to 2 steps.
-            for (float j = -booksOnSlot / 2f; j <= booksOnSlot / 2f; j++)
+            // Books are centred on the slot, from -(n-1)/2 to (n-1)/2; 4 books give offsets -1.5 to
+            // 1.5 steps.
+            for (float j = -(booksOnSlot - 1) / 2f; j <= (booksOnSlot - 1) / 2f; j++)
             {
                 Vector3 finalPos = transform.position + pos + bookRotation * transform.rotation * Vector3.forward * j * bookStep;
                 placedBooks.Add(Instantiate(RandomBook(), finalPos, bookRotation * transform.rotation, transform));

@@ -74,7 +74,6 @@ public static partial class Scene
         AddScript<Dude_Renderer>(CrowdObject("Dude_Renderer"), r =>
         {
             r.renderCamera = renderCamera;
-            r.cameraFrustrumMultiplier = 0; // the frustum's own sides (1.1 narrows it to a few degrees around the view's centre)
             r.actorPrefab = CrowdPrefab("Student", "Top", "Bottom");
             r.educatorPrefab = CrowdPrefab("Educator", "Top", "Bottom");
             r.workerPrefab = CrowdPrefab("Worker", "Top", "Bottom");

@@ -70,6 +70,25 @@ public class CrowdTests : IDisposable
     }
 
     [Fact]
+    public void CullingWidensTheViewAndSpawnsOnlyOutOfViewWhenSoSet()
+    {
+        AsyncClient client = Crowd();
+        Transform view = Dude_Renderer.instance.renderCamera.transform;
+        // 20 units ahead the view reaches 11.5 up (20 tan 30°); the inspector's 1.1 widens that to 13.6.
+        bool Seen(float up) => Dude_Renderer.instance.IsPointInCameraFrustrum(view.position + view.forward * 20 + view.up * up);
+        Assert.True(Seen(10) && Seen(12) && !Seen(15));
+
+        // The spawn is in view: nobody comes until the camera turns away from it.
+        Dude_Main.instance.onlySpawnDudesWhereNotVisible = true;
+        Building(client, 2, 0);
+        Assert.True(Frames(() => Dude_Main.isNavNetworkComplete));
+        for (int frame = 0; frame < 400; frame++) EngineLoop.Step(0.02f); // people come in about 100 frames
+        Assert.Empty(Dude_Main.instance.dudes);
+        view.LookAt(view.position - Vector3.forward);
+        Assert.True(Frames(() => Room("1004").actors.Count == 2), Scene.CrowdStatus());
+    }
+
+    [Fact]
     public void LoadingScreenStaysUntilTheNavNetworkIsCompleteAndJTogglesIt()
     {
         Crowd();

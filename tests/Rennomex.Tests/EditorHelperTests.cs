@@ -85,6 +85,15 @@ public class EditorHelperTests
         books.GeneratePositions();
 
         Assert.Equal(new[] { new Vector3(0, 0, 0), new Vector3(0, 1, 0), new Vector3(1, 0, 0), new Vector3(1, 1, 0), new Vector3(2, 0, 0), new Vector3(2, 1, 0) }, books.bookPositions);
+
+        // Four books on each slot, centred on it.
+        books.possibleBooks = new[] { new GameObject() };
+        books.minBooksOnSlot = books.maxBooksOnSlot = 4;
+        books.bookStep = 1;
+        books.resetRot = true;
+        books.PlaceBooks();
+        Assert.Equal(24, books.placedBooks.Count);
+        Assert.Equal(new[] { -1.5f, -0.5f, 0.5f, 1.5f }, books.placedBooks.Take(4).Select(b => b.transform.position.z));
     }
 
     [Fact]

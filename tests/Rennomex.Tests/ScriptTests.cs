@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Rennomex;
 using UnityEngine;
@@ -104,6 +105,24 @@ public class ScriptTests
         }
         // The spawn node's route to 1004 goes along the corridor.
         Assert.Equal(2, main.nodes[0].GetNextNode(0).id);
+    }
+
+    [Fact]
+    public void TaskAnimationValuesFollowTheSlashWhateverTheCulture()
+    {
+        EngineLoop.Reset();
+        var atlas = Add<Animation_Atlas>(a => a.data = Scene.LoadAsset<Animation_Data>("Animation_Data.json"));
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("et-EE"); // a comma is the decimal separator
+        try
+        {
+            var pool = atlas.GetTaskAnimationsFromString(new List<string> { "sit_top/2.5", "sit_bot" });
+            Assert.Equal(new[] { ("sit_top", 2.5f), ("sit_bot", 1f) }, pool.Select(r => (r.anim.name, r.value)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
