@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using Rennomex;
@@ -187,6 +188,24 @@ public class ScriptTests
         Assert.Equal(0, flowmap.Lookup(new Vector3(3.5f, 0, 2.5f), 5));
         Assert.Equal(1, flowmap.Lookup(new Vector3(3.5f, 10, 2.5f), 5));
         Assert.Equal(new Vector2(53, 52), flowmap.GetXY(new Vector3(3.5f, 10, 2.5f)));
+    }
+
+    [Fact]
+    public void TaskAnimationValuesFollowTheSlashWhateverTheCulture()
+    {
+        EngineLoop.Reset();
+        var atlas = Add<Animation_Atlas>(a => a.data = Scene.LoadAsset<Animation_Data>("Animation_Data.json"));
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("et-EE"); // a comma is the decimal separator
+        try
+        {
+            var pool = atlas.GetTaskAnimationsFromString(new List<string> { "sit_top/2.5", "sit_bot" });
+            Assert.Equal(new[] { ("sit_top", 2.5f), ("sit_bot", 1f) }, pool.Select(r => (r.anim.name, r.value)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
