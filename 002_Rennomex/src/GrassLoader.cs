@@ -320,9 +320,10 @@ public class GrassLoader : MonoBehaviour
             convertSizeBuffer.Release();
         }
 
-        // A cellCount of 0 would request a zero-length buffer, which Unity rejects.
-        grassCellBuffer = new ComputeBuffer(cellCount, sizeof(uint) * 512);
-        cellWorkBuffer = new ComputeBuffer(cellCount, sizeof(uint), ComputeBufferType.Append);
+        // At least one element: a cellCount of 0 (no grass points) would request a zero-length
+        // buffer, which Unity rejects.
+        grassCellBuffer = new ComputeBuffer(Mathf.Max(cellCount, 1), sizeof(uint) * 512);
+        cellWorkBuffer = new ComputeBuffer(Mathf.Max(cellCount, 1), sizeof(uint), ComputeBufferType.Append);
         convertSizeBuffer = new ComputeBuffer(1, sizeof(uint) * 3, ComputeBufferType.IndirectArguments);
 
         grassCellBuffer.SetData(bufferedOutData);
@@ -559,8 +560,8 @@ public class GrassLoader : MonoBehaviour
         }
         // Rotation, size and blend are rerolled at random on every rebuild, so the grass changes
         // appearance.
-        grassBuffer = new ComputeBuffer(elementCount, 6 * sizeof(float));
-        workBuffer = new ComputeBuffer(elementCount, sizeof(uint), ComputeBufferType.Append);
+        grassBuffer = new ComputeBuffer(Mathf.Max(elementCount, 1), 6 * sizeof(float));
+        workBuffer = new ComputeBuffer(Mathf.Max(elementCount, 1), sizeof(uint), ComputeBufferType.Append);
         workBuffer.SetCounterValue(0);
 
         grassElements = new grassElement[elementCount];
@@ -593,6 +594,12 @@ public class GrassLoader : MonoBehaviour
         arguments[1] = (uint)elementCount;
         argumentsBuffer.SetData(arguments);
         allArgumentsBuffer.SetData(arguments);
+
+        // Baked cells index the old blades and are bound to the buffers released above.
+        if (cellWorkBuffer != null)
+        {
+            BakeCells();
+        }
 
         if (doCulling)
         {
@@ -648,6 +655,17 @@ public class GrassLoader : MonoBehaviour
             convertSizeBuffer.Release();
         }
         convertSizeBuffer = null;
+    }
+
+    /// <summary>
+    /// Builds again what OnDisable released; the first time, Start does it.
+    /// </summary>
+    private void OnEnable()
+    {
+        if (startupDone)
+        {
+            Setup();
+        }
     }
 
     private void Start()

@@ -132,9 +132,8 @@ public class Grass_Pooler : MonoBehaviour
         loadedGrassCount = 0;
         currentOperationCount = 0;
 
-        // Count shrinks as entries are dequeued, so only about half of the queue is examined per
-        // pass. Cells not re-marked since the last frame are unloaded here.
-        for (int i = 0; i < activatables.Count; i++)
+        // Cells not re-marked since the last frame are unloaded here.
+        for (int i = 0, count = activatables.Count; i < count; i++)
         {
             GrassCell temporaryCell = grassStorage[activatables.Dequeue()];
             if (temporaryCell.status == 1)
@@ -149,7 +148,7 @@ public class Grass_Pooler : MonoBehaviour
             }
         }
 
-        for (int i = 0; i < updatables.Count; i++)
+        for (int i = 0, count = updatables.Count; i < count; i++)
         {
             loadedGrassCount++;
             Vector2 key = updatables.Dequeue();

@@ -99,12 +99,18 @@ public class EffectsTests
         BuildEffects();
         string log = Frames(3);
         Assert.Contains("GRASS: Created " + Scene.grass.grassStorage.points.Count + " cells", log);
-
-        Vector3 blade = Scene.grassPooler.data.points[0];
-        Scene.grassPooler.UpdateGrassAtPosition(blade);
+        // New main buffers get their cells baked again; switched off and on, the loader draws again.
+        Scene.grass.update = true;
+        Assert.Contains("GRASS: Created", Frames(1));
+        Scene.grass.enabled = false;
+        Scene.grass.enabled = true;
         Frames(1);
-        Assert.Equal(1, Scene.grassPooler.loadedGrassCount);
-        Assert.Contains(Scene.grassPooler.transform.Cast<Transform>(), t => t.gameObject.active && t.position == blade);
+
+        Vector3[] blades = Scene.grassPooler.data.points.Take(4).ToArray();
+        foreach (Vector3 blade in blades) Scene.grassPooler.UpdateGrassAtPosition(blade);
+        Frames(1);
+        Assert.Equal(4, Scene.grassPooler.loadedGrassCount);
+        Assert.All(blades, blade => Assert.Contains(Scene.grassPooler.transform.Cast<Transform>(), t => t.gameObject.active && t.position == blade));
         Frames(1);
         Assert.DoesNotContain(Scene.grassPooler.transform.Cast<Transform>(), t => t.gameObject.active);
 
@@ -134,9 +140,11 @@ public class EffectsTests
         Assert.Equal(Scene.snowFall.textureResolution, Scene.snowFall.heightTexture.width);
         Assert.All(Scene.snowFall.heightTexture.GetPixels(), p => Assert.Equal(0, p.r));
 
-        Scene.rainFall.test3 = Scene.rainFall.genHeight = true;
+        Texture2D[] old = { Scene.snowFall.heightTexture, Scene.rainFall.heightTexture };
+        Scene.snowFall.genHeight = Scene.rainFall.test3 = Scene.rainFall.genHeight = true;
         Frames(1);
         Assert.All(Scene.rainFall.heightTexture.GetPixels(), p => Assert.Equal(Color.white, p));
+        Assert.All(old, t => Assert.True(t == null));
     }
 
     [Fact]
