@@ -31,11 +31,16 @@ public class Demo : MonoBehaviour {
         // Refresh runs once per request because it resets the flag itself.
         if (update == true) Refresh();
 
-        if (mode == Mode.Manual_GPU_Instancing) {
-            // Draws every frame from the buffers built in Refresh; the large bounds keep the batch
-            // from being culled as a whole.
+        if (mode == Mode.Manual_GPU_Instancing && argumentsBuffer != null) {
+            // Draws every frame from the buffers built in Refresh, once there are any; the large
+            // bounds keep the batch from being culled as a whole.
             Graphics.DrawMeshInstancedIndirect(meshC, 0, materialC, new Bounds(Vector3.zero, new Vector3(1000, 1000, 1000)), argumentsBuffer);
         }
+    }
+
+    void OnDestroy() {
+        if (objectsBuffer != null) objectsBuffer.Release();
+        if (argumentsBuffer != null) argumentsBuffer.Release();
     }
 
     private void Refresh() {

@@ -74,10 +74,12 @@ public class Generate_Grass : MonoBehaviour
 
         createPointsShader.Dispatch(kernelHandle, drawTriangles.Length, 1, 1);
 
-        // GetData blocks until the GPU finishes. The two buffers created above are never released
-        // here.
+        // GetData blocks until the GPU finishes.
         dotPositionsBuffer.GetData(dotPositions);
         output.points = new List<Vector3>(dotPositions);
+
+        triangleBuffer.Release();
+        dotPositionsBuffer.Release();
     }
 
     /// <summary>

@@ -151,12 +151,12 @@ public class RainFallables : MonoBehaviour {
     }
 
     /// <summary>
-    /// Rounds up, and any index outside the map falls back to 0, the first pixel's height.
+    /// Rounds down, and any index outside the map falls back to 0, the first pixel's height.
     /// </summary>
     int PosToHeightMapIndex(Vector3 pos) {
         Vector3 new_Pos = pos - textureOffset;
         new_Pos = new_Pos / textureSideLength * textureResolution;
-        int first_Index = Mathf.CeilToInt(new_Pos.x) + Mathf.CeilToInt(new_Pos.z) * textureResolution;
+        int first_Index = Mathf.FloorToInt(new_Pos.x) + Mathf.FloorToInt(new_Pos.z) * textureResolution;
         if (first_Index < 0 || first_Index >= textureResolution * textureResolution) {
             return 0;
         }
@@ -285,7 +285,7 @@ public class RainFallables : MonoBehaviour {
     void Update() {
         if (currentlyUpdating) return;
         if (update) BakerainFallables();
-        if (genHeight) GenerateHeightTexture();
+        if (genHeight) { Destroy(heightTexture); GenerateHeightTexture(); UpdateCuller(); }
         if (updateValues) UpdateCuller();
         RunrainFallables();
 
@@ -302,6 +302,12 @@ public class RainFallables : MonoBehaviour {
 
             Debug.DrawRay(a, Vector3.up * 10, Color.red);
         }
+    }
+
+    void OnDestroy() {
+        if (fallablesBuffer != null) fallablesBuffer.Release();
+        if (fallableIndexBuffer != null) fallableIndexBuffer.Release();
+        if (fallableArgumentsBuffer != null) fallableArgumentsBuffer.Release();
     }
 
     void OnGUI() {

@@ -128,6 +128,18 @@ public class RenderFindVisible : MonoBehaviour
         cam.targetTexture = rt;
     }
 
+    /// <summary>
+    /// The hidden camera hangs under the main camera, so it is destroyed here with the texture.
+    /// </summary>
+    private void OnDestroy()
+    {
+        if (cam != null)
+        {
+            Destroy(cam.gameObject);
+        }
+        Destroy(rt);
+    }
+
     private void OnGUI()
     {
         if (!debug)

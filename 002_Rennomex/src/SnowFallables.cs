@@ -193,7 +193,7 @@ public class SnowFallables : MonoBehaviour
     {
         Vector3 targ = pos - textureOffset;
         targ = (targ / textureSideLength) * textureResolution;
-        int targInd = Mathf.CeilToInt(targ.x) + (Mathf.CeilToInt(targ.z) * textureResolution);
+        int targInd = Mathf.FloorToInt(targ.x) + (Mathf.FloorToInt(targ.z) * textureResolution);
         // Out-of-range positions fall back to texel 0 instead of throwing.
         if (targInd < 0 || targInd >= (textureResolution * textureResolution))
         {
@@ -332,7 +332,10 @@ public class SnowFallables : MonoBehaviour
         }
         if (genHeight)
         {
+            // The old texture is destroyed, so the new one is handed to the shader and material.
+            Destroy(heightTexture);
             GenerateHeightTexture();
+            UpdateCuller();
         }
         // updateValues is never cleared, so the values are pushed every frame while it stays set.
         if (updateValues)
@@ -354,6 +357,25 @@ public class SnowFallables : MonoBehaviour
             Debug.DrawLine(a, d, Color.red);
 
             Debug.DrawRay(a, Vector3.up * 10, Color.red);
+        }
+    }
+
+    /// <summary>
+    /// Not at OnDisable: the snow fall object is switched off and on, and Start bakes only once.
+    /// </summary>
+    private void OnDestroy()
+    {
+        if (fallablesBuffer != null)
+        {
+            fallablesBuffer.Release();
+        }
+        if (fallableIndexBuffer != null)
+        {
+            fallableIndexBuffer.Release();
+        }
+        if (fallableArgumentsBuffer != null)
+        {
+            fallableArgumentsBuffer.Release();
         }
     }
 
