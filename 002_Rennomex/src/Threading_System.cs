@@ -62,7 +62,9 @@ public class Threading_System
 		{
 			chores.Add(c);
 			// choresCounter is how many chores from the front are still eligible. GetNextChore
-			// only ever lowers it; nothing here clears the list.
+			// only ever lowers it; nothing here clears the list. The new chore is swapped to the
+			// end of the eligible ones, so drained chores behind the counter are not counted again.
+			(chores[choresCounter], chores[chores.Count - 1]) = (chores[chores.Count - 1], chores[choresCounter]);
 			choresCounter++;
 		}
 	}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using Rennomex;
 using UnityEngine;
 using Xunit;
@@ -206,6 +207,21 @@ public class ScriptTests
         {
             CultureInfo.CurrentCulture = culture;
         }
+    }
+
+    [Fact]
+    public void WorkersRunAChoreAddedAfterTheEarlierOnesDrained()
+    {
+        var threader = new Threading_System(2);
+        int first = 0, second = 0;
+        threader.AddChore(new Threading_System.Chore { canDoNext = () => first < 3, doNext = () => Interlocked.Increment(ref first) });
+        threader.Run();
+        threader.Run(); // waits for the workers of the first Run
+        threader.AddChore(new Threading_System.Chore { canDoNext = () => second < 3, doNext = () => Interlocked.Increment(ref second) });
+        threader.Run();
+        threader.Run();
+        threader.KillThreads();
+        Assert.True(first >= 3 && second >= 3, first + " " + second);
     }
 
     [Fact]
