@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -25,6 +26,8 @@ namespace Admin.Services
 
         // Connected clients with the time they connected.
         private IList<Tuple<string, Socket>> _clients = new List<Tuple<string, Socket>>();
+        // Sockets whose send failed in SendCallback; the next broadcast releases and drops them.
+        private ConcurrentQueue<Socket> _failedSockets = new ConcurrentQueue<Socket>();
 
         /// <summary>
         /// The constructor does not open the socket. Initialize runs from RegisterStateManager, so
@@ -71,15 +74,22 @@ namespace Admin.Services
         }
 
         /// <summary>
-        /// Removes a client when BeginSend throws synchronously. SendCallback releases the socket of a
-        /// send that fails later, so the next BeginSend to it throws and it is removed here.
+        /// Removes a client when BeginSend throws synchronously, or when a send to it failed later in
+        /// SendCallback.
         /// </summary>
         public void SendMessageToAll(string message)
         {
             List<Tuple<string, Socket>> failedClients = new List<Tuple<string, Socket>>();
-            // The list is locked, as AcceptCallback adds to it on a thread-pool thread.
+            // The list is locked, as AcceptCallback adds to it and sends the full state on a
+            // thread-pool thread.
             lock (_clients)
             {
+                while (_failedSockets.TryDequeue(out Socket failed))
+                {
+                    ReleaseSocket(failed);
+                    _clients.Remove(_clients.FirstOrDefault(client => client.Item2 == failed));
+                }
+
                 // With no clients the method returns before logging, so idle broadcasts leave no
                 // trace.
                 if (_clients.Count == 0)
@@ -132,16 +142,15 @@ namespace Admin.Services
 
                 // The first tuple item is the connect time in universal sortable format, for example
                 // "2020-01-01 12:00:00Z". It is used only for logging.
-                string clientList;
                 lock (_clients)
                 {
                     _clients.Add(new Tuple<string, Socket>(DateTime.UtcNow.ToString("u"), handler));
-                    clientList = "[" + string.Join(",", _clients.Select(tuple => tuple.Item1 + ";" + tuple.Item2.RemoteEndPoint)) + "]";
-                }
-                _logger.LogInformation("New client connected, added to list: " + clientList);
+                    string clientList = "[" + string.Join(",", _clients.Select(tuple => tuple.Item1 + ";" + tuple.Item2.RemoteEndPoint)) + "]";
+                    _logger.LogInformation("New client connected, added to list: " + clientList);
 
-                // Send the current state to the new client.
-                Send(handler, _stateManager.GetState().ToString());
+                    // Send the current state to the new client, before a broadcast can reach it.
+                    Send(handler, _stateManager.GetState().ToString());
+                }
             }
             catch (Exception e)
             {
@@ -216,7 +225,7 @@ namespace Admin.Services
             catch (Exception e)
             {
                 _logger.LogWarning(e.Message);
-                ReleaseSocket(handler);
+                _failedSockets.Enqueue(handler);
             }
         }
 
