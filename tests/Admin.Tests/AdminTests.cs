@@ -269,7 +269,7 @@ namespace Admin.Tests
                 await client.GetStream().ReadAsync(new byte[16]);
             }
 
-            // A send to a closed client fails and releases its socket; the next broadcast drops it.
+            // A send to a closed client fails; the next broadcast releases its socket and drops it.
             var list = (System.Collections.ICollection)typeof(Services.VisualizationCommunicator)
                 .GetField("_clients", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
                 .GetValue(_f.Admin.Services.GetService(typeof(Services.IVisualizationCommunicator)));
