@@ -65,7 +65,7 @@ namespace Admin.Services
         /// </summary>
         public JObject GetState()
         {
-            var @object = new
+            return JObject.FromObject(new
             {
                 type = "state",
                 state = new JArray(
@@ -75,9 +75,7 @@ namespace Admin.Services
                     _timeStateManager.GetState(),
                     _timetableStateManager.GetClientState()
                 )
-            };
-
-            return JObject.FromObject(@object);
+            });
         }
 
         #region getStateManagers
