@@ -38,8 +38,7 @@ namespace Admin.Controllers
             // The cast holds because the constructor takes its manager from
             // IStateManager.TimetableState().
             var manager = (TimetableStateManager) _stateManager;
-            var json = manager.RandomizeTimetable();
-            return Json(json);
+            return Json(manager.RandomizeTimetable());
         }
     }
 }
