@@ -27,15 +27,15 @@ namespace Admin.Controllers
         public IActionResult SetState([FromBody] TimeStateDTO state)
         {
             System.Console.Error.WriteLine(JsonConvert.SerializeObject(state));
-            var jObject = JObject.FromObject(new
+            var wrappedState = JObject.FromObject(new
                 {state = new { }});
-            jObject["state"]["timeScale"] = state.timeScale;
+            wrappedState["state"]["timeScale"] = state.timeScale;
             if (state.timeString != null)
             {
-                jObject["state"]["time"] = state.timeString;
+                wrappedState["state"]["time"] = state.timeString;
             }
-            System.Console.Error.WriteLine(jObject.ToString());
-            _stateManager.SetState(jObject);
+            System.Console.Error.WriteLine(wrappedState.ToString());
+            _stateManager.SetState(wrappedState);
             return Json(_stateManager.GetState());
         }
     }
