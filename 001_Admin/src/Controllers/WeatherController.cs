@@ -27,31 +27,31 @@ namespace Admin.Controllers
         public IActionResult SetState([FromBody] WeatherStateDTO state)
         {
             System.Console.Error.WriteLine(JsonConvert.SerializeObject(state));
-            var jobject = JObject.FromObject(new
+            var wrappedState = JObject.FromObject(new
                 {state = new { }});
 
             if (state.temperature != null)
             {
-                jobject["state"]["temp"] = state.temperature;
+                wrappedState["state"]["temp"] = state.temperature;
             }
 
             if (state.weatherID != null)
             {
-                jobject["state"]["id"] = state.weatherID;
+                wrappedState["state"]["id"] = state.weatherID;
             }
 
             if (state.weatherImg != null)
             {
-                jobject["state"]["icon"] = state.weatherImg;
+                wrappedState["state"]["icon"] = state.weatherImg;
             }
 
             if (state.clouds != null)
             {
-                jobject["state"]["clouds"] = state.clouds;
+                wrappedState["state"]["clouds"] = state.clouds;
             }
             
-            System.Console.Error.WriteLine(jobject.ToString());
-            _stateManager.SetState(jobject);
+            System.Console.Error.WriteLine(wrappedState.ToString());
+            _stateManager.SetState(wrappedState);
             return Json(_stateManager.GetState());
         }
     }
