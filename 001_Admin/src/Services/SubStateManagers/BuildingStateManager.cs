@@ -54,12 +54,12 @@ namespace Admin.Services.SubStateManagers
             var response = await _httpClient.SendAsync(request);
             var content = await response.Content.ReadAsStringAsync();
             Console.Error.WriteLine(content);
-            var array = JArray.Parse(content);
-            Console.Error.WriteLine(array.ToString());
+            var reply = JArray.Parse(content);
+            Console.Error.WriteLine(reply.ToString());
 
             // The client id from the handshake reply must be sent with every later subscribe and
             // connect request. If the reply has no clientId, this value is null.
-            _cumulocityClientId = (string)array[0]["clientId"];
+            _cumulocityClientId = (string)reply[0]["clientId"];
 
 
             // Subscribe to data events.
@@ -81,8 +81,8 @@ namespace Admin.Services.SubStateManagers
             response = await _httpClient.SendAsync(request);
             content = await response.Content.ReadAsStringAsync();
             Console.Error.WriteLine(content);
-            array = JArray.Parse(content);
-            Console.Error.WriteLine(array.ToString());
+            reply = JArray.Parse(content);
+            Console.Error.WriteLine(reply.ToString());
 
             // Not awaited, so polling runs in the background.
             PollCumulocity();
@@ -124,8 +124,8 @@ namespace Admin.Services.SubStateManagers
         private async System.Threading.Tasks.Task AnalyzeCumulocity(string json)
         {
             Console.Error.WriteLine(json);
-            var array = JArray.Parse(json);
-            Console.Error.WriteLine(array.ToString());
+            var reply = JArray.Parse(json);
+            Console.Error.WriteLine(reply.ToString());
 
             // Re-polls after every reply without a delay; PollCumulocity handles a failed request or parse.
             PollCumulocity(); // Long poll next measurements
