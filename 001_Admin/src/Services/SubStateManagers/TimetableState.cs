@@ -60,15 +60,15 @@ namespace Admin.Services.SubStateManagers
             // on its own, so the same subject can repeat.
             Random rand = new Random();
             _roomSubjects = new List<RoomSubjects>();
-            foreach (var _room in rooms)
+            foreach (var room in rooms)
             {
-                var tempList = new List<Tuple<string, string, string>>();
-                foreach (var _time in times)
+                var timetableItems = new List<Tuple<string, string, string>>();
+                foreach (var time in times)
                 {
-                    var ind = rand.Next(names.Count);
-                    tempList.Add(new Tuple<string, string, string>(_time, names[ind], engNames[ind]));
+                    var subjectIndex = rand.Next(names.Count);
+                    timetableItems.Add(new Tuple<string, string, string>(time, names[subjectIndex], engNames[subjectIndex]));
                 }
-                _roomSubjects.Add(new RoomSubjects(_room.ToString(), tempList));
+                _roomSubjects.Add(new RoomSubjects(room.ToString(), timetableItems));
             }
         }
 
