@@ -105,7 +105,7 @@ namespace Admin.Services.SubStateManagers
             {
                 roomArray.Add(roomSubject.GetAsJson());
             }
-            JObject testObject = JObject.FromObject(new
+            JObject days = JObject.FromObject(new
             {
                 Monday = new { Rooms = roomArray }
             });
@@ -114,7 +114,7 @@ namespace Admin.Services.SubStateManagers
             {
                 type = "timetable",
                 manual = !IsAutomatic,
-                state = testObject
+                state = days
             });
         }
 
