@@ -44,8 +44,8 @@ namespace Admin.Services
             {
                 { "quartz.serializer.type", "binary" }
             };
-            ISchedulerFactory sf = new StdSchedulerFactory(props);
-            _scheduler = await sf.GetScheduler();
+            ISchedulerFactory schedulerFactory = new StdSchedulerFactory(props);
+            _scheduler = await schedulerFactory.GetScheduler();
             await _scheduler.Start();
 
             // The sub-managers must exist before RegisterStateManager, because an accepted client
