@@ -127,7 +127,7 @@ namespace Admin.Services.SubStateManagers
         /// </summary>
         public JObject GetState()
         {
-            JObject jsonObject = new JObject();
+            JObject floors = new JObject();
 
             var firstFloorJson = new JArray();
             foreach (Room room in _firstFloor.Values)
@@ -139,7 +139,7 @@ namespace Admin.Services.SubStateManagers
                     size = room.Size
                 }));
             }
-            jsonObject["firstFloor"] = firstFloorJson;
+            floors["firstFloor"] = firstFloorJson;
 
             var secondFloorJson = new JArray();
             foreach (Room room in _secondFloor.Values)
@@ -151,13 +151,13 @@ namespace Admin.Services.SubStateManagers
                     size = room.Size
                 }));
             }
-            jsonObject["secondFloor"] = secondFloorJson;
+            floors["secondFloor"] = secondFloorJson;
 
             return JObject.FromObject(new
             {
                 type = "building",
                 manual = !IsAutomatic,
-                state = jsonObject
+                state = floors
             });
         }
 
