@@ -66,7 +66,7 @@ namespace Admin.Services.SubStateManagers
         private void InitializeFromJson()
         {
 
-            JObject data = JObject.Parse(
+            JObject roomSizes = JObject.Parse(
             @"{
                 firstFloor: {
                     1004: 35,
@@ -110,12 +110,12 @@ namespace Admin.Services.SubStateManagers
             _firstFloor = new Dictionary<string, Room>();
             // Dictionary.Add throws on a duplicate name, so the table must not repeat a room
             // within one floor.
-            foreach (var item in ((JObject)data.GetValue("firstFloor")).Properties())
+            foreach (var item in ((JObject)roomSizes.GetValue("firstFloor")).Properties())
             {
                 _firstFloor.Add(item.Name, new Room(item.Name, (int) item.Value));
             }
             _secondFloor = new Dictionary<string, Room>();
-            foreach (var item in ((JObject)data.GetValue("secondFloor")).Properties())
+            foreach (var item in ((JObject)roomSizes.GetValue("secondFloor")).Properties())
             {
                 _secondFloor.Add(item.Name, new Room(item.Name, (int)item.Value));
             }
