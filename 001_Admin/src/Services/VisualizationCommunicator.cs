@@ -163,7 +163,7 @@ namespace Admin.Services
 
         /// <summary>
         /// Reads chunks until the accumulated text contains "&lt;EOF&gt;". A zero-byte read means
-        /// the peer closed, and then no new receive is issued. Nothing in the shown code starts
+        /// the peer closed, and then no new receive is issued. Nothing in this project starts
         /// this loop.
         /// </summary>
         private void ReceiveCallback(IAsyncResult ar)

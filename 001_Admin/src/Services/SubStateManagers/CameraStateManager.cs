@@ -6,7 +6,7 @@ using System.Net.Http.Headers;
 namespace Admin.Services.SubStateManagers
 {
     /// <summary>
-    /// Camera state with no automatic source shown here. The automatic state keeps its defaults
+    /// Camera state with no automatic source. The automatic state keeps its defaults
     /// until the display is set manually.
     /// </summary>
     public class CameraStateManager : SubStateManager<CameraState>

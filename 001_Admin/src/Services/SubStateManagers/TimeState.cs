@@ -74,7 +74,7 @@ namespace Admin.Services.SubStateManagers
             {
                 if (timeFormatList[i].Length < 2)
                 {
-                    timeFormatList[i] = 0 + timeFormatList[i];
+                    timeFormatList[i] = "0" + timeFormatList[i];
                 }
             }
 

@@ -7,7 +7,7 @@ using Quartz.Impl.Matchers;
 namespace Admin.Services.SubStateManagers
 {
     /// <summary>
-    /// Time state with no automatic source shown here. The automatic state keeps its defaults until
+    /// Time state with no automatic source. The automatic state keeps its defaults until
     /// it is set manually.
     /// </summary>
     public class TimeStateManager : SubStateManager<TimeState>
