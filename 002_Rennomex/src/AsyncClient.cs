@@ -107,10 +107,10 @@ public class AsyncClient : MonoBehaviour
         try
         {
             IPAddress iPAddress = IPAddress.Parse(_ipAddress);
-            IPEndPoint localEndPoint = new IPEndPoint(iPAddress, _port);
+            IPEndPoint remoteEndPoint = new IPEndPoint(iPAddress, _port);
             clientSocket = new Socket(iPAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
-            if (_debugOnStartUp) Debug.LogFormat("SERVER: Connecting to {0}", localEndPoint);
-            clientSocket.BeginConnect(localEndPoint, ConnectCallback, clientSocket);
+            if (_debugOnStartUp) Debug.LogFormat("SERVER: Connecting to {0}", remoteEndPoint);
+            clientSocket.BeginConnect(remoteEndPoint, ConnectCallback, clientSocket);
         }
         catch (Exception e)
         {
@@ -218,9 +218,9 @@ public class AsyncClient : MonoBehaviour
     /// </summary>
     public void ProcessContent(string content)
     {
-        JSONNode j = JSON.Parse(content);
-        var category = j["type"].Value;
-        var message = j["state"].ToString();
+        JSONNode json = JSON.Parse(content);
+        var category = json["type"].Value;
+        var message = json["state"].ToString();
         lock (ExecuteOnMainThread) ExecuteOnMainThread.Enqueue(() => Subject.Notify(category, message));
     }
 
