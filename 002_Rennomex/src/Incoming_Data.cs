@@ -180,14 +180,14 @@ public class Incoming_Data : MonoBehaviour
         {
             // Timetable room names arrive still quoted, so the classroom name is wrapped in quotes
             // to compare.
-            var r = instance.classController.classrooms.Find(x => "\"" + x.classroom.name + "\"" == entry.name);
+            var room = instance.classController.classrooms.Find(x => "\"" + x.classroom.name + "\"" == entry.name);
 
-            if (r != null)
+            if (room != null)
             {
-                List<TimetableEntry> l = entry.entries.ToList();
+                List<TimetableEntry> entryList = entry.entries.ToList();
                 // Entries are sorted by start time before being stored.
-                l.Sort((TimetableEntry a, TimetableEntry b) => a.startTime.CompareTo(b.startTime));
-                r.classroom.entries = l.ToArray();
+                entryList.Sort((TimetableEntry a, TimetableEntry b) => a.startTime.CompareTo(b.startTime));
+                room.classroom.entries = entryList.ToArray();
             }
         }
 
@@ -236,8 +236,8 @@ public class Incoming_Data : MonoBehaviour
         // Unknown room names are ignored.
         foreach (RoomData entry in instance.roomDatas)
         {
-            var r = instance.classController.classrooms.Find(x => x.classroom.name == entry.name);
-            if (r != null) r.peopleAmount = entry.peopleAmount;
+            var room = instance.classController.classrooms.Find(x => x.classroom.name == entry.name);
+            if (room != null) room.peopleAmount = entry.peopleAmount;
         }
     }
 #endregion
