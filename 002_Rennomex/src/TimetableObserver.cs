@@ -54,11 +54,11 @@ public class TimetableObserver : IObserver
                         (string) event_["Type"]));
                 }
 
-                Incoming_Data.TimetableEntry[] array = entries.ToArray();
+                Incoming_Data.TimetableEntry[] roomEntries = entries.ToArray();
                 Incoming_Data.AddTimeDataRoom(
                     new Incoming_Data.RoomTimeData(
                         (string) room["Id"].ToString(),
-                        array), day
+                        roomEntries), day
                 );
             }
         }
