@@ -50,14 +50,14 @@ public class TimetableObserver : IObserver
                             (string) event_["Start"],
                             "HH':'mm 'UTC'z",
                             System.Globalization.CultureInfo.InvariantCulture),
-                        (string) room["Id"].ToString(),
+                        room["Id"].ToString(),
                         (string) event_["Type"]));
                 }
 
                 Incoming_Data.TimetableEntry[] roomEntries = entries.ToArray();
                 Incoming_Data.AddTimeDataRoom(
                     new Incoming_Data.RoomTimeData(
-                        (string) room["Id"].ToString(),
+                        room["Id"].ToString(),
                         roomEntries), day
                 );
             }
