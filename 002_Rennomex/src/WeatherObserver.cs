@@ -53,9 +53,9 @@ public class WeatherObserver : IObserver
 
         // The hundreds digit picks the group, e.g. id 501 / 100 = 5.01, which truncates to 5 and
         // gives Rain.
-        int n = (int) ((float) data["id"] / 100f);
+        int weatherGroup = (int) ((float) data["id"] / 100f);
 
-        switch (n)
+        switch (weatherGroup)
         {
             case 2:
                 Incoming_Data.instance.weatherEvent = Incoming_Data.WeatherEnum.Thunderstorn;
@@ -77,7 +77,7 @@ public class WeatherObserver : IObserver
                 Incoming_Data.instance.weatherEvent = Incoming_Data.WeatherEnum.Clear;
                 break;
             default:
-                Debug.Log(n);
+                Debug.Log(weatherGroup);
                 Incoming_Data.instance.weatherEvent = Incoming_Data.WeatherEnum.Dunno;
                 break;
         }
