@@ -30,9 +30,9 @@ class CameraObserver : IObserver
     {
         if (_parent.debugData) Debug.Log("SERVER.CAMERA: " + message);
 
-        var n = SimpleJSON.JSON.Parse(message);
-        Incoming_Data.instance.currentCameraIndex = n["id"].AsInt;
-        Incoming_Data.instance.currentCameraRange = n["position"].AsFloat;
+        var data = SimpleJSON.JSON.Parse(message);
+        Incoming_Data.instance.currentCameraIndex = data["id"].AsInt;
+        Incoming_Data.instance.currentCameraRange = data["position"].AsFloat;
         
         Incoming_Data.UpdateCamera();
     }
