@@ -57,10 +57,10 @@ public class Camera_Main : MonoBehaviour
 
         // A negative camera range lets the take run and count down; otherwise the clip speed is
         // set to zero and the countdown stops.
-        bool aBool = Incoming_Data.instance.currentCameraRange < 0;
-        if (aBool) timeLeft -= Time.deltaTime;
+        bool isTakeRunning = Incoming_Data.instance.currentCameraRange < 0;
+        if (isTakeRunning) timeLeft -= Time.deltaTime;
 
-        if (cameraAnimation.clip != null) cameraAnimation[cameraAnimation.clip.name].speed = aBool ? 1 : 0;
+        if (cameraAnimation.clip != null) cameraAnimation[cameraAnimation.clip.name].speed = isTakeRunning ? 1 : 0;
 
         // When the countdown runs out another take is chosen, never the current one while more
         // than one exists.
@@ -134,11 +134,11 @@ public class Camera_Main : MonoBehaviour
     /// </summary>
     private CameraTake GetWeightedRandomCameraTake()
     {
-        CameraTake newTask;
-        bool isThisTaskOk()
+        CameraTake newTake;
+        bool isNewTakeOk()
         {
             // Repeating the current take is refused only when there is another to pick.
-            if (newTask == current && cameraTakes.Count > 1) return false;
+            if (newTake == current && cameraTakes.Count > 1) return false;
             return true;
         }
 
@@ -148,44 +148,44 @@ public class Camera_Main : MonoBehaviour
             // Find returns the first take whose running sum of chances passes the random value.
             float random = fullWeight * Random.Range(0.0f, 1.0f);
             float path = 0;
-            newTask = cameraTakes.Find(x =>
+            newTake = cameraTakes.Find(x =>
             {
                 path += x.chance;
                 return random < path;
             });
-        } while (!isThisTaskOk());
+        } while (!isNewTakeOk());
 
-        return newTask;
+        return newTake;
     }
 
     /// <summary>
     /// Range is the fraction 0..1 of the clip to start from; the remaining time is the rest of the
     /// clip length.
     /// </summary>
-    public void SetCameraTake(CameraTake t, float range = 0)
+    public void SetCameraTake(CameraTake take, float range = 0)
     {
         range = Mathf.Clamp(range, 0, 1);
-        current = t;
-        tallWallMaterial.SetFloat("_FadeDistance", t.tallWallFadeDistance);
+        current = take;
+        tallWallMaterial.SetFloat("_FadeDistance", take.tallWallFadeDistance);
 
-        secondFloor.SetActive(t.secondFloorActive);
-        firstFloorTallWalls.SetActive(t.firstFloorTallWallsActive);
-        secondFloorTallWalls.SetActive(t.secondFloorTallWallsActive);
-        secondFloorRoof.SetActive(t.secondFloorRoofActive);
+        secondFloor.SetActive(take.secondFloorActive);
+        firstFloorTallWalls.SetActive(take.firstFloorTallWallsActive);
+        secondFloorTallWalls.SetActive(take.secondFloorTallWallsActive);
+        secondFloorRoof.SetActive(take.secondFloorRoofActive);
 
         // For a 10 s clip and range 0.3 the take starts at 3 s and lasts 7 s.
-        timeLeft = (1 - range) * t.cameraAnimationClip.length;
-        cameraAnimation.clip = t.cameraAnimationClip;
-        cameraAnimation[t.cameraAnimationClip.name].time = range * cameraAnimation.clip.length;
+        timeLeft = (1 - range) * take.cameraAnimationClip.length;
+        cameraAnimation.clip = take.cameraAnimationClip;
+        cameraAnimation[take.cameraAnimationClip.name].time = range * cameraAnimation.clip.length;
         cameraAnimation.Play();
 
-        Dude_Renderer.instance.doPlaneCulling = t.doPlaneCulling;
-        Dude_Renderer.instance.doFloorCulling = t.doFloorCulling;
+        Dude_Renderer.instance.doPlaneCulling = take.doPlaneCulling;
+        Dude_Renderer.instance.doFloorCulling = take.doFloorCulling;
 
-        currentTake = t.name;
+        currentTake = take.name;
 
-        foreach (var x in groundSigns) x.SetActive(t.groundSignsActive);
-        foreach (var x in sideSigns) x.SetActive(t.sideSignsActive);
+        foreach (var x in groundSigns) x.SetActive(take.groundSignsActive);
+        foreach (var x in sideSigns) x.SetActive(take.sideSignsActive);
     }
 
     /// <summary>
