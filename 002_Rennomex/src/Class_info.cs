@@ -58,9 +58,9 @@ public class Class_info : MonoBehaviour
         Sync();
     }
 
-    static Vector3 GetPosFromID(int i)
+    static Vector3 GetPosFromID(int taskId)
     {
-        return Dude_Main.instance.nodes.Find(x => x.task == i).pos;
+        return Dude_Main.instance.nodes.Find(x => x.task == taskId).pos;
     }
 
     public void Sync()
@@ -114,25 +114,25 @@ public class Class_info : MonoBehaviour
 
         // Every line is first reset to a placeholder, so unused lines show dots instead of old
         // lessons.
-        string def = "..... ................ .....";
+        string placeholder = "..... ................ .....";
         foreach (var item in smallClassInfoTexts)
         {
-            item.AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, def);
-            item.AddOrSetLanguage(Language_Switch.LanguageEnum.English, def);
+            item.AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, placeholder);
+            item.AddOrSetLanguage(Language_Switch.LanguageEnum.English, placeholder);
         }
 
-        int val = 0;
+        int line = 0;
         foreach (var item in classTask.entries)
         {
             // Keeps entries whose start is less than 90 minutes in the future or already past;
             // entries are shown in stored order up to the number of text lines.
             if ((Incoming_Data.instance.time - item.startTime).TotalMinutes > -90)
             {
-                smallClassInfoTexts[val].AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, string.Format("{0:HH:mm}", item.startTime) + " " + item.name_est);
-                smallClassInfoTexts[val].AddOrSetLanguage(Language_Switch.LanguageEnum.English, string.Format("{0:HH:mm}", item.startTime) + " " + item.name_eng);
-                val++;
+                smallClassInfoTexts[line].AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, string.Format("{0:HH:mm}", item.startTime) + " " + item.name_est);
+                smallClassInfoTexts[line].AddOrSetLanguage(Language_Switch.LanguageEnum.English, string.Format("{0:HH:mm}", item.startTime) + " " + item.name_eng);
+                line++;
 
-                if (val >= smallClassInfoTexts.Length)
+                if (line >= smallClassInfoTexts.Length)
                     break;
             }
         }
@@ -174,26 +174,26 @@ public class Class_info : MonoBehaviour
         // The canvas corners are used as already in screen units, unlike the sign corners, which
         // are projected through the camera.
         Vector3[] screenCornersScreen = screenCorners.Select(x => ToZero(x)).ToArray();
-        float area = TriangleAreaFrom3Points(cornersScreen[0], cornersScreen[1], cornersScreen[2], Color.red) +
+        float signArea = TriangleAreaFrom3Points(cornersScreen[0], cornersScreen[1], cornersScreen[2], Color.red) +
             TriangleAreaFrom3Points(cornersScreen[0], cornersScreen[2], cornersScreen[3], Color.red);
-        float area2 = TriangleAreaFrom3Points(screenCornersScreen[0], screenCornersScreen[1], screenCornersScreen[2], Color.blue) +
+        float canvasArea = TriangleAreaFrom3Points(screenCornersScreen[0], screenCornersScreen[1], screenCornersScreen[2], Color.blue) +
             TriangleAreaFrom3Points(screenCornersScreen[0], screenCornersScreen[2], screenCornersScreen[3], Color.blue);
 
-        return area / area2;
+        return signArea / canvasArea;
     }
 
     bool IsBigVersionAppropriate()
     {
         // Example: a sign covering 0.4% of the screen gives 4; with a threshold of 5 the big
         // version is chosen because the sign is small.
-        int val = (int)(GetRectScreenPersentage(Camera.main) * 1000);
+        int perThousand = (int)(GetRectScreenPersentage(Camera.main) * 1000);
         if (debugText)
             debugText.gameObject.SetActive(doDebug);
         if (debugText)
         {
-            debugText.text = val.ToString();
+            debugText.text = perThousand.ToString();
         }
-        return val < screenPerThousandForSmall;
+        return perThousand < screenPerThousandForSmall;
     }
 
     float TriangleAreaFrom3Points(Vector3 a, Vector3 b, Vector3 c, Color col)
@@ -201,8 +201,8 @@ public class Class_info : MonoBehaviour
         float aSide = Vector3.Distance(a, b);
         float bSide = Vector3.Distance(b, c);
         float cSide = Vector3.Distance(a, c);
-        float semiParameter = (aSide + bSide + cSide) / 2;
-        return Mathf.Sqrt(semiParameter * (semiParameter - aSide) * (semiParameter - bSide) * (semiParameter - cSide));
+        float semiPerimeter = (aSide + bSide + cSide) / 2;
+        return Mathf.Sqrt(semiPerimeter * (semiPerimeter - aSide) * (semiPerimeter - bSide) * (semiPerimeter - cSide));
     }
 
     /// <summary>
