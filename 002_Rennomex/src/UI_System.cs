@@ -31,21 +31,21 @@ public class UI_System : MonoBehaviour
             public string educatorsName;
             public Color color;
 
-        public EntryDataPoint(Incoming_Data.TimetableEntry e)
+        public EntryDataPoint(Incoming_Data.TimetableEntry entry)
         {
-            this.name_est = e.name_est;
-            this.name_eng = e.name_eng;
-            this.roomName = e.roomName;
-            this.educatorsName = e.educatorsName;
-            this.time = e.startTime;
+            this.name_est = entry.name_est;
+            this.name_eng = entry.name_eng;
+            this.roomName = entry.roomName;
+            this.educatorsName = entry.educatorsName;
+            this.time = entry.startTime;
 
             // A start time already in the past marks the class as ongoing, and that check wins
             // over class type, so a running seminar gets onGoingColor rather than seminarColor.
-            if ((Incoming_Data.instance.time - e.startTime).TotalMinutes > 0)
+            if ((Incoming_Data.instance.time - entry.startTime).TotalMinutes > 0)
             { color = UI_System.instance.onGoingColor; return; }
-            if (e.classType == "Seminar")
+            if (entry.classType == "Seminar")
             { color = UI_System.instance.seminarColor; return; }
-            if (e.classType == "Lecture")
+            if (entry.classType == "Lecture")
             { color = UI_System.instance.lectureColor; return; }
             // Any class type other than "Seminar" or "Lecture", including null or an empty string,
             // falls through to the practical colour.
@@ -167,35 +167,35 @@ public class UI_System : MonoBehaviour
 
         // DayOfWeek puts Sunday at 0, so Sunday is remapped to 7 and everything is shifted down by
         // one, giving Monday index 0 and Sunday index 6 to match the name arrays below.
-        int dayname = (((int)(date.DayOfWeek) == 0) ? 7 : (int)(date.DayOfWeek))-1;
+        int dayIndex = (((int)(date.DayOfWeek) == 0) ? 7 : (int)(date.DayOfWeek))-1;
 
-        string[] dayNameCol1 = new string[] { "Esmasp","Teisip","Kolmap","Neljap","Reede","Laup","Pühap" };
-        string[] dayNameCol2 = new string[] { "Mon","Tues","Wedn","Thur","Fri","Sat","Sun" };
+        string[] estonianDayNames = new string[] { "Esmasp","Teisip","Kolmap","Neljap","Reede","Laup","Pühap" };
+        string[] englishDayNames = new string[] { "Mon","Tues","Wedn","Thur","Fri","Sat","Sun" };
 
-        clockDayReference.transform.GetComponent<Language_Element>().AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, dayNameCol1[dayname]);
-        clockDayReference.transform.GetComponent<Language_Element>().AddOrSetLanguage(Language_Switch.LanguageEnum.English, dayNameCol2[dayname]);
+        clockDayReference.transform.GetComponent<Language_Element>().AddOrSetLanguage(Language_Switch.LanguageEnum.Eesti, estonianDayNames[dayIndex]);
+        clockDayReference.transform.GetComponent<Language_Element>().AddOrSetLanguage(Language_Switch.LanguageEnum.English, englishDayNames[dayIndex]);
     }
     public void UpdateEntriesData()
     {
         entryData.Clear();
         Incoming_Data.instance.classController.SyncClassrooms();
-        var list = new List<Incoming_Data.TimetableEntry>();
+        var shownEntries = new List<Incoming_Data.TimetableEntry>();
         // Only the first element of roomTimeDatas is read, so this throws if that list is empty.
-        foreach (Incoming_Data.RoomTimeData entry in Incoming_Data.instance.roomTimeDatas[0].roomTimeDatas)
+        foreach (Incoming_Data.RoomTimeData room in Incoming_Data.instance.roomTimeDatas[0].roomTimeDatas)
         {
-            foreach (Incoming_Data.TimetableEntry e in entry.entries)
+            foreach (Incoming_Data.TimetableEntry entry in room.entries)
             {
                 // This keeps every future class plus any that started less than 75 minutes ago.
                 // For example, a class that started at 10:00 is still listed at 11:14 and dropped
                 // from 11:15 onward.
-                if ((Incoming_Data.instance.time - e.startTime).TotalMinutes < 75)
-                    list.Add(e);
+                if ((Incoming_Data.instance.time - entry.startTime).TotalMinutes < 75)
+                    shownEntries.Add(entry);
             }
         }
         // Sorting by start time puts the earliest class at index 0, and UpdateEntries places that
         // one lowest in the list.
-        list.Sort((a, b) => a.startTime.CompareTo(b.startTime));
-        entryData = list.Select(x => new EntryDataPoint(x)).ToList();
+        shownEntries.Sort((a, b) => a.startTime.CompareTo(b.startTime));
+        entryData = shownEntries.Select(x => new EntryDataPoint(x)).ToList();
 
         UpdateEntries();
     }
@@ -218,20 +218,20 @@ public class UI_System : MonoBehaviour
         //Create all data based gameobjects
         for (int i = 0; i < entryData.Count; i++)
         {
-            EntryDataPoint d = entryData[i];
+            EntryDataPoint dataPoint = entryData[i];
 
             // Row i sits i row heights above the mask origin. With a height of 60, the third row
             // (i = 2) starts 120 units up.
             Vector3 pos = Vector3.up * i * spacing + entryMaskReference.transform.position;
-            GameObject g = Instantiate(entryPrefab, pos, Quaternion.identity, entryMaskReference.transform);
+            GameObject entryObject = Instantiate(entryPrefab, pos, Quaternion.identity, entryMaskReference.transform);
             // Colours are added channel by channel, so the per-row alternating tint and the
             // class-type colour combine, and the result can go above 1 and saturate.
-            g.GetComponent<Image>().color = entryColors[(int)Mathf.Repeat(i, entryColors.Length)] + d.color;
-            g.transform.GetChild(0).GetComponent<Text>().text = $"{d.time:HH:mm}";
-            g.transform.GetChild(1).GetComponent<Language_Element>().AddLanguage(Language_Switch.LanguageEnum.Eesti, d.name_est);
-            g.transform.GetChild(1).GetComponent<Language_Element>().AddLanguage(Language_Switch.LanguageEnum.English, d.name_eng);
-            g.transform.GetChild(2).GetComponent<Text>().text = d.roomName;
-            entryObjects.Add(g);
+            entryObject.GetComponent<Image>().color = entryColors[(int)Mathf.Repeat(i, entryColors.Length)] + dataPoint.color;
+            entryObject.transform.GetChild(0).GetComponent<Text>().text = $"{dataPoint.time:HH:mm}";
+            entryObject.transform.GetChild(1).GetComponent<Language_Element>().AddLanguage(Language_Switch.LanguageEnum.Eesti, dataPoint.name_est);
+            entryObject.transform.GetChild(1).GetComponent<Language_Element>().AddLanguage(Language_Switch.LanguageEnum.English, dataPoint.name_eng);
+            entryObject.transform.GetChild(2).GetComponent<Text>().text = dataPoint.roomName;
+            entryObjects.Add(entryObject);
         }
     }
 
@@ -243,24 +243,24 @@ public class UI_System : MonoBehaviour
     {
         // This is the total height of all rows. It is both the threshold for scrolling and the
         // distance a row jumps when it wraps around.
-        float entrySpacing = hardCodedEntryPrefabHeight* entryObjects.Count;
+        float stackHeight = hardCodedEntryPrefabHeight* entryObjects.Count;
         
         //Discard scrolling if all entries fit in to the mask
-        if (entrySpacing <= entryMaskReference.rect.height)
+        if (stackHeight <= entryMaskReference.rect.height)
         {
             return;
         }
 
         for (int i = 0; i < entryObjects.Count; i++)
         {
-            GameObject g = entryObjects[i];
+            GameObject entryObject = entryObjects[i];
 
-            g.transform.localPosition += Vector3.up * -entryScrollSpeed * Time.deltaTime;
+            entryObject.transform.localPosition += Vector3.up * -entryScrollSpeed * Time.deltaTime;
             // When a row passes the bottom of the mask it moves up by the full stack height and
             // rejoins at the top, so the list loops without ever being rebuilt.
-            if (g.transform.localPosition.y <= 0)
+            if (entryObject.transform.localPosition.y <= 0)
             {
-                g.transform.localPosition += Vector3.up * entrySpacing;
+                entryObject.transform.localPosition += Vector3.up * stackHeight;
             }
         }
     }
@@ -311,10 +311,10 @@ public class UI_System : MonoBehaviour
             //Order is key, its important we go from right to left for the arrow to look correctly on the graph
             //1, 2, 3, 4, 5, N
             //N, 5, 4, 3, 2, 1 -
-            GraphDataPoint graphPoint = graphData[(graphData.Count - 1) - i];
+            GraphDataPoint dataPoint = graphData[(graphData.Count - 1) - i];
 
             //Points
-            Vector3 pointPosition = graphBoxReference.position + new Vector3((i * xSpacingRatio) + (xSpacingRatio / 2) + graphRect.xMin, (graphPoint.peeps * ySpacingRatio) + graphRect.yMin, 0);
+            Vector3 pointPosition = graphBoxReference.position + new Vector3((i * xSpacingRatio) + (xSpacingRatio / 2) + graphRect.xMin, (dataPoint.peeps * ySpacingRatio) + graphRect.yMin, 0);
             GameObject point = Instantiate(this.graphPoint, pointPosition, Quaternion.identity, graphBoxReference.transform);
             point.transform.SetAsLastSibling();
             graphObjects.Add(point);
@@ -322,7 +322,7 @@ public class UI_System : MonoBehaviour
             //Text for bottom
             Vector3 textPosition = graphBoxReference.position + new Vector3((i * xSpacingRatio) + (xSpacingRatio / 2) + graphRect.xMin, -17.5f + graphRect.yMin, 0);
             GameObject text = Instantiate(this.graphText, textPosition, Quaternion.identity, graphBoxReference.transform);
-            text.GetComponent<Text>().text = $"{graphPoint.time:HH:mm}";
+            text.GetComponent<Text>().text = $"{dataPoint.time:HH:mm}";
             graphObjects.Add(text);
 
             //Line between points
