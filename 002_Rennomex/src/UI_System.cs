@@ -295,8 +295,8 @@ public class UI_System : MonoBehaviour
         var xSpacingRatio = graphRect.width / amountToCalculate;
         var ySpacingRatio = graphRect.height / maxPeepCount;
 
-        graphMaxValueReference.text = ((int)maxPeepCount).ToString();
-        graphMiddleValueReference.text = ((int)(maxPeepCount / 2)).ToString();
+        graphMaxValueReference.text = maxPeepCount.ToString();
+        graphMiddleValueReference.text = (maxPeepCount / 2).ToString();
 
         for (int i = 0; i < graphObjects.Count; i++)
         {
