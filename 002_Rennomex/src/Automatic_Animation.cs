@@ -47,9 +47,9 @@ public class Automatic_Animation : MonoBehaviour
     /// <summary>
     /// Local x maps to forward and local z to right, not Unity's usual x-right, z-forward.
     /// </summary>
-    Vector3 ToWorldSpace(Vector3 o)
+    Vector3 ToWorldSpace(Vector3 relative)
     {
-        return transform.forward * o.x + transform.right * o.z + transform.up * o.y + transform.position;
+        return transform.forward * relative.x + transform.right * relative.z + transform.up * relative.y + transform.position;
     }
 
     /// <summary>
