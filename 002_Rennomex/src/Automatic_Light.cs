@@ -80,9 +80,9 @@ public class Automatic_Light : MonoBehaviour
         Sync();
     }
 
-    static Vector3 GetPosFromID(int i)
+    static Vector3 GetPosFromID(int taskId)
     {
-        return Dude_Main.instance.nodes.Find(x => x.task == i).pos;
+        return Dude_Main.instance.nodes.Find(x => x.task == taskId).pos;
     }
 
     /// <summary>
