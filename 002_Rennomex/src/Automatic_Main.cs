@@ -9,25 +9,25 @@ public class Automatic_Main : MonoBehaviour
 {
     public class AutomatonWrapper
     {
-        public Automatic_Animation a;
-        public Class_info b;
+        public Automatic_Animation automaticAnimation;
+        public Class_info classInfo;
 
         public void Poke()
         {
-            if (a != null)
-                a.Poke();
+            if (automaticAnimation != null)
+                automaticAnimation.Poke();
 
-            if (b != null)
-                b.Poke(true);
+            if (classInfo != null)
+                classInfo.Poke(true);
         }
 
-        public AutomatonWrapper(Automatic_Animation a)
+        public AutomatonWrapper(Automatic_Animation automaticAnimation)
         {
-            this.a = a;
+            this.automaticAnimation = automaticAnimation;
         }
-        public AutomatonWrapper(Class_info b)
+        public AutomatonWrapper(Class_info classInfo)
         {
-            this.b = b;
+            this.classInfo = classInfo;
         }
     }
 
@@ -48,13 +48,13 @@ public class Automatic_Main : MonoBehaviour
         instance = this;
     }
 
-    public void Register(Automatic_Animation a)
+    public void Register(Automatic_Animation automaticAnimation)
     {
-        automatons.Add(new AutomatonWrapper(a));
+        automatons.Add(new AutomatonWrapper(automaticAnimation));
     }
-    public void Register(Class_info a)
+    public void Register(Class_info classInfo)
     {
-        automatons.Add(new AutomatonWrapper(a));
+        automatons.Add(new AutomatonWrapper(classInfo));
     }
 
     void Update()
