@@ -53,15 +53,15 @@ public class Animation_Atlas : MonoBehaviour
     /// Logs every blend nested two to seven levels deep; recursion stops past depth 7 so cyclic
     /// blend lists cannot overflow the stack.
     /// </summary>
-    static void DoDebug(Animation_Data.StoredData a, int i) // DBV Cruft
+    static void DoDebug(Animation_Data.StoredData animation, int depth) // DBV Cruft
     {
-        if (i > 7)
+        if (depth > 7)
             return;
 
-        if (i >= 2)
-            Debug.Log(a.name + " " + i);
+        if (depth >= 2)
+            Debug.Log(animation.name + " " + depth);
 
-        a.blends.ForEach(x => DoDebug(x, i + 1));
+        animation.blends.ForEach(x => DoDebug(x, depth + 1));
     }
 
     /// <summary>
@@ -81,9 +81,9 @@ public class Animation_Atlas : MonoBehaviour
             string[] parts = info[dataIndex].Split("/"[0]);
             // The name before any "/value" suffix is matched against names; names containing "|"
             // are blends and are excluded.
-            Animation_Data.StoredData a = data.animations.Find(k => k.name.ToLower().Contains(parts[0].ToLower()) && !k.name.Contains("|"));
+            Animation_Data.StoredData animation = data.animations.Find(k => k.name.ToLower().Contains(parts[0].ToLower()) && !k.name.Contains("|"));
 
-            if (a == null)
+            if (animation == null)
             {
                 Debug.LogError("ANIM: Could not find animation named: " + parts[0]);
                 dataIndex++;
@@ -92,7 +92,7 @@ public class Animation_Atlas : MonoBehaviour
 
             // The value takes a dot as decimal separator whatever the culture; malformed text
             // throws.
-            result.Add(new Animation_Data.RuntimeData(a, parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 1));
+            result.Add(new Animation_Data.RuntimeData(animation, parts.Length > 1 ? float.Parse(parts[1], System.Globalization.CultureInfo.InvariantCulture) : 1));
 
             dataIndex++;
         }
@@ -163,14 +163,14 @@ public class Animation_Atlas : MonoBehaviour
         MeshRenderer skMesh = dude.render.renderTop;
         MeshRenderer pantsMesh = dude.render.renderBot;
         
-        float f = Dude_Main.instance.threader.GetRandom();
+        float randomOffset = Dude_Main.instance.threader.GetRandom();
         MaterialPropertyBlock block = new MaterialPropertyBlock();
         skMesh.GetPropertyBlock(block);
-        block.SetFloat("_Offset", f);
+        block.SetFloat("_Offset", randomOffset);
         skMesh.SetPropertyBlock(block);
 
         pantsMesh.GetPropertyBlock(block);
-        block.SetFloat("_Offset", f);
+        block.SetFloat("_Offset", randomOffset);
         pantsMesh.SetPropertyBlock(block);
 
         SetDudeAnimation(dude);
