@@ -35,7 +35,7 @@ public class HelpfulMethods : MonoBehaviour
 		float total = 0; nodes.ForEach(y => total += y.weight);
 
 		//roll random that is in limits of total
-		float random = (float)(total * Dude_Main.instance.threader.GetRandom()), path = 0;
+		float random = total * Dude_Main.instance.threader.GetRandom(), path = 0;
 
 		//Return the value that lands into the chance range
 		WeightHelper<T> value = nodes.Find(y => { path += y.weight; return random <= path; });
