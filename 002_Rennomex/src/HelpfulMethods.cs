@@ -38,50 +38,50 @@ public class HelpfulMethods : MonoBehaviour
 		float random = total * Dude_Main.instance.threader.GetRandom(), path = 0;
 
 		//Return the value that lands into the chance range
-		WeightHelper<T> value = nodes.Find(y => { path += y.weight; return random <= path; });
+		WeightHelper<T> picked = nodes.Find(y => { path += y.weight; return random <= path; });
 
-		if(value == null)
+		if(picked == null)
 		{
 			Debug.Log(path.ToString() + " " + random.ToString() + " " + total.ToString());
 		}
 
-		return value.value;
+		return picked.value;
 	}
 	
 	//Draws a plane with its normal using debug lines
-	public static void DrawPlane(Vector3 position, Vector3 normal, Color color, Color color1) 
+	public static void DrawPlane(Vector3 position, Vector3 normal, Color color, Color normalColor) 
 	{
-		Vector3 v3, _1, _2;
-		v3 = new Vector3();
+		Vector3 halfDiagonal, corner1, corner2;
+		halfDiagonal = new Vector3();
 		// Picks a cross axis that is not parallel to the normal, so the cross product is not zero.
 		if (normal.normalized != Vector3.forward && normal.normalized != -Vector3.forward)
 		{
-			v3 = Vector3.Cross(normal, Vector3.forward).normalized * normal.magnitude;
+			halfDiagonal = Vector3.Cross(normal, Vector3.forward).normalized * normal.magnitude;
 		}
 		else
 		{
-			v3 = Vector3.Cross(normal, Vector3.up).normalized * normal.magnitude;
+			halfDiagonal = Vector3.Cross(normal, Vector3.up).normalized * normal.magnitude;
 		}
 
-		v3 *= 10f;
+		halfDiagonal *= 10f;
 
-		_1 = position + v3;
-		_2 = position - v3;
+		corner1 = position + halfDiagonal;
+		corner2 = position - halfDiagonal;
 
 		// A 90-degree turn about the normal gives the second diagonal, and the lines join into a
 		// diamond.
-		v3 = Quaternion.AngleAxis(90.0f, normal) * v3;
+		halfDiagonal = Quaternion.AngleAxis(90.0f, normal) * halfDiagonal;
 
-		Vector3 _3, _4;
-		_3 = position + v3;
-		_4 = position - v3;
+		Vector3 corner3, corner4;
+		corner3 = position + halfDiagonal;
+		corner4 = position - halfDiagonal;
 
-		Debug.DrawLine(_1, _2, color);
-		Debug.DrawLine(_3, _4, color);
-		Debug.DrawLine(_1, _3, color);
-		Debug.DrawLine(_3, _2, color);
-		Debug.DrawLine(_2, _4, color);
-		Debug.DrawLine(_4, _1, color);
-		Debug.DrawRay(position, normal, color1);
+		Debug.DrawLine(corner1, corner2, color);
+		Debug.DrawLine(corner3, corner4, color);
+		Debug.DrawLine(corner1, corner3, color);
+		Debug.DrawLine(corner3, corner2, color);
+		Debug.DrawLine(corner2, corner4, color);
+		Debug.DrawLine(corner4, corner1, color);
+		Debug.DrawRay(position, normal, normalColor);
 	}
 }
