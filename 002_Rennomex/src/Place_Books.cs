@@ -68,8 +68,8 @@ public class Place_Books : MonoBehaviour
 
         // Min and max are ordered so swapped inspector values still work; the upper bound is
         // excluded.
-        int a = Mathf.Min(minBooksOnSlot, maxBooksOnSlot);
-        int b = Mathf.Max(minBooksOnSlot, maxBooksOnSlot);
+        int minBooks = Mathf.Min(minBooksOnSlot, maxBooksOnSlot);
+        int maxBooks = Mathf.Max(minBooksOnSlot, maxBooksOnSlot);
 
         GameObject RandomBook()
         {
@@ -78,7 +78,7 @@ public class Place_Books : MonoBehaviour
 
         foreach (Vector3 pos in bookPositions)
         {
-            int booksOnSlot = Random.Range(a, b);
+            int booksOnSlot = Random.Range(minBooks, maxBooks);
             // Books are centred on the slot, from -(n-1)/2 to (n-1)/2; 4 books give offsets -1.5 to
             // 1.5 steps.
             for (float j = -(booksOnSlot - 1) / 2f; j <= (booksOnSlot - 1) / 2f; j++)
@@ -91,16 +91,16 @@ public class Place_Books : MonoBehaviour
 
     class MeshHelper
     {
-        public MeshHelper(MeshFilter rend, Material mat)
+        public MeshHelper(MeshFilter meshFilter, Material mat)
         {
-            renderers = new List<MeshFilter>();
-            renderers.Add(rend);
+            meshFilters = new List<MeshFilter>();
+            meshFilters.Add(meshFilter);
 
             this.mat = mat;
         }
 
         public Material mat;
-        public List<MeshFilter> renderers;
+        public List<MeshFilter> meshFilters;
     }
 
     /// <summary>
@@ -119,7 +119,7 @@ public class Place_Books : MonoBehaviour
             var potentialHelper = helpers.Find(n => n.mat == mat);
             if (potentialHelper != null)
             {
-                potentialHelper.renderers.Add(mesh);
+                potentialHelper.meshFilters.Add(mesh);
             }
             else
             {
@@ -127,10 +127,10 @@ public class Place_Books : MonoBehaviour
             }
         }
 
-        foreach (var aa in helpers)
+        foreach (var helper in helpers)
         {
-            if (aa == null) continue;
-            if (aa.mat == null) continue;
+            if (helper == null) continue;
+            if (helper.mat == null) continue;
 
             new GameObject().transform.SetParent(transform);
         }
