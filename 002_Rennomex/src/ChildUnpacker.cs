@@ -11,18 +11,18 @@ public class ChildUnpacker : MonoBehaviour {
     public void Unpack() {
         // Children are copied first because reparenting while enumerating a Transform changes the
         // collection.
-        List<Transform> list = new List<Transform>();
+        List<Transform> children = new List<Transform>();
 		foreach(Transform t in obj) {
-			list.Add(t);
+			children.Add(t);
 		}
-		foreach(Transform t in list) {
+		foreach(Transform t in children) {
             //move the children of matching parents up and remove the parent
 			if(t.name.Contains(removeParentsWithThisName)) {
-				List<Transform> l = new List<Transform>();
+				List<Transform> grandChildren = new List<Transform>();
 				foreach(Transform q in t) {
-					l.Add(q);
+					grandChildren.Add(q);
 				}
-				foreach(Transform q in l) {
+				foreach(Transform q in grandChildren) {
 					q.SetParent(obj);
 				}
 				// DestroyImmediate is used because this runs in edit mode, where Destroy is not
@@ -34,13 +34,13 @@ public class ChildUnpacker : MonoBehaviour {
 
     public void DoRight() {
         // FindObjectsOfTypeAll also returns inactive objects and assets, not just scene objects.
-        foreach (Transform tra in UnityEngine.Resources.FindObjectsOfTypeAll<GameObject>().Where(obj => obj.name.Contains(righterName)).Select(x => x.transform)) {
+        foreach (Transform tra in UnityEngine.Resources.FindObjectsOfTypeAll<GameObject>().Where(x => x.name.Contains(righterName)).Select(x => x.transform)) {
             if (tra != null) {
-                List<Transform> list = new List<Transform>();
+                List<Transform> children = new List<Transform>();
                 foreach(Transform t in tra) {
-                    list.Add(t);
+                    children.Add(t);
                 }
-                foreach (Transform t in list) {
+                foreach (Transform t in children) {
                     // Children whose name contains an ignore string stay and are destroyed with
                     // the parent.
                     if (!ignoreStr.Exists(s => t.name.Contains(s))) {
