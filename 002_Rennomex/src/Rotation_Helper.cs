@@ -8,8 +8,8 @@ public class Rotation_Helper : MonoBehaviour {
 	public void LookAtTarget() {
 		// Replacing the target's height with each object's own y turns it only around the vertical
 		// axis.
-		Vector3 Flatten(Vector3 d, float e) {
-			return new Vector3(d.x, e, d.z);
+		Vector3 Flatten(Vector3 point, float height) {
+			return new Vector3(point.x, height, point.z);
 		}
 		if (objects != null) {
 			foreach (Transform t in objects) {
