@@ -29,14 +29,14 @@ public class Debug_FastFoward : MonoBehaviour
     /// <summary>
     /// Time scale from incoming data, kept at 0.1 or above.
     /// </summary>
-    private float realTime { get { return Incoming_Data.instance.timeScale > 0.1f ? Incoming_Data.instance.timeScale : 0.1f; } }
+    private float incomingTimeScale { get { return Incoming_Data.instance.timeScale > 0.1f ? Incoming_Data.instance.timeScale : 0.1f; } }
 
     void Update()
     {
         // Releasing a hold key returns to the incoming data time scale.
         if (Input.GetKeyUp(holdForFastTime) || Input.GetKeyUp(holdForSlowTime))
         {
-            Time.timeScale = realTime;
+            Time.timeScale = incomingTimeScale;
         }
 
         if (Input.GetKey(holdForFastTime))
