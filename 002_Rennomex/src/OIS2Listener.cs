@@ -152,7 +152,7 @@ public class OIS2Listener : MonoBehaviour
         return request;
     }
 
-    private YearData MakeYearDataRequestBody(int startIndex, int BatchSize)
+    private YearData MakeYearDataRequestBody(int startIndex, int batchSize)
     {
         YearDataFilter filter = new YearDataFilter();
         // Needs academicYear to be loaded first; otherwise this throws.
@@ -164,7 +164,7 @@ public class OIS2Listener : MonoBehaviour
 
         return new YearData()
         {
-            filter = filter, start = startIndex, take = BatchSize
+            filter = filter, start = startIndex, take = batchSize
         };
     }
 }
