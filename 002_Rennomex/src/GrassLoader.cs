@@ -93,13 +93,13 @@ public class GrassLoader : MonoBehaviour
         {
             this.grassElementIndexes = grassElementIndexes;
         }
-        public grassCell(grassCell x)
+        public grassCell(grassCell other)
         {
-            grassElementIndexes = new uint[x.grassElementIndexes.Length];
+            grassElementIndexes = new uint[other.grassElementIndexes.Length];
 
-            for (int i = 0; i < x.grassElementIndexes.Length; i++)
+            for (int i = 0; i < other.grassElementIndexes.Length; i++)
             {
-                grassElementIndexes[i] = x.grassElementIndexes[i];
+                grassElementIndexes[i] = other.grassElementIndexes[i];
             }
         }
     };
@@ -213,7 +213,7 @@ public class GrassLoader : MonoBehaviour
         }
 
         //Segregate the lists into grassCells with a maximum count of 512
-        List<grassCell> gCellPoints = new List<grassCell>();
+        List<grassCell> grassCells = new List<grassCell>();
         Dictionary<int, List<int>> tileSegregatedCells = new Dictionary<int, List<int>>();
         foreach (KeyValuePair<int, List<int>> item in grassTilemap)
         {
@@ -226,13 +226,13 @@ public class GrassLoader : MonoBehaviour
             {
                 // Example: a tile with 1100 blades yields three cells holding 512, 512 and 76
                 // blades, the last padded with 76 real slots and 436 zeros.
-                uint[] temporaryHolder = new uint[512];
+                uint[] cellSlots = new uint[512];
 
-                for (int i = 0; i < temporaryHolder.Length; i++)
+                for (int i = 0; i < cellSlots.Length; i++)
                 {
                     if (tileConvertibleToCells.Count > 0)
                     {
-                        temporaryHolder[i] = (uint)tileConvertibleToCells[0];//Get the first element in the list
+                        cellSlots[i] = (uint)tileConvertibleToCells[0];//Get the first element in the list
                         // RemoveAt(0) shifts the list each time, so this step is quadratic in the
                         // tile's blade count.
                         tileConvertibleToCells.RemoveAt(0);
@@ -240,12 +240,12 @@ public class GrassLoader : MonoBehaviour
                     }
                     else
                     {
-                        temporaryHolder[i] = 0;
+                        cellSlots[i] = 0;
                     }
                 }
 
-                gCellPoints.Add(new grassCell(temporaryHolder));
-                tileIndexes.Add(gCellPoints.Count - 1);
+                grassCells.Add(new grassCell(cellSlots));
+                tileIndexes.Add(grassCells.Count - 1);
             }
 
             tileSegregatedCells.Add(item.Key, tileIndexes);
@@ -261,9 +261,9 @@ public class GrassLoader : MonoBehaviour
                     int tileIndex = GetTileIndex(pos);
                     if (tileSegregatedCells.ContainsKey(tileIndex))
                     {
-                        foreach (int item in tileSegregatedCells[tileIndex])
+                        foreach (int cellIndex in tileSegregatedCells[tileIndex])
                         {
-                            grassCell cell = gCellPoints[item];
+                            grassCell cell = grassCells[cellIndex];
                             Vector3 averagePos = Vector3.zero;
                             float count = 0;
                             foreach (uint grassIndex in cell.grassElementIndexes)
@@ -287,13 +287,13 @@ public class GrassLoader : MonoBehaviour
         }
 
         //Save all data, start by converting all of the tileindexes to cell indexes
-        cellCount = gCellPoints.Count;
+        cellCount = grassCells.Count;
         // Flattened as cell i, slot j at j + i * 512, matching the 512-uint stride of
         // grassCellBuffer.
         uint[] bufferedOutData = new uint[cellCount * 512];
         for (int i = 0; i < cellCount; i++)
         {
-            grassCell cell = gCellPoints[i];
+            grassCell cell = grassCells[i];
             for (int j = 0; j < 512; j++)
             {
                 bufferedOutData[j + i * 512] = cell.grassElementIndexes[j];
@@ -454,12 +454,12 @@ public class GrassLoader : MonoBehaviour
     void UpdateCullBuffer()
     {
         //Culling data
-        Camera c = Camera.main;
+        Camera mainCamera = Camera.main;
 
         // The frustum planes come from the rows of the view-projection matrix: row 3 plus or minus
         // rows 0 and 1. Near and far are left out; distance limits are handled in the shader.
-        Matrix4x4 viewProj = c.projectionMatrix * c.worldToCameraMatrix;
-        Vector3[] normal_sign = new Vector3[4];
+        Matrix4x4 viewProj = mainCamera.projectionMatrix * mainCamera.worldToCameraMatrix;
+        Vector3[] planeNormals = new Vector3[4];
 
         float[] outNormals = new float[12];
 
@@ -468,33 +468,33 @@ public class GrassLoader : MonoBehaviour
         normal.x = viewProj.m30 + viewProj.m00;
         normal.y = viewProj.m31 + viewProj.m01;
         normal.z = viewProj.m32 + viewProj.m02;
-        normal_sign[0] = normal;
+        planeNormals[0] = normal;
         //right
         normal.x = viewProj.m30 - viewProj.m00;
         normal.y = viewProj.m31 - viewProj.m01;
         normal.z = viewProj.m32 - viewProj.m02;
-        normal_sign[1] = normal;
+        planeNormals[1] = normal;
         //up
         normal.x = viewProj.m30 + viewProj.m10;
         normal.y = viewProj.m31 + viewProj.m11;
         normal.z = viewProj.m32 + viewProj.m12;
-        normal_sign[2] = normal;
+        planeNormals[2] = normal;
         //down
         normal.x = viewProj.m30 - viewProj.m10;
         normal.y = viewProj.m31 - viewProj.m11;
         normal.z = viewProj.m32 - viewProj.m12;
-        normal_sign[3] = normal;
+        planeNormals[3] = normal;
 
         // Packed as all x components, then all y, then all z, four per group, for the shader to
         // read as columns.
         for (int i = 0; i < 4; ++i)
         {
-            outNormals[i] = normal_sign[i].x;
-            outNormals[i + 4] = normal_sign[i].y;
-            outNormals[i + 8] = normal_sign[i].z;
+            outNormals[i] = planeNormals[i].x;
+            outNormals[i + 4] = planeNormals[i].y;
+            outNormals[i + 8] = planeNormals[i].z;
         }
 
-        cullShader.SetFloats("cameraPos", new float[] { c.transform.position.x, c.transform.position.y, c.transform.position.z });
+        cullShader.SetFloats("cameraPos", new float[] { mainCamera.transform.position.x, mainCamera.transform.position.y, mainCamera.transform.position.z });
         cullShader.SetInt("doOcclusion", doOcclusionCulling ? 1 : 0);
         cullShader.SetFloats("cameraFrustumNormals", outNormals);
 
@@ -510,8 +510,8 @@ public class GrassLoader : MonoBehaviour
         {
             // Example: 300 cells over 64-thread groups gives 5 groups; the per-blade path uses
             // 1024-thread groups.
-            int xKenels = Mathf.CeilToInt(cellCount / 64f);
-            cullShader.Dispatch(1, xKenels, 1, 1);
+            int threadGroupsX = Mathf.CeilToInt(cellCount / 64f);
+            cullShader.Dispatch(1, threadGroupsX, 1, 1);
             // The number of visible cells becomes the X group count, so one convert group runs per
             // visible cell.
             ComputeBuffer.CopyCount(cellWorkBuffer, convertSizeBuffer, 0);//Setup buffer size for buffer conver
@@ -519,8 +519,8 @@ public class GrassLoader : MonoBehaviour
         }
         else
         {
-            int xKernels = Mathf.CeilToInt(elementCount / 1024f);
-            cullShader.Dispatch(0, xKernels, 1, 1);
+            int threadGroupsX = Mathf.CeilToInt(elementCount / 1024f);
+            cullShader.Dispatch(0, threadGroupsX, 1, 1);
         }
         // Offset 4 bytes is the instance-count slot of the draw arguments; slot 0 keeps the mesh
         // index count.
