@@ -22,7 +22,7 @@ public class Grass_Pooler : MonoBehaviour
     public int loadedGrassCount;
     public class GrassObject
     {
-        public GameObject obj;
+        public GameObject pooledObject;
         public Vector3 position;
         public Quaternion rotation;
         public GrassObject(Vector3 pos)
@@ -38,26 +38,26 @@ public class Grass_Pooler : MonoBehaviour
         /// 0 is unloaded, 1 is loaded and kept this frame, 2 is loaded and requested again.
         /// </summary>
         public int status;
-        public GrassCell(GrassObject o)
+        public GrassCell(GrassObject grassObject)
         {
-            list = new List<GrassObject>() { o };
+            list = new List<GrassObject>() { grassObject };
             status = 0;
         }
         public void LoadIn(FastObjectPool<GameObject> pool)
         {
             list.ForEach(g =>
             {
-                g.obj = pool.TakeFromPool();
-                g.obj.transform.position = g.position;
-                g.obj.transform.rotation = g.rotation;
+                g.pooledObject = pool.TakeFromPool();
+                g.pooledObject.transform.position = g.position;
+                g.pooledObject.transform.rotation = g.rotation;
             });
         }
         public void LoadOut(FastObjectPool<GameObject> pool)
         {
             list.ForEach(g =>
             {
-                pool.PutBackToPool(g.obj);
-                g.obj = null;
+                pool.PutBackToPool(g.pooledObject);
+                g.pooledObject = null;
             });
         }
     }
@@ -77,9 +77,9 @@ public class Grass_Pooler : MonoBehaviour
     {
         instance = this;
     }
-    Vector2 Flatten(Vector3 a)
+    Vector2 Flatten(Vector3 position)
     {
-        return new Vector2(a.x, a.z);
+        return new Vector2(position.x, position.z);
     }
 
     Vector2 GetKey(Vector3 pos)
@@ -88,16 +88,16 @@ public class Grass_Pooler : MonoBehaviour
         // cellSize 2 gives key -2, the same as x = -1.
         return new Vector2(pos.x - pos.x % cellSize, pos.z - pos.z % cellSize);
     }
-    void AddGrassObject(GrassObject o)
+    void AddGrassObject(GrassObject grassObject)
     {
-        Vector2 key = GetKey(o.position);
+        Vector2 key = GetKey(grassObject.position);
         if (grassStorage.ContainsKey(key))
         {
-            grassStorage[key].list.Add(o);
+            grassStorage[key].list.Add(grassObject);
         }
         else
         {
-            grassStorage.Add(key, new GrassCell(o));
+            grassStorage.Add(key, new GrassCell(grassObject));
         }
     }
     public void Setup()
