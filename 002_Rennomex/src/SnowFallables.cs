@@ -80,7 +80,7 @@ public class SnowFallables : MonoBehaviour
         update = false;
 
         snowFallable[] snowFallables = new snowFallable[snowFallableCount];
-        int doGroup = snowFallableCount * 2;
+        int tries = snowFallableCount * 2;
         for (int i = 0; i < snowFallableCount; i++)
         {
             Vector3 newPos = textureOffset + new Vector3(UnityEngine.Random.Range(0, textureSideLength), 0, UnityEngine.Random.Range(0, textureSideLength));
@@ -88,8 +88,8 @@ public class SnowFallables : MonoBehaviour
             // Spawns between the sampled ground height and 20. Ground is clamped to at most 10, so
             // the random range stays ordered.
             snowFallables[i] = new snowFallable(newPos + (Vector3.up * UnityEngine.Random.Range(heightCloseToPos, 20)));
-            doGroup--;
-            if (doGroup <= 0)
+            tries--;
+            if (tries <= 0)
             {
                 Debug.Log("AAA");
                 return;
@@ -191,17 +191,17 @@ public class SnowFallables : MonoBehaviour
     /// </summary>
     private int PosToHeightMapIndex(Vector3 pos)
     {
-        Vector3 targ = pos - textureOffset;
-        targ = (targ / textureSideLength) * textureResolution;
-        int targInd = Mathf.FloorToInt(targ.x) + (Mathf.FloorToInt(targ.z) * textureResolution);
+        Vector3 texelPos = pos - textureOffset;
+        texelPos = (texelPos / textureSideLength) * textureResolution;
+        int texelIndex = Mathf.FloorToInt(texelPos.x) + (Mathf.FloorToInt(texelPos.z) * textureResolution);
         // Out-of-range positions fall back to texel 0 instead of throwing.
-        if (targInd < 0 || targInd >= (textureResolution * textureResolution))
+        if (texelIndex < 0 || texelIndex >= (textureResolution * textureResolution))
         {
             return 0;
         }
         else
         {
-            return targInd;
+            return texelIndex;
         }
     }
 
@@ -220,7 +220,7 @@ public class SnowFallables : MonoBehaviour
         {
             float sideStep = textureSideLength / textureResolution;
 
-            float GetDistAtCoord(Vector3 coord)
+            float GetHeightAtCoord(Vector3 coord)
             {
                 RaycastHit hit;
                 // Casts down from 100 units above the grid point, so ground higher than that is
@@ -237,16 +237,16 @@ public class SnowFallables : MonoBehaviour
             {
                 for (int col = 0; col < textureResolution; col++)
                 {
-                    int cnt = col + row * textureResolution;
-                    float val = GetDistAtCoord(textureOffset + (((Vector3.forward * row) + (Vector3.right * col)) * sideStep));
+                    int index = col + row * textureResolution;
+                    float height = GetHeightAtCoord(textureOffset + (((Vector3.forward * row) + (Vector3.right * col)) * sideStep));
                     // Maps -10..10 onto 0..1, so 0 becomes 0.5.
-                    float val_ = ((1 + (val / 10)) / 2);
-                    heightArray[cnt] = new Color(val_, 0, 0, 1);
+                    float encodedHeight = ((1 + (height / 10)) / 2);
+                    heightArray[index] = new Color(encodedHeight, 0, 0, 1);
 
                     // The mask also replaces the values in heightArray, so a later bake sees only
                     // -10 or 10.
                     if (test3)
-                        heightArray[cnt] = (val > heightCut) ? Color.black : Color.white;
+                        heightArray[index] = (height > heightCut) ? Color.black : Color.white;
                 }
             }
         }
@@ -268,10 +268,10 @@ public class SnowFallables : MonoBehaviour
 
         // Side planes come from rows of the view-projection matrix: row3 plus or minus row0 gives
         // left and right, and row1 gives bottom and top. Near and far planes are not sent.
-        Matrix4x4 worldMat = cam.projectionMatrix * cam.worldToCameraMatrix;
-        Vector4 row0 = worldMat.GetRow(0);
-        Vector4 row1 = worldMat.GetRow(1);
-        Vector4 row3 = worldMat.GetRow(3);
+        Matrix4x4 viewProj = cam.projectionMatrix * cam.worldToCameraMatrix;
+        Vector4 row0 = viewProj.GetRow(0);
+        Vector4 row1 = viewProj.GetRow(1);
+        Vector4 row3 = viewProj.GetRow(3);
 
         // Only xyz of each plane is kept, and the w term is dropped.
         Vector3[] plane = new Vector3[4];
@@ -280,17 +280,17 @@ public class SnowFallables : MonoBehaviour
         plane[2] = (row3 + row1);
         plane[3] = row3 - row1;
 
-        float[] arr = new float[plane.Length * 3];
+        float[] normalComponents = new float[plane.Length * 3];
         for (int i = 0; i < plane.Length; i++)
         {
             // Stored component by component: all x values at 0-3, y at 4-7, z at 8-11.
-            arr[i] = plane[i].x;
-            arr[i + 4] = plane[i].y;
-            arr[i + 8] = plane[i].z;
+            normalComponents[i] = plane[i].x;
+            normalComponents[i + 4] = plane[i].y;
+            normalComponents[i + 8] = plane[i].z;
         }
 
         logicAndCullComputeShader.SetFloats("cameraPos", new float[] { cam.transform.position.x, cam.transform.position.y, cam.transform.position.z });
-        logicAndCullComputeShader.SetFloats("cameraFrustumNormals", arr);
+        logicAndCullComputeShader.SetFloats("cameraFrustumNormals", normalComponents);
     }
 
     private void RunSnowFallables()
@@ -346,17 +346,17 @@ public class SnowFallables : MonoBehaviour
 
         if (test2)
         {
-            Vector3 a = textureOffset;
-            Vector3 b = (textureOffset + (Vector3.right * textureSideLength) + (Vector3.forward * textureSideLength));
-            Vector3 c = (textureOffset + (Vector3.forward * textureSideLength));
-            Vector3 d = (textureOffset + (Vector3.right * textureSideLength));
+            Vector3 origin = textureOffset;
+            Vector3 farCorner = (textureOffset + (Vector3.right * textureSideLength) + (Vector3.forward * textureSideLength));
+            Vector3 forwardCorner = (textureOffset + (Vector3.forward * textureSideLength));
+            Vector3 rightCorner = (textureOffset + (Vector3.right * textureSideLength));
 
-            Debug.DrawLine(a, b, Color.red);
-            Debug.DrawLine(b, c, Color.red);
-            Debug.DrawLine(c, d, Color.red);
-            Debug.DrawLine(a, d, Color.red);
+            Debug.DrawLine(origin, farCorner, Color.red);
+            Debug.DrawLine(farCorner, forwardCorner, Color.red);
+            Debug.DrawLine(forwardCorner, rightCorner, Color.red);
+            Debug.DrawLine(origin, rightCorner, Color.red);
 
-            Debug.DrawRay(a, Vector3.up * 10, Color.red);
+            Debug.DrawRay(origin, Vector3.up * 10, Color.red);
         }
     }
 
