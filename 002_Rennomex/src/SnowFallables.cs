@@ -129,7 +129,7 @@ public class SnowFallables : MonoBehaviour
 
         // Indirect args
         //The number of indices
-        arguments[0] = (fallableMesh != null) ? (uint)fallableMesh.GetIndexCount(0) : 0;
+        arguments[0] = (fallableMesh != null) ? fallableMesh.GetIndexCount(0) : 0;
 
         //Number of instances
         arguments[1] = (uint)snowFallables.Length;
