@@ -69,8 +69,8 @@ public class RainFallables : MonoBehaviour {
         int tries = rainFallableCount * 2;
         for (int i = 0; i < rainFallableCount; i++) {
             Vector3 rainFallablePos = textureOffset + new Vector3(Random.Range(0f, textureSideLength), 0, Random.Range(0f, textureSideLength));
-            float randomHeight = GetHeightAtPosition(rainFallablePos);
-            rainFallables[i] = new rainFallable(rainFallablePos + Vector3.up * Random.Range(randomHeight, 20f));
+            float groundHeight = GetHeightAtPosition(rainFallablePos);
+            rainFallables[i] = new rainFallable(rainFallablePos + Vector3.up * Random.Range(groundHeight, 20f));
             tries--;
             if (tries <= 0) {
                 Debug.Log("AAA"); return;
@@ -78,8 +78,8 @@ public class RainFallables : MonoBehaviour {
         }
 
         if (test1) {
-            foreach (rainFallable snow in rainFallables) {
-                Debug.DrawRay(snow.pos, Vector3.up, Color.white, 10f);
+            foreach (rainFallable drop in rainFallables) {
+                Debug.DrawRay(drop.pos, Vector3.up, Color.white, 10f);
             }
         }
 
@@ -154,14 +154,14 @@ public class RainFallables : MonoBehaviour {
     /// Rounds down, and any index outside the map falls back to 0, the first pixel's height.
     /// </summary>
     int PosToHeightMapIndex(Vector3 pos) {
-        Vector3 new_Pos = pos - textureOffset;
-        new_Pos = new_Pos / textureSideLength * textureResolution;
-        int first_Index = Mathf.FloorToInt(new_Pos.x) + Mathf.FloorToInt(new_Pos.z) * textureResolution;
-        if (first_Index < 0 || first_Index >= textureResolution * textureResolution) {
+        Vector3 texelPos = pos - textureOffset;
+        texelPos = texelPos / textureSideLength * textureResolution;
+        int texelIndex = Mathf.FloorToInt(texelPos.x) + Mathf.FloorToInt(texelPos.z) * textureResolution;
+        if (texelIndex < 0 || texelIndex >= textureResolution * textureResolution) {
             return 0;
         }
 
-        return first_Index;
+        return texelIndex;
     }
 
     float GetHeightAtPosition(Vector3 pos) {
@@ -178,20 +178,20 @@ public class RainFallables : MonoBehaviour {
         genHeight = false;
         heightArray = new Color[textureResolution * textureResolution];
         // World units per texel; example: side 100 at resolution 256 is about 0.39.
-        float mapToHeight = textureSideLength / textureResolution;
+        float texelSize = textureSideLength / textureResolution;
 
         for (int z = 0; z < textureResolution; z++) {
             for (int x = 0; x < textureResolution; x++) {
                 int index = x + z * textureResolution;
                 //Step 1 - RayCast from this position
                 //Step 2 - Find hit
-                float dist = GetDistAtCoord(textureOffset + ((Vector3.forward * z + Vector3.right * x) * mapToHeight));
+                float height = GetHeightAtCoord(textureOffset + ((Vector3.forward * z + Vector3.right * x) * texelSize));
                 // Maps a height in -10..10 to 0..1 so it fits a colour channel; example: 5 gives
                 // 0.75.
-                float remapped = (dist / 10 + 1) / 2;
+                float remapped = (height / 10 + 1) / 2;
                 heightArray[index] = new Color(remapped, 0f, 0f, 1f);
                 //Step 3 - Return the hit as a color
-                if (test3) { heightArray[index] = dist > heightCut ? Color.black : Color.white; }
+                if (test3) { heightArray[index] = height > heightCut ? Color.black : Color.white; }
             }
         }
 
@@ -200,7 +200,7 @@ public class RainFallables : MonoBehaviour {
         heightTexture.Apply();
 
         //Local function to get position
-        float GetDistAtCoord(Vector3 coord) {
+        float GetHeightAtCoord(Vector3 coord) {
             // Casts down from 100 above, so surfaces higher than that are missed; a miss reads as
             // -10.
             if (Physics.Raycast(coord + Vector3.up * 100, -Vector3.up, out RaycastHit hit, float.PositiveInfinity)) {
@@ -214,26 +214,26 @@ public class RainFallables : MonoBehaviour {
         Camera cam = Camera.main; //Always run from the main camera :D !
         // Clip planes come from rows of the view-projection matrix: left, right, bottom, top, in
         // that order.
-        var mat = cam.projectionMatrix * cam.worldToCameraMatrix;
+        var viewProj = cam.projectionMatrix * cam.worldToCameraMatrix;
         Vector3[] normals = new Vector3[4];
         float[] normalsFloats = new float[12];
 
         Vector3 normal;
-        normal.x = mat.m30 + mat.m00;
-        normal.y = mat.m31 + mat.m01;
-        normal.z = mat.m32 + mat.m02;
+        normal.x = viewProj.m30 + viewProj.m00;
+        normal.y = viewProj.m31 + viewProj.m01;
+        normal.z = viewProj.m32 + viewProj.m02;
         normals[0] = normal;
-        normal.x = mat.m30 - mat.m00;
-        normal.y = mat.m31 - mat.m01;
-        normal.z = mat.m32 - mat.m02;
+        normal.x = viewProj.m30 - viewProj.m00;
+        normal.y = viewProj.m31 - viewProj.m01;
+        normal.z = viewProj.m32 - viewProj.m02;
         normals[1] = normal;
-        normal.x = mat.m30 + mat.m10;
-        normal.y = mat.m31 + mat.m11;
-        normal.z = mat.m32 + mat.m12;
+        normal.x = viewProj.m30 + viewProj.m10;
+        normal.y = viewProj.m31 + viewProj.m11;
+        normal.z = viewProj.m32 + viewProj.m12;
         normals[2] = normal;
-        normal.x = mat.m30 - mat.m10;
-        normal.y = mat.m31 - mat.m11;
-        normal.z = mat.m32 - mat.m12;
+        normal.x = viewProj.m30 - viewProj.m10;
+        normal.y = viewProj.m31 - viewProj.m11;
+        normal.z = viewProj.m32 - viewProj.m12;
         normals[3] = normal;
 
         // Stored as all X, then all Y, then all Z, so the shader can read four planes per
@@ -291,16 +291,16 @@ public class RainFallables : MonoBehaviour {
 
         //The walls of our height culling
         if (test2) {
-            Vector3 a = textureOffset;
-            Vector3 b = textureOffset + Vector3.right * textureSideLength + Vector3.forward * textureSideLength;
-            Vector3 c = textureOffset + Vector3.forward * textureSideLength;
-            Vector3 d = textureOffset + Vector3.right * textureSideLength;
-            Debug.DrawLine(a, b, Color.red);
-            Debug.DrawLine(b, c, Color.red);
-            Debug.DrawLine(d, a, Color.red);
-            Debug.DrawLine(c, d, Color.red);
+            Vector3 origin = textureOffset;
+            Vector3 farCorner = textureOffset + Vector3.right * textureSideLength + Vector3.forward * textureSideLength;
+            Vector3 forwardCorner = textureOffset + Vector3.forward * textureSideLength;
+            Vector3 rightCorner = textureOffset + Vector3.right * textureSideLength;
+            Debug.DrawLine(origin, farCorner, Color.red);
+            Debug.DrawLine(farCorner, forwardCorner, Color.red);
+            Debug.DrawLine(rightCorner, origin, Color.red);
+            Debug.DrawLine(forwardCorner, rightCorner, Color.red);
 
-            Debug.DrawRay(a, Vector3.up * 10, Color.red);
+            Debug.DrawRay(origin, Vector3.up * 10, Color.red);
         }
     }
 
