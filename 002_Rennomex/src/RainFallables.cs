@@ -167,8 +167,7 @@ public class RainFallables : MonoBehaviour {
     float GetHeightAtPosition(Vector3 pos) {
         int index = PosToHeightMapIndex(pos);
         // Undoes the bake's remap; example: red 0.75 gives (1.5 - 1) * 10 = 5.
-        float height = (heightArray[index].r * 2f - 1f) * 10; //Heights are designed to go fromm -0 to 1, then be expanded. Textures dont support a whole lot  of data, so we rely on this.
-        return height;
+        return (heightArray[index].r * 2f - 1f) * 10; //Heights are designed to go fromm -0 to 1, then be expanded. Textures dont support a whole lot  of data, so we rely on this.
     }
     public float t1 = 1;
     public float t3 = 1;
