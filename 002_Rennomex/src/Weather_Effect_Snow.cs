@@ -66,12 +66,12 @@ public class Weather_Effect_Snow : WeatherEffect {
     /// Pixel coordinates of footprints queued since the last frame; filled by AddSnowUpdate and
     /// emptied by Update.
     /// </summary>
-    List<Vector2> colorInts = new List<Vector2>();
+    List<Vector2> footprintPixels = new List<Vector2>();
 
     private Vector3 snowPos;
     private Vector3 snowSize;
     private int texWidth;
-    private Texture2D temmp;
+    private Texture2D walkTextureCopy;
 
     void Awake() {
         instance = this;
@@ -158,9 +158,9 @@ public class Weather_Effect_Snow : WeatherEffect {
         // only shows that frame's steps. Workers add steps meanwhile, so they are taken out under
         // the lock.
         Vector2[] steps;
-        lock (colorInts) { steps = colorInts.ToArray(); colorInts.Clear(); }
-        foreach (Vector2 col in steps) {
-            dudeFrameWalkTexture.SetPixel((int)col.x, (int)col.y, Color.red);
+        lock (footprintPixels) { steps = footprintPixels.ToArray(); footprintPixels.Clear(); }
+        foreach (Vector2 pixel in steps) {
+            dudeFrameWalkTexture.SetPixel((int)pixel.x, (int)pixel.y, Color.red);
         }
 
         dudeFrameWalkTexture.Apply();
@@ -169,8 +169,8 @@ public class Weather_Effect_Snow : WeatherEffect {
 
 
         // The black reset is not uploaded here; it reaches the GPU with next frame's Apply.
-        foreach (Vector2 col in steps) {
-            dudeFrameWalkTexture.SetPixel((int)col.x, (int)col.y, Color.black);
+        foreach (Vector2 pixel in steps) {
+            dudeFrameWalkTexture.SetPixel((int)pixel.x, (int)pixel.y, Color.black);
         }
     }
 
@@ -190,8 +190,8 @@ public class Weather_Effect_Snow : WeatherEffect {
         if (traksEnabled) Graphics.Blit(snowFallTexture, temp);
         if (traksEnabled) Graphics.Blit(temp, snowFallTexture, batchDrawMaterial); //these kind of blits copy the tex and run the shader on it.
 
-        if (temmp == null) temmp = new Texture2D(dudeFrameWalkTexture.width, dudeFrameWalkTexture.height);
-        Graphics.CopyTexture(dudeFrameWalkTexture, temmp);
+        if (walkTextureCopy == null) walkTextureCopy = new Texture2D(dudeFrameWalkTexture.width, dudeFrameWalkTexture.height);
+        Graphics.CopyTexture(dudeFrameWalkTexture, walkTextureCopy);
 
         //Effect 2 - Draw snow falling
         fallMaterial.SetFloat("_Chance", fallChance); //Chance that the effect runs
@@ -204,24 +204,24 @@ public class Weather_Effect_Snow : WeatherEffect {
     }
 
     // Original Co-ordinate spot -> To word space -> Word space to local space. Dude moves, the map has to move
-    public void AddSnowUpdate(Vector3 Ppos) { //Given a position ^.
-        Vector3 pos = Ppos;
+    public void AddSnowUpdate(Vector3 worldPos) { //Given a position ^.
+        Vector3 pos = worldPos;
         int firstIndex = GetFirstIndex(ref pos);
 
         if (firstIndex < 0) {
             return;
         }
 
-        lock (colorInts) {
-            colorInts.Add(new Vector2(pos.x, pos.z));
+        lock (footprintPixels) {
+            footprintPixels.Add(new Vector2(pos.x, pos.z));
         }
     }
 
-    private Vector3 ConvertToLocalRange(Vector3 a) {
+    private Vector3 ConvertToLocalRange(Vector3 worldPos) {
         // Shifts by half of snowRange on X and Z, then divides, so the result is in snowRange
         // units.
         Vector3 offset = (Vector3.right + Vector3.forward) * snowRange / 2;
-        return (a - snowPos - offset) / snowRange;
+        return (worldPos - snowPos - offset) / snowRange;
     }
 
     /// <summary>
