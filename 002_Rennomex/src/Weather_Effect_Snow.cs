@@ -266,8 +266,6 @@ public class Weather_Effect_Snow : WeatherEffect {
         // Example: pos.x 25 on a side of 50 with width 1024 gives pixel 512; pos is left in pixels
         // for the caller.
         pos = (pos / scaledWidth) * width;
-        int firstIndex = Mathf.FloorToInt(pos.x) + Mathf.FloorToInt(pos.z) * width;
-
-        return firstIndex;
+        return Mathf.FloorToInt(pos.x) + Mathf.FloorToInt(pos.z) * width;
     }
 }
