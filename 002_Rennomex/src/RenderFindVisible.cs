@@ -23,10 +23,10 @@ public class RenderFindVisible : MonoBehaviour
     Plane basePlane;
     private void Start()
     {
-        GameObject g = new GameObject();
-        g.transform.name = "Occlusion_camera";
-        g.transform.SetParent(Camera.main.transform);
-        Camera newCam = g.AddComponent(typeof(Camera)) as Camera;
+        GameObject cameraObject = new GameObject();
+        cameraObject.transform.name = "Occlusion_camera";
+        cameraObject.transform.SetParent(Camera.main.transform);
+        Camera newCam = cameraObject.AddComponent(typeof(Camera)) as Camera;
         // CopyFrom also copies targetTexture and depth, which is why both are reassigned below.
         newCam.CopyFrom(Camera.main);
         newCam.clearFlags = CameraClearFlags.SolidColor;
@@ -69,8 +69,8 @@ public class RenderFindVisible : MonoBehaviour
                 {
                     // Pixel coordinates are in rt space and only match cam's screen space while
                     // cam renders into rt.
-                    Ray rr = cam.ScreenPointToRay(new Vector3(x, y, 0));
-                    Vector3 dir = rr.direction;
+                    Ray ray = cam.ScreenPointToRay(new Vector3(x, y, 0));
+                    Vector3 dir = ray.direction;
                     // Depth is encoded in the blue channel as a 0..1 fraction of correctRange.
                     // Example: b 0.5 with range 750 places the point 375 units along the ray.
                     float range = (invert ? 1 - col.b : col.b) * correctRange;
@@ -83,9 +83,9 @@ public class RenderFindVisible : MonoBehaviour
                     if (planeFallBack)
                     {
                         float rayCameraDistance = 0f;
-                        if (basePlane.Raycast(rr, out rayCameraDistance))
+                        if (basePlane.Raycast(ray, out rayCameraDistance))
                         {
-                            correctedPos = rr.GetPoint(rayCameraDistance);
+                            correctedPos = ray.GetPoint(rayCameraDistance);
                         }
                     }
                     if (debugOut)
