@@ -43,7 +43,7 @@ public class Threading_System
 	
 	//Adding a task means you have a method where you setup your chores and
 	//a method that is ran if there is a complete stage where no thread have any chores left
-	public void AddTask(Threading_System.Task t)
+	public void AddTask(Threading_System.Task task)
 	{
 		//Lock a temporary access to the collection of task
 		lock (tasks)
@@ -51,16 +51,16 @@ public class Threading_System
 			//Only the thead with access to the collection may perform this action,
 			//other threads will be waiting until the lock is released and then continue.
 			//This method allows no overlapping accesses to the list so there is no variable corruption
-			tasks.Add(t);
+			tasks.Add(task);
 		}
 	}
 
 	//Adding a chore is just a task without a side-effect method
-	public void AddChore(Threading_System.Chore c)
+	public void AddChore(Threading_System.Chore chore)
 	{
 		lock (chores) //See above comment for lock explanation
 		{
-			chores.Add(c);
+			chores.Add(chore);
 			// choresCounter is how many chores from the front are still eligible. GetNextChore
 			// only ever lowers it; nothing here clears the list. The new chore is swapped to the
 			// end of the eligible ones, so drained chores behind the counter are not counted again.
@@ -69,11 +69,11 @@ public class Threading_System
 		}
 	}
 
-	public void QueueMainThreadAction(Action a)
+	public void QueueMainThreadAction(Action action)
 	{
 		lock(actionsOnMainThread)
 		{
-			actionsOnMainThread.Enqueue(a);
+			actionsOnMainThread.Enqueue(action);
 		}
 	}
 
@@ -154,7 +154,7 @@ public class Threading_System
 		{
 			// The count is read once, so actions queued by the invoked actions themselves wait
 			// until the next Run.
-			for(int i = 0, l = actionsOnMainThread.Count; i < l; i++)
+			for(int i = 0, count = actionsOnMainThread.Count; i < count; i++)
 			{
 				actionsOnMainThread.Dequeue().Invoke();
 			}
@@ -169,9 +169,9 @@ public class Threading_System
 
 
 	//get next task to setup
-	protected bool GetNextSetup(out Action x) 
+	protected bool GetNextSetup(out Action action) 
 	{
-		x = null;
+		action = null;
 		lock (tasks) 
 		{
 			if (taskSetupCounter >= tasks.Count) 
@@ -180,32 +180,32 @@ public class Threading_System
 			}
 			// The counter advances under the lock, so each setup method goes to exactly one worker
 			// per Run.
-			x = tasks[taskSetupCounter].setupChoresMethod;
+			action = tasks[taskSetupCounter].setupChoresMethod;
 			taskSetupCounter++;
 			return true;
 		}
 	}
 
 	//get next task to run
-	protected bool GetNextRun(out Action x) 
+	protected bool GetNextRun(out Action action) 
 	{
-		x = null;
+		action = null;
 		lock (tasks) 
 		{
 			if (taskRunCounter >= tasks.Count) 
 			{
 				return false;
 			}
-			x = tasks[taskRunCounter].runMethod;
+			action = tasks[taskRunCounter].runMethod;
 			taskRunCounter++;
 			return true;
 		}
 	}
 
 	//get next chore on stack
-	protected bool GetNextChore(out Action x) 
+	protected bool GetNextChore(out Action action) 
 	{
-		x = null;
+		action = null;
 
 		lock (chores)
 		{
@@ -224,7 +224,7 @@ public class Threading_System
 					return false;
 				}
 			}
-			x = chores[choresCounter - 1].doNext;
+			action = chores[choresCounter - 1].doNext;
 			return true;
 		}
 		bool TryGetChore() 
