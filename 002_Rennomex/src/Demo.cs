@@ -73,19 +73,19 @@ public class Demo : MonoBehaviour {
             objectsBuffer = new ComputeBuffer(sideCount * sideCount, 3 * 4); //Compute Buffer 1.
             argumentsBuffer = new ComputeBuffer(1, args.Length * sizeof(uint), ComputeBufferType.IndirectArguments); //1 buffer, 1 element in it, and how many bytes each element is.
 
-            Vector3[] csData = new Vector3[sideCount * sideCount]; //Our X,Y,Z positions
+            Vector3[] positions = new Vector3[sideCount * sideCount]; //Our X,Y,Z positions
 
             for (int x = 0; x < sideCount; x++) {
                 for (int y = 0; y < sideCount; y++) {
                     // Index x + y * sideCount; example: sideCount 10, x 3, y 2 gives 23.
-                    csData[x + (y * sideCount)] = new Vector3(x, 0, y); //Arbitary
+                    positions[x + (y * sideCount)] = new Vector3(x, 0, y); //Arbitary
                 }
             }
 
             args[0] = meshC != null ? meshC.GetIndexCount(0) : 0;
             args[1] = (uint)(sideCount * sideCount); //How many instances
             argumentsBuffer.SetData(args);
-            objectsBuffer.SetData(csData);
+            objectsBuffer.SetData(positions);
 
             //Set material to the buffer so the Shdaer can read it. Done directly by the comptuer buffer class
             materialC.SetBuffer("positions", objectsBuffer);
