@@ -56,7 +56,7 @@ public class Divide_Agents_For_Demo : MonoBehaviour
         }
     }
 
-    private float _range;
+    private float rangeSquared;
 
     static float GetArea(Vector3 scale)
     {
@@ -78,7 +78,7 @@ public class Divide_Agents_For_Demo : MonoBehaviour
 
         float fullArea = rects.Sum(x => GetArea(x.localScale));
         // Squared spacing, compared to squared distances to avoid a square root.
-        _range = range * range;
+        rangeSquared = range * range;
 
         foreach (var item in rects)
         {
@@ -109,7 +109,7 @@ public class Divide_Agents_For_Demo : MonoBehaviour
             bool anyoneInTheWay = false;
             foreach (var item in trash)
             {
-                if ((item.transform.position - pos).sqrMagnitude < _range)
+                if ((item.transform.position - pos).sqrMagnitude < rangeSquared)
                 {
                     anyoneInTheWay = true;
                     break;
