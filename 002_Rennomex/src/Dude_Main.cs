@@ -191,7 +191,7 @@ public class Dude_Main : MonoBehaviour
     public static bool IsTaskValid(int task) { return task < instance.tasks.Count && task >= 0; }
     public static bool IsNodeValid(int node) { return instance != null && instance.nodes != null && node < instance.nodes.Count && node >= 0; }
     public static Dude_Task.Task GetTask(int task) { return IsTaskValid(task) ? instance.tasks[task] : null; }
-    public static bool GetTask1(int task, out Dude_Task.Task t) { t = IsTaskValid(task) ? instance.tasks[task] : null; return t != null; }
+    public static bool TryGetTask(int task, out Dude_Task.Task t) { t = IsTaskValid(task) ? instance.tasks[task] : null; return t != null; }
     /// <summary>
     /// Seat numbers are (classTask+1)*offset*offset + local index; with offset 100, task 3 seat 7
     /// is 40007 and gives back 3.
@@ -476,7 +476,7 @@ public class Dude_Main : MonoBehaviour
             Path minPath = (n.GetPaths()).Aggregate((min, nxt) =>
                 min.distance > nxt.distance && tasks[nxt.task].GetType() == "Class" ? nxt : min
             );
-            if (!GetTask1(minPath.task, out Dude_Task.Task v))
+            if (!TryGetTask(minPath.task, out Dude_Task.Task v))
                 return;
             Dude_Task.ClassTask c = v as Dude_Task.ClassTask;
             if(c.GetType() != "Class")
@@ -542,7 +542,7 @@ public class Dude_Main : MonoBehaviour
             // seat numbers are set.
             if(node.isSeat)
                 CopyPathFromTo(GetClassTaskFromSeatIndex(node.task), node.task, node);
-            if(GetTask1(node.task, out Dude_Task.Task t))
+            if(TryGetTask(node.task, out Dude_Task.Task t))
                 if(t.GetType() == "Spawn")
                     (t as Dude_Task.SpawnTask).taskNode = node.id;
             if(++i > 1000){

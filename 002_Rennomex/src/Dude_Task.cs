@@ -416,7 +416,7 @@ public class Dude_Task {
                 Dude_Main.isNeedForIdleActors ||
                 node.GetPaths().Any(x => {
                     Task t;
-                    bool exists = Dude_Main.GetTask1(x.task, out t);
+                    bool exists = Dude_Main.TryGetTask(x.task, out t);
                     return exists ?
                         t.isPriority && t.weight > 0 :
                         false;
@@ -480,7 +480,7 @@ public class Dude_Task {
                 bool dudesNeed = false;
                 foreach (var path in paths) {
                     Task t;
-                    bool exists = Dude_Main.GetTask1(path.task, out t);
+                    bool exists = Dude_Main.TryGetTask(path.task, out t);
                     if (exists && t.isPriority)
                         if (t.societyIndex == societyIndex || t.societyIndex == -1)
                             if (t.weight > 0 && t.GetType() != "Leave") {
