@@ -512,10 +512,10 @@ public class Dude_Main : MonoBehaviour
     }
 
     public void CalculatePaths(){
-        StartCoroutine(CalculatePaths1());
+        StartCoroutine(CalculatePathsRoutine());
     }
 
-    public IEnumerator CalculatePaths1(){
+    public IEnumerator CalculatePathsRoutine(){
         // Node tasks past the end of the task list are cleared so stale indices do not outlive
         // removed tasks.
         nodes.ForEach(x=> {x.ResetPaths();
