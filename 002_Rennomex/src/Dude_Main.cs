@@ -25,10 +25,10 @@ public class Dude_Main : MonoBehaviour
         /// length of the next hop.
         /// </summary>
         public float distance;
-        public Path(int task, int nextNodeID, float distanceToNext) {
+        public Path(int task, int nextNodeID, float distance) {
             this.task = task;
             nextNode = nextNodeID;
-            distance = distanceToNext;
+            this.distance = distance;
         }
     }
     [Serializable]
