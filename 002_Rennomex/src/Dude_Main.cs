@@ -68,7 +68,7 @@ public class Dude_Main : MonoBehaviour
         public IEnumerable<Path> GetPaths(){
             if(_pathsList == null)_pathsList = new List<Path>();
             lock(this)
-            return _pathDictionary != null ? _pathDictionary.Values.Cast<Path>().Where(x => x != null) : _pathsList.Where(x=>x != null);
+            return _pathDictionary != null ? _pathDictionary.Values.Where(x => x != null) : _pathsList.Where(x=>x != null);
         }
         public Path GetPath(int taskID){
             if(_pathsList == null)_pathsList = new List<Path>();
