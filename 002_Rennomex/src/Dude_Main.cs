@@ -411,23 +411,23 @@ public class Dude_Main : MonoBehaviour
         if (startNode == null) yield break;
         List<PathfindingNode> que = new List<PathfindingNode>();
         que.Add(startNode);
-        int q = 0;
+        int nodesSinceYield = 0;
         while(que.Count > 0){
-            q++;
+            nodesSinceYield++;
             // Yields every 1000 nodes so large graphs spread over several frames.
-            if(q>1000){
+            if(nodesSinceYield>1000){
                 yield return 0;
-                q=0; Debug.LogError("Generating paths...");
+                nodesSinceYield=0; Debug.LogError("Generating paths...");
             }
             PathfindingNode node = que[0]; que.RemoveAt(0);
             float dstToCurr = node == startNode ? 0 : (node.GetPath(taskID).distance);
             
             foreach(int i in node.connectedNodes){
-                PathfindingNode p = nodes[i];
+                PathfindingNode neighbour = nodes[i];
                 // Each node gets its distance only the first time it is reached, so the result is
                 // nearest-first only as far as the queue stays sorted.
-                if(p.GetPath(taskID) == null && p.task != taskID){
-                    float distToN = dstToCurr + Vector3.Distance(node.pos, p.pos);
+                if(neighbour.GetPath(taskID) == null && neighbour.task != taskID){
+                    float distToN = dstToCurr + Vector3.Distance(node.pos, neighbour.pos);
                     // A nonzero task range cuts off nodes farther than it, leaving them with no
                     // route to this task.
                     if(!(t != null && distToN > t.range && t.range != 0)){
@@ -436,10 +436,10 @@ public class Dude_Main : MonoBehaviour
                         // Finds where the node fits in the queue, kept in order of rising
                         // distance.
                         que.Find(y=>{ index++; if(distToN < y.GetPath(taskID).distance) insertToQue = true; return distToN < y.GetPath(taskID).distance; });
-                        p.AddPath(path);
+                        neighbour.AddPath(path);
                         if(insertToQue)
-                            que.Insert(index, p);
-                        else que.Add(p);
+                            que.Insert(index, neighbour);
+                        else que.Add(neighbour);
                     }
                 }
             }
@@ -449,21 +449,21 @@ public class Dude_Main : MonoBehaviour
 
     private void CopyPathFromTo(int followPath, int thisPath, PathfindingNode fromNode){
         PathfindingNode n = fromNode;
-        int w = 0;
-        PathfindingNode lastn = null;
+        int steps = 0;
+        PathfindingNode lastNode = null;
         while(true){
-            w++;
-            if(w>100){
+            steps++;
+            if(steps>100){
                 Debug.Log("AAAA"); return;
             }
             Path p = n.GetPath(followPath);
             if (n != fromNode)
-                n.AddPath(new Path(thisPath, lastn.id, 0x539));
+                n.AddPath(new Path(thisPath, lastNode.id, 0x539));
             // Stops on reaching a node of the followed task; the step cap of 100 ends the walk if
             // it is never reached.
             if (n.task == followPath)
                 return;
-            lastn = n;
+            lastNode = n;
             n = nodes[p.nextNode];
         }
     }
