@@ -476,15 +476,15 @@ public class Dude_Main : MonoBehaviour
             Path minPath = (n.GetPaths()).Aggregate((min, nxt) =>
                 min.distance > nxt.distance && tasks[nxt.task].GetType() == "Class" ? nxt : min
             );
-            if (!TryGetTask(minPath.task, out Dude_Task.Task v))
+            if (!TryGetTask(minPath.task, out Dude_Task.Task task))
                 return;
-            Dude_Task.ClassTask c = v as Dude_Task.ClassTask;
-            if(c.GetType() != "Class")
+            Dude_Task.ClassTask classTask = task as Dude_Task.ClassTask;
+            if(classTask.GetType() != "Class")
                 return;
             // Encodes class task and position among its seats, as read back by
             // GetClassTaskFromSeatIndex.
-            n.task = (minPath.task+1)*seatIndexOffset*seatIndexOffset + c.seats.Count;
-            c.AddSeat(n);
+            n.task = (minPath.task+1)*seatIndexOffset*seatIndexOffset + classTask.seats.Count;
+            classTask.AddSeat(n);
         }catch{
             Debug.LogError("Seat assing error at: " + n.id);
         }
@@ -494,20 +494,20 @@ public class Dude_Main : MonoBehaviour
     {
         // Capacity equals the seat count once seating is done.
         t.capacity = t.seats.Count;
-        foreach (Dude_Task.ClassTask.Seat i in t.seats)
+        foreach (Dude_Task.ClassTask.Seat seat in t.seats)
         {
-            foreach (Dude_Task.ClassTask.Seat e in t.seats)
+            foreach (Dude_Task.ClassTask.Seat other in t.seats)
             {
-                if (i == e) continue;
-                if (Vector3.Distance(i.node.pos, e.node.pos) < t.nearbySeatRange)
-                    ConnectSeats(i,e);
+                if (seat == other) continue;
+                if (Vector3.Distance(seat.node.pos, other.node.pos) < t.nearbySeatRange)
+                    ConnectSeats(seat,other);
             }
         }
-        void ConnectSeats(Dude_Task.ClassTask.Seat i, Dude_Task.ClassTask.Seat e) {
-            i.nearbySeats.RemoveAll(x => x == i || x == e);
-            e.nearbySeats.RemoveAll(x => x == i || x == e);
-            i.nearbySeats.Add(e);
-            e.nearbySeats.Add(i);
+        void ConnectSeats(Dude_Task.ClassTask.Seat seat, Dude_Task.ClassTask.Seat other) {
+            seat.nearbySeats.RemoveAll(x => x == seat || x == other);
+            other.nearbySeats.RemoveAll(x => x == seat || x == other);
+            seat.nearbySeats.Add(other);
+            other.nearbySeats.Add(seat);
         }
     }
 
