@@ -264,9 +264,9 @@ public class Dude_Main : MonoBehaviour
                 removedPathNodes.Clear();
             }
         }
-        PathfindingNode tmpNode = new PathfindingNode(pos, connectToThis, nodes.Count);
-        nodes.Add(tmpNode);
-        return tmpNode;
+        PathfindingNode newNode = new PathfindingNode(pos, connectToThis, nodes.Count);
+        nodes.Add(newNode);
+        return newNode;
     }
     public void RemovePathNode(int i)
     {
@@ -299,9 +299,9 @@ public class Dude_Main : MonoBehaviour
             // Characters inside alwaysUpdateDudeRange always update; beyond it the chance falls as
             // 1/(extra squared distance + 1), never below 0.1, and 0.3 lower for unrendered ones.
             float sqrCamDist = Dude_Renderer.instance.GetSqrDistanceToCamera(dude.pos);
-            float alwaysUpdateDudeRange2 = alwaysUpdateDudeRange * alwaysUpdateDudeRange;
-            bool nearCamera = sqrCamDist < alwaysUpdateDudeRange2 ||
-                instance.threader.GetRandom() < Mathf.Max(0.1f, 1 / (sqrCamDist - alwaysUpdateDudeRange2 + 1) - (dude.render == null ? 0.3f : 0));
+            float sqrAlwaysUpdateDudeRange = alwaysUpdateDudeRange * alwaysUpdateDudeRange;
+            bool nearCamera = sqrCamDist < sqrAlwaysUpdateDudeRange ||
+                instance.threader.GetRandom() < Mathf.Max(0.1f, 1 / (sqrCamDist - sqrAlwaysUpdateDudeRange + 1) - (dude.render == null ? 0.3f : 0));
             // Visible characters restart their accumulated time each update, while skipped ones
             // keep adding frame time so one late update covers the whole gap.
             if(dude.lastUpdateWasVisible || alwaysUpdateDudes)
@@ -356,16 +356,16 @@ public class Dude_Main : MonoBehaviour
                 DoTaskUpdate();
             }
             #region  meh
-            int i = dudes.Count;
+            int dudeCount = dudes.Count;
             // Removal shrinks the count and steps j back so the next character is not skipped.
-            for (int j = 0; j < i; j++) {
+            for (int j = 0; j < dudeCount; j++) {
 
             Dude_Dude d = dudes[j];
             if (d.killMe)
             {
                 d.Kill(true);
                 dudes.RemoveAt(j);
-                i--; j--;
+                dudeCount--; j--;
                 continue;
             }
             if (d.renderMe) d.RenderThisDude();
