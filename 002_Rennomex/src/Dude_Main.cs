@@ -351,7 +351,7 @@ public class Dude_Main : MonoBehaviour
             deltaTime = deltaTime > 0f ? deltaTime : 1f / 100f;
             currentThreadSafeTime = Time.time;
             currentThreadSafeTimeScale = Time.timeScale;
-            if (0f + UnityEngine.Random.Range(0f, 1f) < chanceToUpdateTasksEveryFrame)
+            if (UnityEngine.Random.Range(0f, 1f) < chanceToUpdateTasksEveryFrame)
             {
                 DoTaskUpdate();
             }
