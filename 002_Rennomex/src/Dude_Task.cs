@@ -286,7 +286,7 @@ public class Dude_Task {
                 int rnd = Mathf.FloorToInt(Dude_Main.instance.threader.GetRandom() * actors.Count);
                 var dude = actors[rnd];
 
-                Tite(dude);
+                ToggleTalking(dude);
             }
         }
         /// <summary>
@@ -294,7 +294,7 @@ public class Dude_Task {
         /// with the right-hand neighbour, or failing that the left-hand one, as long as that
         /// neighbour is not already talking.
         /// </summary>
-        private void Tite(Dude_Dude dude) {
+        private void ToggleTalking(Dude_Dude dude) {
             var previous = talkingDudes.Find(x => x.r_Dude == dude || x.l_Dude == dude);
             if (previous != null) {
                 previous.Dissolve(this);
