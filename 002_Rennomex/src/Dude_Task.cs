@@ -284,9 +284,7 @@ public class Dude_Task {
             }
             else {
                 int rnd = Mathf.FloorToInt(Dude_Main.instance.threader.GetRandom() * actors.Count);
-                var dude = actors[rnd];
-
-                ToggleTalking(dude);
+                ToggleTalking(actors[rnd]);
             }
         }
         /// <summary>
