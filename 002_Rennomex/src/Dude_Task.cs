@@ -299,25 +299,25 @@ public class Dude_Task {
                 talkingDudes.Remove(previous);
             }
             else {
-                Dude_Dude r = null, l;
+                Dude_Dude rightDude = null, leftDude;
 
-                r = GetDudeInDir(dude, dude.right.normalized);
+                rightDude = GetDudeInDir(dude, dude.right.normalized);
 
-                // The Find runs before the null check, so a null r can match a pair entry whose
-                // slot is null. The null check is what actually stops a pair being made with
+                // The Find runs before the null check, so a null rightDude can match a pair entry
+                // whose slot is null. The null check is what actually stops a pair being made with
                 // nobody.
-                previous = talkingDudes.Find(x => x.r_Dude == r || x.l_Dude == r);
-                if (previous == null && r != null) {
-                    previous = new TalkingClass(dude, r, this);
+                previous = talkingDudes.Find(x => x.r_Dude == rightDude || x.l_Dude == rightDude);
+                if (previous == null && rightDude != null) {
+                    previous = new TalkingClass(dude, rightDude, this);
                     talkingDudes.Add(previous);
                     return;
                 }
 
-                l = GetDudeInDir(dude, -dude.right.normalized);
+                leftDude = GetDudeInDir(dude, -dude.right.normalized);
 
-                previous = talkingDudes.Find(x => x.r_Dude == l || x.l_Dude == l);
-                if (previous == null && l != null) {
-                    previous = new TalkingClass(l, dude, this);
+                previous = talkingDudes.Find(x => x.r_Dude == leftDude || x.l_Dude == leftDude);
+                if (previous == null && leftDude != null) {
+                    previous = new TalkingClass(leftDude, dude, this);
                     talkingDudes.Add(previous);
                     return;
                 }
@@ -329,9 +329,9 @@ public class Dude_Task {
             var forwardPlane = new Plane(dir, dude.pos);
             if (seat != null && seat.nearbySeats != null)
                 foreach (var item in seat.nearbySeats) {
-                    var tempDude = item.dude;
-                    if (tempDude != null) {
-                        Vector3 delta = tempDude.pos - dude.pos;
+                    var neighbour = item.dude;
+                    if (neighbour != null) {
+                        Vector3 delta = neighbour.pos - dude.pos;
                         // A neighbour counts when it is less than 1 unit along dir, less than 0.5
                         // units sideways, and on the dir side of the plane through the dude facing
                         // dir.
@@ -341,9 +341,9 @@ public class Dude_Task {
                         if (
                             distInDir < 1 &&
                             distFromDir < 0.5f &&
-                            forwardPlane.SameSide(tempDude.pos, dude.pos + dir)
+                            forwardPlane.SameSide(neighbour.pos, dude.pos + dir)
                         ) {
-                            return tempDude;
+                            return neighbour;
                         }
                     }
                 }
