@@ -433,8 +433,8 @@ public class Dude_Task {
             // or below, and the loops further down then spawn nobody.
             amount -= TrySpawnGroup(2, 4);
 
-            void SpawnDude(int state) {
-                Dude_Main.instance.dudes.Add(new Dude_Dude(Dude_Main.instance.nodes[taskNode], state));
+            void SpawnDude(int societyIndex) {
+                Dude_Main.instance.dudes.Add(new Dude_Dude(Dude_Main.instance.nodes[taskNode], societyIndex));
             }
             int TrySpawnGroup(int minGroupSize, int maxGroupSize) {
                 // Groups always have at least two members, and max is raised to at least min.
