@@ -414,8 +414,7 @@ public class Dude_Task {
                 Dude_Main.isNeedForIdleActors ||
                 node.GetPaths().Any(x => {
                     Task t;
-                    bool exists = Dude_Main.TryGetTask(x.task, out t);
-                    return exists ?
+                    return Dude_Main.TryGetTask(x.task, out t) ?
                         t.isPriority && t.weight > 0 :
                         false;
                 });
@@ -478,8 +477,7 @@ public class Dude_Task {
                 bool dudesNeed = false;
                 foreach (var path in paths) {
                     Task t;
-                    bool exists = Dude_Main.TryGetTask(path.task, out t);
-                    if (exists && t.isPriority)
+                    if (Dude_Main.TryGetTask(path.task, out t) && t.isPriority)
                         if (t.societyIndex == societyIndex || t.societyIndex == -1)
                             if (t.weight > 0 && t.GetType() != "Leave") {
                                 dudesNeed = true;
