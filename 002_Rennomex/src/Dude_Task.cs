@@ -609,10 +609,10 @@ public class Dude_Task {
         }
         private void UpdateAnimations() {
             if (_taskTopAnimationPool == null) _taskTopAnimationPool = Animation_Atlas.instance.GetTaskAnimationsFromString(taskTopAnimations);
-            foreach (var e in actors) {
+            foreach (var actor in actors) {
                 // The animation is chosen by group size: with n actors, everyone plays entry n-1
                 // of the pool, capped at the last entry.
-                e.SetAnimation(_taskTopAnimationPool[Mathf.Min(actors.Count - 1, _taskTopAnimationPool.Count - 1)].anim, getBotAnimation, true);
+                actor.SetAnimation(_taskTopAnimationPool[Mathf.Min(actors.Count - 1, _taskTopAnimationPool.Count - 1)].anim, getBotAnimation, true);
             }
         }
         private void MakeDudesFaceCenter() {
