@@ -240,8 +240,7 @@ public class Dude_AbstractClassWorkaround
 					Set(ref i, ref parameters, ref t.taskBotAnimations);
 					Set(ref i, ref parameters, ref t.nearbySeatRange);
 					Set(ref i, ref parameters, ref t.societyIndex);
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 				if (parameters[0] == "Circle")
 				{
@@ -257,8 +256,7 @@ public class Dude_AbstractClassWorkaround
 					Set(ref i, ref parameters, ref t.societyIndex);
 					Set(ref i, ref parameters, ref t.minTime);
 					Set(ref i, ref parameters, ref t.maxTime);
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 				if (parameters[0] == "Line")
 				{
@@ -274,8 +272,7 @@ public class Dude_AbstractClassWorkaround
 					Set(ref i, ref parameters, ref t.societyIndex);
 					Set(ref i, ref parameters, ref t.minTime);
 					Set(ref i, ref parameters, ref t.maxTime);
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 				if (parameters[0] == "Spawn")
 				{
@@ -285,16 +282,14 @@ public class Dude_AbstractClassWorkaround
 					Set(ref i, ref parameters, ref t.name);
 					// The Spawn and Leave strings hold no societyIndex, so -1 is set on load.
 					t.societyIndex = -1;
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 				if (parameters[0] == "Leave")
 				{
 					Dude_Task.LeaveTask t = new Dude_Task.LeaveTask();
 					Set(ref i, ref parameters, ref t.name);
 					t.societyIndex = -1;
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 				if (parameters[0] == "Animation")
 				{
@@ -307,8 +302,7 @@ public class Dude_AbstractClassWorkaround
 					Set(ref i, ref parameters, ref t.range);
 					Set(ref i, ref parameters, ref t.societyIndex);
 					Set(ref i, ref parameters, ref t.animations);
-					//note that we need to cast downside to task to have it fully working in the system
-					tasks.Add(t as Dude_Task.Task);
+					tasks.Add(t);
 				}
 			}
 		}
