@@ -26,9 +26,9 @@ public class Dude_AbstractClassWorkaround
 	{ 
 		separator = separator ?? arraySplit;
 		//add new array as string separated'ish by condition
-		string T = ""; 
-		if (x != null) { x.ForEach(y => { T += y + separator; }); } 
-		t += T + (addSplitter ? split : ""); 
+		string joined = ""; 
+		if (x != null) { x.ForEach(y => { joined += y + separator; }); } 
+		t += joined + (addSplitter ? split : ""); 
 	} 
 	/// <summary>
 	/// Each Anim is written as name*x*y*z*rot*top*bot*time*next1;next2;* followed by "/". Null
@@ -37,7 +37,7 @@ public class Dude_AbstractClassWorkaround
 	static void Add(ref string t, List<Dude_Task.AnimationTask.Anim> x)
 	{
 		//custom add because this is a nested type
-		string T = "";
+		string serialized = "";
 		try
 		{
 			foreach (Dude_Task.AnimationTask.Anim anim in x)
@@ -45,16 +45,16 @@ public class Dude_AbstractClassWorkaround
 				//make sure its not empty before serializing
 				if (anim != null)
 				{
-					T += anim.name + subArraySplit;
-					T += anim.pos.x.ToString() + subArraySplit;
-					T += anim.pos.y.ToString() + subArraySplit;
-					T += anim.pos.z.ToString() + subArraySplit;
-					T += anim.rot.ToString() + subArraySplit;
-					T += anim.topAnim + subArraySplit;
-					T += anim.botAnim + subArraySplit;
-					T += anim.time.ToString() + subArraySplit;
-					Add(ref T, anim.next, subSubArraySplit, false);
-					T += arraySplit;
+					serialized += anim.name + subArraySplit;
+					serialized += anim.pos.x.ToString() + subArraySplit;
+					serialized += anim.pos.y.ToString() + subArraySplit;
+					serialized += anim.pos.z.ToString() + subArraySplit;
+					serialized += anim.rot.ToString() + subArraySplit;
+					serialized += anim.topAnim + subArraySplit;
+					serialized += anim.botAnim + subArraySplit;
+					serialized += anim.time.ToString() + subArraySplit;
+					Add(ref serialized, anim.next, subSubArraySplit, false);
+					serialized += arraySplit;
 				}
 			}
 		}
@@ -64,7 +64,7 @@ public class Dude_AbstractClassWorkaround
 		}
 
 		//end the object
-		t += T + split;
+		t += serialized + split;
 	}
 
 	//You can then use these to convert tasks to strings
@@ -187,20 +187,20 @@ public class Dude_AbstractClassWorkaround
 				//make sure there is no empty ata
 				if (anim != "")
 				{
-					Dude_Task.AnimationTask.Anim anm = new Dude_Task.AnimationTask.Anim();
+					Dude_Task.AnimationTask.Anim newAnim = new Dude_Task.AnimationTask.Anim();
 
 					var splits = anim.Split(char.Parse(subArraySplit));
 					//now go through anim data's variables
-					anm.name =			splits[0];
-					anm.pos = new Vector3(float.Parse(splits[1]), float.Parse(splits[2]), float.Parse(splits[3]));
-					anm.rot =			float.Parse(splits[4]);
-					anm.topAnim =		splits[5];
-					anm.botAnim =		splits[6];
-					anm.time =			float.Parse(splits[7]);
-					anm.next =			splits[8].Split(char.Parse(subSubArraySplit)).Where(x => { return x != ""; }).ToList();
+					newAnim.name =			splits[0];
+					newAnim.pos = new Vector3(float.Parse(splits[1]), float.Parse(splits[2]), float.Parse(splits[3]));
+					newAnim.rot =			float.Parse(splits[4]);
+					newAnim.topAnim =		splits[5];
+					newAnim.botAnim =		splits[6];
+					newAnim.time =			float.Parse(splits[7]);
+					newAnim.next =			splits[8].Split(char.Parse(subSubArraySplit)).Where(x => { return x != ""; }).ToList();
 
 					//add to
-					y.Add(anm);
+					y.Add(newAnim);
 				}
 			}
 		}
@@ -213,17 +213,17 @@ public class Dude_AbstractClassWorkaround
 	}
 
 	//and serialized back to tasks
-	public static List<Dude_Task.Task> ConvertStringToTask(List<string> s)
+	public static List<Dude_Task.Task> ConvertStringToTask(List<string> taskStrings)
 	{
 		List<Dude_Task.Task> tasks = new List<Dude_Task.Task>();
 		
 		try
 		{
-			foreach (string S in s)
+			foreach (string taskString in taskStrings)
 			{
 				// For example, "Leave|Door|" splits to ["Leave", "Door", ""]; the trailing empty
 				// part is never read.
-				var parameters = S.Split(char.Parse(split));
+				var parameters = taskString.Split(char.Parse(split));
 				//start iterating from index one because index zero is task type
 				int i = 1;
 
