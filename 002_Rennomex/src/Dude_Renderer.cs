@@ -112,8 +112,7 @@ public class Dude_Renderer : MonoBehaviour {
     /// then.
     /// </summary>
     protected FastObjectPool<GameObject> studentPool = new FastObjectPool<GameObject>(() => {
-        var newInstance = Instantiate(instance.actorPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
-        return newInstance;
+        return Instantiate(instance.actorPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
     }, (x) => {
         x.SetActive(true);
     }, (x) => {
@@ -123,8 +122,7 @@ public class Dude_Renderer : MonoBehaviour {
     });
 
     protected FastObjectPool<GameObject> educatorPool = new FastObjectPool<GameObject>(() => {
-        var newInstance = Instantiate(instance.educatorPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
-        return newInstance;
+        return Instantiate(instance.educatorPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
     }, (x) => {
         x.SetActive(true);
     }, (x) => {
@@ -134,8 +132,7 @@ public class Dude_Renderer : MonoBehaviour {
     });
 
     protected FastObjectPool<GameObject> workerPool = new FastObjectPool<GameObject>(() => {
-        var newInstance = Instantiate(instance.workerPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
-        return newInstance;
+        return Instantiate(instance.workerPrefab, Vector3.one * 100, Quaternion.identity, instance.actorsSceneParent);
     }, (x) => {
         x.SetActive(true);
     }, (x) => {
@@ -279,8 +276,7 @@ public class Dude_Renderer : MonoBehaviour {
             Vector3 offset = Vector3.zero;
             if (ld.dude.botAnim[0].anim.name == "walk_bot") {
                 // Walk bob of 0.1 units amplitude at 25 rad/s, about 4 bobs per second.
-                float f = 0.1f * Mathf.Cos(Time.time * 25f);
-                offset = Vector3.up * f;
+                offset = Vector3.up * (0.1f * Mathf.Cos(Time.time * 25f));
             }
             ld.renderWhole.transform.position = ld.smoothPos + offset;
             ld.renderWhole.transform.rotation = Quaternion.LookRotation(ld.dude.forward);
