@@ -248,12 +248,12 @@ public class Dude_Renderer : MonoBehaviour {
         renderedDudesCount = 0;
         LinkedDude ld = Dude_Main.instance.renderDudes;
 
-        int c = 0;
+        int visited = 0;
         // Walks from the newest node backward through Previous.
         for (; ld != null; ld = ld.Previous) {
-            c++;
+            visited++;
             // Hard cap against runaway or cyclic lists; stops the whole pass.
-            if (c >= 11000) {
+            if (visited >= 11000) {
                 Debug.Log("11k renders reached, returning");
                 return;
             }
