@@ -62,10 +62,10 @@ public class Dude_Flowmap : MonoBehaviour
     /// Heat falls linearly from 1 to 0 over nodeHeatTime seconds after the stored time; it is 0
     /// until that much game time has passed.
     /// </summary>
-    public float GetValue(float a)
+    public float GetValue(float visitTime)
     {
         if (Time.time < nodeHeatTime) return 0;
-        return Mathf.Max(0, (nodeHeatTime - (Time.time - a)) / nodeHeatTime);
+        return Mathf.Max(0, (nodeHeatTime - (Time.time - visitTime)) / nodeHeatTime);
     }
 
     /// <summary>
@@ -153,9 +153,9 @@ public class Dude_Flowmap : MonoBehaviour
     /// <summary>
     /// Same fade as GetValue but against a given time instead of Time.time.
     /// </summary>
-    public float GetValue(float a, float time)
+    public float GetValue(float visitTime, float time)
     {
         if (time < nodeHeatTime) return 0;
-        return Mathf.Max(0, (nodeHeatTime - (time - a)) / nodeHeatTime);
+        return Mathf.Max(0, (nodeHeatTime - (time - visitTime)) / nodeHeatTime);
     }
 }
