@@ -80,14 +80,12 @@ public class Dude_Flowmap : MonoBehaviour
         // Index 0 doubles as the out-of-bounds answer, so Lookup treats 0 as no data.
         if (pos.x > flowMapSize || pos.x < 0 || Mathf.Abs(pos.y) > flowMapSize || pos.z > flowMapSize || pos.z < 0) return 0;
         // Points at or above the second floor's start height use the second layer.
-        int index = Mathf.FloorToInt(pos.x / cellSize) + Mathf.FloorToInt(pos.z / cellSize) * flowMapResolution + (pos.y >= secondFloorStartHeight ? flowMapResolution * flowMapResolution : 0);
-        return index;
+        return Mathf.FloorToInt(pos.x / cellSize) + Mathf.FloorToInt(pos.z / cellSize) * flowMapResolution + (pos.y >= secondFloorStartHeight ? flowMapResolution * flowMapResolution : 0);
     }
 
     public Vector2 ConvertIndexToXY(int index)
     {
-        int x = index % flowMapResolution;
-        return new Vector2(x, index % (flowMapResolution * flowMapResolution) / flowMapResolution);
+        return new Vector2(index % flowMapResolution, index % (flowMapResolution * flowMapResolution) / flowMapResolution);
     }
 
     public Vector2 GetXY(Vector3 pos)
