@@ -70,7 +70,7 @@ public class Dude_Bubbles
 
 	protected class Bubble 
 	{
-		public Transform obj;
+		public Transform bubbleTransform;
 		public Dude_Dude dude;
 		public float lifetime;
 		public float size, sizeSpeed, growAccele, dispAccele, maxLifetime;
@@ -79,7 +79,7 @@ public class Dude_Bubbles
 		//Constructor for setting things up
 		public Bubble(Dude_Dude dude)
 		{
-			obj = Dude_Bubbles.pool.TakeFromPool().transform;
+			bubbleTransform = Dude_Bubbles.pool.TakeFromPool().transform;
 
 			this.dude = dude;
 			lifetime = 0f;
@@ -93,7 +93,7 @@ public class Dude_Bubbles
 
 			//Set the material property index to random index
 			MaterialPropertyBlock mt = new MaterialPropertyBlock();
-			MeshRenderer m = obj.GetComponent<MeshRenderer>();
+			MeshRenderer m = bubbleTransform.GetComponent<MeshRenderer>();
 			m.GetPropertyBlock(mt);
 			// Range with int arguments excludes the max, so the index is 0 to 4.
 			mt.SetInt("_Indx", UnityEngine.Random.Range(0, 5));
@@ -118,7 +118,7 @@ public class Dude_Bubbles
 
 			sizeSpeed = (ss + l * dt) * (dispPhase ? 0.1f : 1f);
 			size += sizeSpeed * dt;
-			obj.localScale = Vector3.one * size;
+			bubbleTransform.localScale = Vector3.one * size;
 
 			//Math for the floating effect
 			Vector3 pos = dude.pos;
@@ -128,7 +128,7 @@ public class Dude_Bubbles
 
 			if(dude != null)
 			{
-				obj.position = pos + Vector3.up * 1.5f;
+				bubbleTransform.position = pos + Vector3.up * 1.5f;
 			}
 
 			//If the size is below zero, it should be deleted
@@ -144,7 +144,7 @@ public class Dude_Bubbles
 		public void Remove() 
 		{
 			//Put back to queue
-			Dude_Bubbles.pool.PutBackToPool(obj.gameObject);
+			Dude_Bubbles.pool.PutBackToPool(bubbleTransform.gameObject);
 
 			//Mark for deletion
 			markForDeletion = true;
