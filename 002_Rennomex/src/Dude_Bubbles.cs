@@ -103,20 +103,20 @@ public class Dude_Bubbles
 		//Same as Awake/Start, just the order changes where these are called
 		public void Poke(float dt)
 		{
-			float phase = 0.5f, multiplier = 1, l;
+			float growLimit = 0.5f, maxSize = 1, acceleration;
 			lifetime += dt;
-			float si = size;
-			float ss = sizeSpeed;
+			float oldSize = size;
+			float oldSpeed = sizeSpeed;
 
 			// The bubble accelerates while its size is below 0.5. Between 0.5 and 1, speed is
 			// multiplied by 0.1 each call, which settles it. Once it is dying or past 1, it
 			// accelerates negatively until size drops below 0.
 			bool dying = (lifetime > maxLifetime || dude == null);
-			bool growPhase = (si < phase);
-			bool dispPhase = (si > phase && si <= multiplier);
-			l = (!dying && (growPhase || dispPhase)) ? (!dispPhase ? growAccele : 0) : dispAccele;
+			bool growPhase = (oldSize < growLimit);
+			bool dispPhase = (oldSize > growLimit && oldSize <= maxSize);
+			acceleration = (!dying && (growPhase || dispPhase)) ? (!dispPhase ? growAccele : 0) : dispAccele;
 
-			sizeSpeed = (ss + l * dt) * (dispPhase ? 0.1f : 1f);
+			sizeSpeed = (oldSpeed + acceleration * dt) * (dispPhase ? 0.1f : 1f);
 			size += sizeSpeed * dt;
 			bubbleTransform.localScale = Vector3.one * size;
 
