@@ -92,12 +92,12 @@ public class Dude_Bubbles
 			maxLifetime = Dude_Main.instance.threader.GetRandom() * 5 + 2f;
 
 			//Set the material property index to random index
-			MaterialPropertyBlock mt = new MaterialPropertyBlock();
-			MeshRenderer m = bubbleTransform.GetComponent<MeshRenderer>();
-			m.GetPropertyBlock(mt);
+			MaterialPropertyBlock properties = new MaterialPropertyBlock();
+			MeshRenderer meshRenderer = bubbleTransform.GetComponent<MeshRenderer>();
+			meshRenderer.GetPropertyBlock(properties);
 			// Range with int arguments excludes the max, so the index is 0 to 4.
-			mt.SetInt("_Indx", UnityEngine.Random.Range(0, 5));
-			m.SetPropertyBlock(mt);
+			properties.SetInt("_Indx", UnityEngine.Random.Range(0, 5));
+			meshRenderer.SetPropertyBlock(properties);
 		}
 
 		//Same as Awake/Start, just the order changes where these are called
