@@ -180,13 +180,13 @@ public class Dude_Dude
 
         private bool initAnimation = false;
 
-        void SetAnim(Dude_Dude dude, Dude_Task.AnimationTask.Anim a)
+        void SetAnim(Dude_Dude dude, Dude_Task.AnimationTask.Anim nextAnim)
         {
             // Without a next animation the state keeps anim as it is.
-            if (a == null) return;
+            if (nextAnim == null) return;
 
-            anim = a;
-            animTimeLeft = a.time;
+            anim = nextAnim;
+            animTimeLeft = nextAnim.time;
 
             dude.SetAnimation(Animation_Atlas.instance.walkTopAnimation, Animation_Atlas.instance.walkBotAnimation);
 
