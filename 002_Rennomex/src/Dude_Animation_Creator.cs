@@ -49,9 +49,9 @@ public class Dude_Animation_Creator : MonoBehaviour
         anim = null;
     }
 
-    public void Init(Dude_Task.AnimationTask a)
+    public void Init(Dude_Task.AnimationTask newTask)
     {
-        task = a;
+        task = newTask;
 
         if (task == null)
         {
