@@ -70,7 +70,7 @@ public class Dude_Bubbles
 
 	protected class Bubble 
 	{
-		public Transform obj;
+		public Transform bubbleTransform;
 		public Dude_Dude dude;
 		public float lifetime;
 		public float size, sizeSpeed, growAccele, dispAccele, maxLifetime;
@@ -79,7 +79,7 @@ public class Dude_Bubbles
 		//Constructor for setting things up
 		public Bubble(Dude_Dude dude)
 		{
-			obj = Dude_Bubbles.pool.TakeFromPool().transform;
+			bubbleTransform = Dude_Bubbles.pool.TakeFromPool().transform;
 
 			this.dude = dude;
 			lifetime = 0f;
@@ -92,33 +92,33 @@ public class Dude_Bubbles
 			maxLifetime = Dude_Main.instance.threader.GetRandom() * 5 + 2f;
 
 			//Set the material property index to random index
-			MaterialPropertyBlock mt = new MaterialPropertyBlock();
-			MeshRenderer m = obj.GetComponent<MeshRenderer>();
-			m.GetPropertyBlock(mt);
+			MaterialPropertyBlock properties = new MaterialPropertyBlock();
+			MeshRenderer meshRenderer = bubbleTransform.GetComponent<MeshRenderer>();
+			meshRenderer.GetPropertyBlock(properties);
 			// Range with int arguments excludes the max, so the index is 0 to 4.
-			mt.SetInt("_Indx", UnityEngine.Random.Range(0, 5));
-			m.SetPropertyBlock(mt);
+			properties.SetInt("_Indx", UnityEngine.Random.Range(0, 5));
+			meshRenderer.SetPropertyBlock(properties);
 		}
 
 		//Same as Awake/Start, just the order changes where these are called
 		public void Poke(float dt)
 		{
-			float phase = 0.5f, multiplier = 1, l;
+			float growLimit = 0.5f, maxSize = 1, acceleration;
 			lifetime += dt;
-			float si = size;
-			float ss = sizeSpeed;
+			float oldSize = size;
+			float oldSpeed = sizeSpeed;
 
 			// The bubble accelerates while its size is below 0.5. Between 0.5 and 1, speed is
 			// multiplied by 0.1 each call, which settles it. Once it is dying or past 1, it
 			// accelerates negatively until size drops below 0.
 			bool dying = (lifetime > maxLifetime || dude == null);
-			bool growPhase = (si < phase);
-			bool dispPhase = (si > phase && si <= multiplier);
-			l = (!dying && (growPhase || dispPhase)) ? (!dispPhase ? growAccele : 0) : dispAccele;
+			bool growPhase = (oldSize < growLimit);
+			bool dispPhase = (oldSize > growLimit && oldSize <= maxSize);
+			acceleration = (!dying && (growPhase || dispPhase)) ? (!dispPhase ? growAccele : 0) : dispAccele;
 
-			sizeSpeed = (ss + l * dt) * (dispPhase ? 0.1f : 1f);
+			sizeSpeed = (oldSpeed + acceleration * dt) * (dispPhase ? 0.1f : 1f);
 			size += sizeSpeed * dt;
-			obj.localScale = Vector3.one * size;
+			bubbleTransform.localScale = Vector3.one * size;
 
 			//Math for the floating effect
 			Vector3 pos = dude.pos;
@@ -128,7 +128,7 @@ public class Dude_Bubbles
 
 			if(dude != null)
 			{
-				obj.position = pos + Vector3.up * 1.5f;
+				bubbleTransform.position = pos + Vector3.up * 1.5f;
 			}
 
 			//If the size is below zero, it should be deleted
@@ -144,7 +144,7 @@ public class Dude_Bubbles
 		public void Remove() 
 		{
 			//Put back to queue
-			Dude_Bubbles.pool.PutBackToPool(obj.gameObject);
+			Dude_Bubbles.pool.PutBackToPool(bubbleTransform.gameObject);
 
 			//Mark for deletion
 			markForDeletion = true;

@@ -62,10 +62,10 @@ public class Dude_Flowmap : MonoBehaviour
     /// Heat falls linearly from 1 to 0 over nodeHeatTime seconds after the stored time; it is 0
     /// until that much game time has passed.
     /// </summary>
-    public float GetValue(float a)
+    public float GetValue(float visitTime)
     {
         if (Time.time < nodeHeatTime) return 0;
-        return Mathf.Max(0, (nodeHeatTime - (Time.time - a)) / nodeHeatTime);
+        return Mathf.Max(0, (nodeHeatTime - (Time.time - visitTime)) / nodeHeatTime);
     }
 
     /// <summary>
@@ -80,14 +80,12 @@ public class Dude_Flowmap : MonoBehaviour
         // Index 0 doubles as the out-of-bounds answer, so Lookup treats 0 as no data.
         if (pos.x > flowMapSize || pos.x < 0 || Mathf.Abs(pos.y) > flowMapSize || pos.z > flowMapSize || pos.z < 0) return 0;
         // Points at or above the second floor's start height use the second layer.
-        int index = Mathf.FloorToInt(pos.x / cellSize) + Mathf.FloorToInt(pos.z / cellSize) * flowMapResolution + (pos.y >= secondFloorStartHeight ? flowMapResolution * flowMapResolution : 0);
-        return index;
+        return Mathf.FloorToInt(pos.x / cellSize) + Mathf.FloorToInt(pos.z / cellSize) * flowMapResolution + (pos.y >= secondFloorStartHeight ? flowMapResolution * flowMapResolution : 0);
     }
 
     public Vector2 ConvertIndexToXY(int index)
     {
-        int x = index % flowMapResolution;
-        return new Vector2(x, index % (flowMapResolution * flowMapResolution) / flowMapResolution);
+        return new Vector2(index % flowMapResolution, index % (flowMapResolution * flowMapResolution) / flowMapResolution);
     }
 
     public Vector2 GetXY(Vector3 pos)
@@ -153,9 +151,9 @@ public class Dude_Flowmap : MonoBehaviour
     /// <summary>
     /// Same fade as GetValue but against a given time instead of Time.time.
     /// </summary>
-    public float GetValue(float a, float time)
+    public float GetValue(float visitTime, float time)
     {
         if (time < nodeHeatTime) return 0;
-        return Mathf.Max(0, (nodeHeatTime - (time - a)) / nodeHeatTime);
+        return Mathf.Max(0, (nodeHeatTime - (time - visitTime)) / nodeHeatTime);
     }
 }

@@ -25,10 +25,10 @@ public class Dude_Main : MonoBehaviour
         /// length of the next hop.
         /// </summary>
         public float distance;
-        public Path(int task, int nextNodeID, float distanceToNext) {
+        public Path(int task, int nextNodeID, float distance) {
             this.task = task;
             nextNode = nextNodeID;
-            distance = distanceToNext;
+            this.distance = distance;
         }
     }
     [Serializable]
@@ -68,7 +68,7 @@ public class Dude_Main : MonoBehaviour
         public IEnumerable<Path> GetPaths(){
             if(_pathsList == null)_pathsList = new List<Path>();
             lock(this)
-            return _pathDictionary != null ? _pathDictionary.Values.Cast<Path>().Where(x => x != null) : _pathsList.Where(x=>x != null);
+            return _pathDictionary != null ? _pathDictionary.Values.Where(x => x != null) : _pathsList.Where(x=>x != null);
         }
         public Path GetPath(int taskID){
             if(_pathsList == null)_pathsList = new List<Path>();
@@ -191,7 +191,7 @@ public class Dude_Main : MonoBehaviour
     public static bool IsTaskValid(int task) { return task < instance.tasks.Count && task >= 0; }
     public static bool IsNodeValid(int node) { return instance != null && instance.nodes != null && node < instance.nodes.Count && node >= 0; }
     public static Dude_Task.Task GetTask(int task) { return IsTaskValid(task) ? instance.tasks[task] : null; }
-    public static bool GetTask1(int task, out Dude_Task.Task t) { t = IsTaskValid(task) ? instance.tasks[task] : null; return t != null; }
+    public static bool TryGetTask(int task, out Dude_Task.Task t) { t = IsTaskValid(task) ? instance.tasks[task] : null; return t != null; }
     /// <summary>
     /// Seat numbers are (classTask+1)*offset*offset + local index; with offset 100, task 3 seat 7
     /// is 40007 and gives back 3.
@@ -264,9 +264,9 @@ public class Dude_Main : MonoBehaviour
                 removedPathNodes.Clear();
             }
         }
-        PathfindingNode tmpNode = new PathfindingNode(pos, connectToThis, nodes.Count);
-        nodes.Add(tmpNode);
-        return tmpNode;
+        PathfindingNode newNode = new PathfindingNode(pos, connectToThis, nodes.Count);
+        nodes.Add(newNode);
+        return newNode;
     }
     public void RemovePathNode(int i)
     {
@@ -299,9 +299,9 @@ public class Dude_Main : MonoBehaviour
             // Characters inside alwaysUpdateDudeRange always update; beyond it the chance falls as
             // 1/(extra squared distance + 1), never below 0.1, and 0.3 lower for unrendered ones.
             float sqrCamDist = Dude_Renderer.instance.GetSqrDistanceToCamera(dude.pos);
-            float alwaysUpdateDudeRange2 = alwaysUpdateDudeRange * alwaysUpdateDudeRange;
-            bool nearCamera = sqrCamDist < alwaysUpdateDudeRange2 ||
-                instance.threader.GetRandom() < Mathf.Max(0.1f, 1 / (sqrCamDist - alwaysUpdateDudeRange2 + 1) - (dude.render == null ? 0.3f : 0));
+            float sqrAlwaysUpdateDudeRange = alwaysUpdateDudeRange * alwaysUpdateDudeRange;
+            bool nearCamera = sqrCamDist < sqrAlwaysUpdateDudeRange ||
+                instance.threader.GetRandom() < Mathf.Max(0.1f, 1 / (sqrCamDist - sqrAlwaysUpdateDudeRange + 1) - (dude.render == null ? 0.3f : 0));
             // Visible characters restart their accumulated time each update, while skipped ones
             // keep adding frame time so one late update covers the whole gap.
             if(dude.lastUpdateWasVisible || alwaysUpdateDudes)
@@ -351,21 +351,21 @@ public class Dude_Main : MonoBehaviour
             deltaTime = deltaTime > 0f ? deltaTime : 1f / 100f;
             currentThreadSafeTime = Time.time;
             currentThreadSafeTimeScale = Time.timeScale;
-            if (0f + UnityEngine.Random.Range(0f, 1f) < chanceToUpdateTasksEveryFrame)
+            if (UnityEngine.Random.Range(0f, 1f) < chanceToUpdateTasksEveryFrame)
             {
                 DoTaskUpdate();
             }
             #region  meh
-            int i = dudes.Count;
+            int dudeCount = dudes.Count;
             // Removal shrinks the count and steps j back so the next character is not skipped.
-            for (int j = 0; j < i; j++) {
+            for (int j = 0; j < dudeCount; j++) {
 
             Dude_Dude d = dudes[j];
             if (d.killMe)
             {
                 d.Kill(true);
                 dudes.RemoveAt(j);
-                i--; j--;
+                dudeCount--; j--;
                 continue;
             }
             if (d.renderMe) d.RenderThisDude();
@@ -411,23 +411,23 @@ public class Dude_Main : MonoBehaviour
         if (startNode == null) yield break;
         List<PathfindingNode> que = new List<PathfindingNode>();
         que.Add(startNode);
-        int q = 0;
+        int nodesSinceYield = 0;
         while(que.Count > 0){
-            q++;
+            nodesSinceYield++;
             // Yields every 1000 nodes so large graphs spread over several frames.
-            if(q>1000){
+            if(nodesSinceYield>1000){
                 yield return 0;
-                q=0; Debug.LogError("Generating paths...");
+                nodesSinceYield=0; Debug.LogError("Generating paths...");
             }
             PathfindingNode node = que[0]; que.RemoveAt(0);
             float dstToCurr = node == startNode ? 0 : (node.GetPath(taskID).distance);
             
             foreach(int i in node.connectedNodes){
-                PathfindingNode p = nodes[i];
+                PathfindingNode neighbour = nodes[i];
                 // Each node gets its distance only the first time it is reached, so the result is
                 // nearest-first only as far as the queue stays sorted.
-                if(p.GetPath(taskID) == null && p.task != taskID){
-                    float distToN = dstToCurr + Vector3.Distance(node.pos, p.pos);
+                if(neighbour.GetPath(taskID) == null && neighbour.task != taskID){
+                    float distToN = dstToCurr + Vector3.Distance(node.pos, neighbour.pos);
                     // A nonzero task range cuts off nodes farther than it, leaving them with no
                     // route to this task.
                     if(!(t != null && distToN > t.range && t.range != 0)){
@@ -436,10 +436,10 @@ public class Dude_Main : MonoBehaviour
                         // Finds where the node fits in the queue, kept in order of rising
                         // distance.
                         que.Find(y=>{ index++; if(distToN < y.GetPath(taskID).distance) insertToQue = true; return distToN < y.GetPath(taskID).distance; });
-                        p.AddPath(path);
+                        neighbour.AddPath(path);
                         if(insertToQue)
-                            que.Insert(index, p);
-                        else que.Add(p);
+                            que.Insert(index, neighbour);
+                        else que.Add(neighbour);
                     }
                 }
             }
@@ -449,21 +449,21 @@ public class Dude_Main : MonoBehaviour
 
     private void CopyPathFromTo(int followPath, int thisPath, PathfindingNode fromNode){
         PathfindingNode n = fromNode;
-        int w = 0;
-        PathfindingNode lastn = null;
+        int steps = 0;
+        PathfindingNode lastNode = null;
         while(true){
-            w++;
-            if(w>100){
+            steps++;
+            if(steps>100){
                 Debug.Log("AAAA"); return;
             }
             Path p = n.GetPath(followPath);
             if (n != fromNode)
-                n.AddPath(new Path(thisPath, lastn.id, 0x539));
+                n.AddPath(new Path(thisPath, lastNode.id, 0x539));
             // Stops on reaching a node of the followed task; the step cap of 100 ends the walk if
             // it is never reached.
             if (n.task == followPath)
                 return;
-            lastn = n;
+            lastNode = n;
             n = nodes[p.nextNode];
         }
     }
@@ -476,15 +476,15 @@ public class Dude_Main : MonoBehaviour
             Path minPath = (n.GetPaths()).Aggregate((min, nxt) =>
                 min.distance > nxt.distance && tasks[nxt.task].GetType() == "Class" ? nxt : min
             );
-            if (!GetTask1(minPath.task, out Dude_Task.Task v))
+            if (!TryGetTask(minPath.task, out Dude_Task.Task task))
                 return;
-            Dude_Task.ClassTask c = v as Dude_Task.ClassTask;
-            if(c.GetType() != "Class")
+            Dude_Task.ClassTask classTask = task as Dude_Task.ClassTask;
+            if(classTask.GetType() != "Class")
                 return;
             // Encodes class task and position among its seats, as read back by
             // GetClassTaskFromSeatIndex.
-            n.task = (minPath.task+1)*seatIndexOffset*seatIndexOffset + c.seats.Count;
-            c.AddSeat(n);
+            n.task = (minPath.task+1)*seatIndexOffset*seatIndexOffset + classTask.seats.Count;
+            classTask.AddSeat(n);
         }catch{
             Debug.LogError("Seat assing error at: " + n.id);
         }
@@ -494,28 +494,28 @@ public class Dude_Main : MonoBehaviour
     {
         // Capacity equals the seat count once seating is done.
         t.capacity = t.seats.Count;
-        foreach (Dude_Task.ClassTask.Seat i in t.seats)
+        foreach (Dude_Task.ClassTask.Seat seat in t.seats)
         {
-            foreach (Dude_Task.ClassTask.Seat e in t.seats)
+            foreach (Dude_Task.ClassTask.Seat other in t.seats)
             {
-                if (i == e) continue;
-                if (Vector3.Distance(i.node.pos, e.node.pos) < t.nearbySeatRange)
-                    ConnectSeats(i,e);
+                if (seat == other) continue;
+                if (Vector3.Distance(seat.node.pos, other.node.pos) < t.nearbySeatRange)
+                    ConnectSeats(seat,other);
             }
         }
-        void ConnectSeats(Dude_Task.ClassTask.Seat i, Dude_Task.ClassTask.Seat e) {
-            i.nearbySeats.RemoveAll(x => x == i || x == e);
-            e.nearbySeats.RemoveAll(x => x == i || x == e);
-            i.nearbySeats.Add(e);
-            e.nearbySeats.Add(i);
+        void ConnectSeats(Dude_Task.ClassTask.Seat seat, Dude_Task.ClassTask.Seat other) {
+            seat.nearbySeats.RemoveAll(x => x == seat || x == other);
+            other.nearbySeats.RemoveAll(x => x == seat || x == other);
+            seat.nearbySeats.Add(other);
+            other.nearbySeats.Add(seat);
         }
     }
 
     public void CalculatePaths(){
-        StartCoroutine(CalculatePaths1());
+        StartCoroutine(CalculatePathsRoutine());
     }
 
-    public IEnumerator CalculatePaths1(){
+    public IEnumerator CalculatePathsRoutine(){
         // Node tasks past the end of the task list are cleared so stale indices do not outlive
         // removed tasks.
         nodes.ForEach(x=> {x.ResetPaths();
@@ -542,7 +542,7 @@ public class Dude_Main : MonoBehaviour
             // seat numbers are set.
             if(node.isSeat)
                 CopyPathFromTo(GetClassTaskFromSeatIndex(node.task), node.task, node);
-            if(GetTask1(node.task, out Dude_Task.Task t))
+            if(TryGetTask(node.task, out Dude_Task.Task t))
                 if(t.GetType() == "Spawn")
                     (t as Dude_Task.SpawnTask).taskNode = node.id;
             if(++i > 1000){

@@ -284,9 +284,7 @@ public class Dude_Task {
             }
             else {
                 int rnd = Mathf.FloorToInt(Dude_Main.instance.threader.GetRandom() * actors.Count);
-                var dude = actors[rnd];
-
-                Tite(dude);
+                ToggleTalking(actors[rnd]);
             }
         }
         /// <summary>
@@ -294,32 +292,32 @@ public class Dude_Task {
         /// with the right-hand neighbour, or failing that the left-hand one, as long as that
         /// neighbour is not already talking.
         /// </summary>
-        private void Tite(Dude_Dude dude) {
+        private void ToggleTalking(Dude_Dude dude) {
             var previous = talkingDudes.Find(x => x.r_Dude == dude || x.l_Dude == dude);
             if (previous != null) {
                 previous.Dissolve(this);
                 talkingDudes.Remove(previous);
             }
             else {
-                Dude_Dude r = null, l;
+                Dude_Dude rightDude = null, leftDude;
 
-                r = GetDudeInDir(dude, dude.right.normalized);
+                rightDude = GetDudeInDir(dude, dude.right.normalized);
 
-                // The Find runs before the null check, so a null r can match a pair entry whose
-                // slot is null. The null check is what actually stops a pair being made with
+                // The Find runs before the null check, so a null rightDude can match a pair entry
+                // whose slot is null. The null check is what actually stops a pair being made with
                 // nobody.
-                previous = talkingDudes.Find(x => x.r_Dude == r || x.l_Dude == r);
-                if (previous == null && r != null) {
-                    previous = new TalkingClass(dude, r, this);
+                previous = talkingDudes.Find(x => x.r_Dude == rightDude || x.l_Dude == rightDude);
+                if (previous == null && rightDude != null) {
+                    previous = new TalkingClass(dude, rightDude, this);
                     talkingDudes.Add(previous);
                     return;
                 }
 
-                l = GetDudeInDir(dude, -dude.right.normalized);
+                leftDude = GetDudeInDir(dude, -dude.right.normalized);
 
-                previous = talkingDudes.Find(x => x.r_Dude == l || x.l_Dude == l);
-                if (previous == null && l != null) {
-                    previous = new TalkingClass(l, dude, this);
+                previous = talkingDudes.Find(x => x.r_Dude == leftDude || x.l_Dude == leftDude);
+                if (previous == null && leftDude != null) {
+                    previous = new TalkingClass(leftDude, dude, this);
                     talkingDudes.Add(previous);
                     return;
                 }
@@ -331,9 +329,9 @@ public class Dude_Task {
             var forwardPlane = new Plane(dir, dude.pos);
             if (seat != null && seat.nearbySeats != null)
                 foreach (var item in seat.nearbySeats) {
-                    var tempDude = item.dude;
-                    if (tempDude != null) {
-                        Vector3 delta = tempDude.pos - dude.pos;
+                    var neighbour = item.dude;
+                    if (neighbour != null) {
+                        Vector3 delta = neighbour.pos - dude.pos;
                         // A neighbour counts when it is less than 1 unit along dir, less than 0.5
                         // units sideways, and on the dir side of the plane through the dude facing
                         // dir.
@@ -343,9 +341,9 @@ public class Dude_Task {
                         if (
                             distInDir < 1 &&
                             distFromDir < 0.5f &&
-                            forwardPlane.SameSide(tempDude.pos, dude.pos + dir)
+                            forwardPlane.SameSide(neighbour.pos, dude.pos + dir)
                         ) {
-                            return tempDude;
+                            return neighbour;
                         }
                     }
                 }
@@ -416,8 +414,7 @@ public class Dude_Task {
                 Dude_Main.isNeedForIdleActors ||
                 node.GetPaths().Any(x => {
                     Task t;
-                    bool exists = Dude_Main.GetTask1(x.task, out t);
-                    return exists ?
+                    return Dude_Main.TryGetTask(x.task, out t) ?
                         t.isPriority && t.weight > 0 :
                         false;
                 });
@@ -435,8 +432,8 @@ public class Dude_Task {
             // or below, and the loops further down then spawn nobody.
             amount -= TrySpawnGroup(2, 4);
 
-            void SpawnDude(int state) {
-                Dude_Main.instance.dudes.Add(new Dude_Dude(Dude_Main.instance.nodes[taskNode], state));
+            void SpawnDude(int societyIndex) {
+                Dude_Main.instance.dudes.Add(new Dude_Dude(Dude_Main.instance.nodes[taskNode], societyIndex));
             }
             int TrySpawnGroup(int minGroupSize, int maxGroupSize) {
                 // Groups always have at least two members, and max is raised to at least min.
@@ -480,8 +477,7 @@ public class Dude_Task {
                 bool dudesNeed = false;
                 foreach (var path in paths) {
                     Task t;
-                    bool exists = Dude_Main.GetTask1(path.task, out t);
-                    if (exists && t.isPriority)
+                    if (Dude_Main.TryGetTask(path.task, out t) && t.isPriority)
                         if (t.societyIndex == societyIndex || t.societyIndex == -1)
                             if (t.weight > 0 && t.GetType() != "Leave") {
                                 dudesNeed = true;
@@ -613,10 +609,10 @@ public class Dude_Task {
         }
         private void UpdateAnimations() {
             if (_taskTopAnimationPool == null) _taskTopAnimationPool = Animation_Atlas.instance.GetTaskAnimationsFromString(taskTopAnimations);
-            foreach (var e in actors) {
+            foreach (var actor in actors) {
                 // The animation is chosen by group size: with n actors, everyone plays entry n-1
                 // of the pool, capped at the last entry.
-                e.SetAnimation(_taskTopAnimationPool[Mathf.Min(actors.Count - 1, _taskTopAnimationPool.Count - 1)].anim, getBotAnimation, true);
+                actor.SetAnimation(_taskTopAnimationPool[Mathf.Min(actors.Count - 1, _taskTopAnimationPool.Count - 1)].anim, getBotAnimation, true);
             }
         }
         private void MakeDudesFaceCenter() {
