@@ -87,9 +87,7 @@ public class RainFallables : MonoBehaviour {
 
         //Initalizes our buffers needed for the culling shader
 
-        if (fallablesBuffer != null) fallablesBuffer.Release();
-        if (fallableIndexBuffer != null) fallableIndexBuffer.Release();
-        if (fallableArgumentsBuffer != null) fallableArgumentsBuffer.Release();
+        ReleaseBuffers();
 
         // Append buffer the cull shader fills with visible particle indices; its counter is reset
         // before each dispatch.
@@ -304,6 +302,10 @@ public class RainFallables : MonoBehaviour {
     }
 
     void OnDestroy() {
+        ReleaseBuffers();
+    }
+
+    void ReleaseBuffers() {
         if (fallablesBuffer != null) fallablesBuffer.Release();
         if (fallableIndexBuffer != null) fallableIndexBuffer.Release();
         if (fallableArgumentsBuffer != null) fallableArgumentsBuffer.Release();

@@ -102,18 +102,7 @@ public class SnowFallables : MonoBehaviour
         Debug.Log("Working with a total of " + snowFallables.Length + " snow fallable objects");
 
         // Releases the old buffers before rebaking so repeated bakes do not leak GPU memory.
-        if (fallablesBuffer != null)
-        {
-            fallablesBuffer.Release();
-        }
-        if (fallableIndexBuffer != null)
-        {
-            fallableIndexBuffer.Release();
-        }
-        if (fallableArgumentsBuffer != null)
-        {
-            fallableArgumentsBuffer.Release();
-        }
+        ReleaseBuffers();
 
         // The append buffer collects the indexes of flakes that survive culling. It is sized to
         // the flake count so every flake can pass.
@@ -364,6 +353,11 @@ public class SnowFallables : MonoBehaviour
     /// Not at OnDisable: the snow fall object is switched off and on, and Start bakes only once.
     /// </summary>
     private void OnDestroy()
+    {
+        ReleaseBuffers();
+    }
+
+    private void ReleaseBuffers()
     {
         if (fallablesBuffer != null)
         {
