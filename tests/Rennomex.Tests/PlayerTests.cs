@@ -46,6 +46,17 @@ public class PlayerTests : IDisposable
         return true;
     }
 
+    /// <summary>Starts the Player against a listener in the Admin's place and runs frames until it connects.</summary>
+    static (TcpListener admin, Task<Socket> accept) PlayerAgainstAdmin()
+    {
+        var admin = new TcpListener(IPAddress.Loopback, 0);
+        admin.Start();
+        Player(((IPEndPoint)admin.LocalEndpoint).Port);
+        var accept = admin.AcceptSocketAsync();
+        Assert.True(Frames(() => accept.IsCompleted));
+        return (admin, accept);
+    }
+
     static string Message(string type, string state) => $"{{\"type\":\"{type}\",\"manual\":true,\"state\":{state}}}";
 
     /// <summary>A message as AsyncClient receives it, handed on in the next frame.</summary>
@@ -70,11 +81,7 @@ public class PlayerTests : IDisposable
     [Fact]
     public async Task AdminStateFromATcpPeerReachesEveryObserver()
     {
-        var admin = new TcpListener(IPAddress.Loopback, 0);
-        admin.Start();
-        Player(((IPEndPoint)admin.LocalEndpoint).Port);
-        var accept = admin.AcceptSocketAsync();
-        Assert.True(Frames(() => accept.IsCompleted));
+        var (admin, accept) = PlayerAgainstAdmin();
         string state = Message("state", "[" + string.Join(",",
             Message("weather", "{\"temp\":\"21.5\",\"id\":\"501\",\"icon\":\"10d\",\"clouds\":\"40\"}"),
             Message("building", "[{\"name\":\"1004\",\"size\":35,\"humanCount\":12}]"),
@@ -108,11 +115,7 @@ public class PlayerTests : IDisposable
     [Fact]
     public async Task ReconnectsFiveSecondsAfterTheAdminCloses()
     {
-        var admin = new TcpListener(IPAddress.Loopback, 0);
-        admin.Start();
-        Player(((IPEndPoint)admin.LocalEndpoint).Port);
-        var accept = admin.AcceptSocketAsync();
-        Assert.True(Frames(() => accept.IsCompleted));
+        var (admin, accept) = PlayerAgainstAdmin();
         (await accept).Close();
         // The client notices the close on a socket thread and queues the reconnect for the main thread.
         Assert.True(SpinWait.SpinUntil(() => AsyncClient.ExecuteOnMainThread.Count > 0, 5000));

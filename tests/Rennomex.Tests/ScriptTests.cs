@@ -27,6 +27,15 @@ public class ScriptTests
         return script;
     }
 
+    /// <summary>The crowd scene with its nav network, before its first frame.</summary>
+    static void BuildCrowdScene()
+    {
+        EngineLoop.Reset();
+        Dude_Main.isNavNetworkComplete = false;
+        Add<Incoming_Data>(d => d.sunController = Add<Sun_System>());
+        Scene.BuildCrowd();
+    }
+
     [Fact]
     public void SunFollowsTimeOfDay()
     {
@@ -83,10 +92,7 @@ public class ScriptTests
     [Fact]
     public void PathsAssignSeatsToTheirClass()
     {
-        EngineLoop.Reset();
-        Dude_Main.isNavNetworkComplete = false;
-        Add<Incoming_Data>(d => d.sunController = Add<Sun_System>());
-        Scene.BuildCrowd();
+        BuildCrowdScene();
         for (int frame = 0; frame < 100 && !Dude_Main.isNavNetworkComplete; frame++) EngineLoop.Step(0.02f);
         EngineLoop.Quit();
         Assert.True(Dude_Main.isNavNetworkComplete);
@@ -115,10 +121,7 @@ public class ScriptTests
     [Fact]
     public void CrowdPathsGroupsLanesAndFrameTime()
     {
-        EngineLoop.Reset();
-        Dude_Main.isNavNetworkComplete = false;
-        Add<Incoming_Data>(d => d.sunController = Add<Sun_System>());
-        Scene.BuildCrowd();
+        BuildCrowdScene();
         Dude_Main main = Dude_Main.instance;
         // A second node for 1004 (task 0): 19, a dead end beside the room.
         main.nodes[19].task = 0;
